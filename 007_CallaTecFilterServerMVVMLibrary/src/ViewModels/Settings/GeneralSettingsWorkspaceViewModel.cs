@@ -1,0 +1,73 @@
+using CallaTec.Filter.Server.Data.Repository;
+using CallaTec.Filter.Server.MVVMLibrary.MVVM;
+
+namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
+{
+    public class GeneralSettingsWorkspaceViewModel : SettingsWorkspaceViewModelBase
+    {
+        public GeneralSettingsWorkspaceViewModel(GeneralSettingsViewModel generalSettingViewModel)
+        {
+            GeneralSettingRepository generalSettingRepository = new GeneralSettingRepository();
+
+            this.CurrentSetting = generalSettingViewModel;
+        }
+
+        #region Override methods
+
+        public override bool IsWorkspaceChanged
+        {
+            get
+            {
+                var generalViewModel = false;
+
+                GeneralSettingsViewModel viewModel = this.CurrentSetting as GeneralSettingsViewModel;
+                if (viewModel != null)
+                    generalViewModel = viewModel.IsChanged;
+
+                return generalViewModel;
+            }
+        }
+
+        object _CurrentSetting;
+
+        public override object CurrentSetting
+        {
+            get
+            {
+                return _CurrentSetting;
+            }
+            set
+            {
+                _CurrentSetting = value;
+                OnPropertyChanged("CurrentSetting");
+
+            }
+        }
+
+        public override void SaveChanges()
+        {
+            var viewModel = this.CurrentSetting as GeneralSettingsViewModel;
+
+            if (viewModel != null)
+            {
+                if (viewModel.IsChanged && viewModel.IsValid)
+                    viewModel.Save();
+            }
+        }
+
+        public override bool IsValid
+        {
+            get
+            {
+                return (this.CurrentSetting as GeneralSettingsViewModel).IsValid;
+            }
+        }
+
+        protected override void OnDispose()
+        {
+            (this.CurrentSetting as GeneralSettingsViewModel).Dispose();
+        }
+
+        #endregion
+    }
+}

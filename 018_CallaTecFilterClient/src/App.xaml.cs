@@ -1,0 +1,94 @@
+using CallaTec.Filter.Client.Core;
+using System;
+using System.Reflection;
+using System.IO;
+using System.Windows;
+using Utilities;
+using System.Threading;
+using CallaTec.Filter.Utilities;
+
+namespace CallaTec.Filter.Client
+{
+    public partial class App : Application
+    {
+
+        public static FilterClientCore _FilterCore = null;
+        public static MainWindow MainWindow = null;
+        public static global::Utilities.ExceptionLogger exceptionLogger = new global::Utilities.ExceptionLogger();
+        private Timer trayTimer = null;
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            new Thread(GuardThread.FindOrLaunchGuard) { IsBackground = true }.Start();
+            exceptionLogger.NotificationType = global::Utilities.NotificationType.ExtLogger;
+            var ll = new TextFileLogger();
+            exceptionLogger.AddLogger(ll);
+            var lltt = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Native");
+            if (IntPtr.Size == 8)
+            {
+                lltt = Path.Combine(lltt, "X64");
+            }
+            else
+            {
+                lltt = Path.Combine(lltt, "X86");
+            }
+            if (Computer.IsCore() == false)
+            {
+                // * Bu metot sayesinde, windows path i kontrol edilmeden, Native klasöründeki dll ler okunur. 
+                // * Bu sayede aynı dosya tüm platformlarda hatasız çalışır.
+                Computer.SetDllDirectory(lltt);
+            }
+            _FilterCore = new FilterClientCore();
+            ll.ExtErrorLog = _FilterCore.ErrorSender;
+            _FilterCore.OnOverrideOrExceeded += _FilterCore_OnOverrideOrExceeded;
+            new MessageWindow().Show();
+            if (_FilterCore.SetupRequering)
+            {
+                Application.Current.StartupUri = new Uri("SetupWindow.xaml", UriKind.Relative);
+            }
+            base.OnStartup(e);
+        }
+
+        private void trayTimerCallback(Object state)
+        {
+            if (MainWindow != null && MainWindow.notifyIcon == null)
+            {
+                MainWindow.SetNotifyIcon();
+            }
+        }
+
+        void _FilterCore_OnOverrideOrExceeded(object sender, EventArgs e)
+        {
+            if (MainWindow != null)
+            {
+                Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
+                {
+                    MainWindow.WindowState = WindowState.Normal;
+                    MainWindow.Visibility = Visibility.Visible;
+                    try
+                    {
+                        MainWindow.Activate();
+                    }
+                    catch
+                    {
+
+                    }
+                    MessageBox.Show("Bu istemci, istemci sayınızı aştı veya bu istemci numarası ile başka bir istemci bağlı. Lütfen masa numaralarını kontrol ediniz...");
+                }));
+            }
+        }
+        
+		protected override void OnExit(ExitEventArgs e)
+        {
+            _FilterCore.Stop();
+            try
+            {
+                MainWindow.notifyIcon?.Dispose();
+            }
+            catch 
+            {
+                
+            }
+            base.OnExit(e);
+        }
+    }
+}
