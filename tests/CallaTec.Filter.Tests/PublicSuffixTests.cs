@@ -1,0 +1,51 @@
+using PublicSuffix;
+using Xunit;
+
+namespace CallaTec.Filter.Tests
+{
+    public class PublicSuffixTests
+    {
+        static Parser NewParser()
+        {
+            var lines = new[] { "// comment", "", "com", "tr", "com.tr", "*.ck", "!www.ck" };
+            var rules = new RulesList().FromFile(() => new System.IO.MemoryStream(
+                System.Text.Encoding.UTF8.GetBytes(string.Join("\n", lines))));
+            return new Parser(rules);
+        }
+
+        [Fact]
+        public void NormalRuleTakesTheLongestSuffix()
+        {
+            var domain = NewParser().Parse("http://www.example.com.tr/page");
+            Assert.True(domain.IsValid);
+            Assert.Equal("com.tr", domain.TLD);
+            Assert.Equal("example", domain.MainDomain);
+            Assert.Equal("www", domain.SubDomain);
+            Assert.Equal("example.com.tr", domain.RegisteredDomain);
+        }
+
+        [Fact]
+        public void WildcardAndExceptionRules()
+        {
+            var parser = NewParser();
+            var wild = parser.Parse("http://shop.example.co.ck");
+            Assert.Equal("co.ck", wild.TLD);
+            Assert.Equal("example", wild.MainDomain);
+
+            var exception = parser.Parse("http://a.www.ck");
+            Assert.True(exception.IsValid);
+            Assert.Equal("ck", exception.TLD);
+            Assert.Equal("www", exception.MainDomain);
+            Assert.Equal("a", exception.SubDomain);
+        }
+
+        [Fact]
+        public void UnknownSuffixIsNotValid()
+        {
+            var domain = NewParser().Parse("http://host.example.zz");
+            Assert.False(domain.IsValid);
+            Assert.Equal("zz", domain.TLD);
+            Assert.Equal("example", domain.MainDomain);
+        }
+    }
+}
