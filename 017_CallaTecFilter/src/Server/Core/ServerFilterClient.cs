@@ -151,7 +151,8 @@ namespace CallaTec.Filter.Server.Core
                     ProcessName = ProcessName,
                     SourceIP = disbacakIP,
                     DestionationIP = Remote.Address.ToString(),
-                    Direction = Direction
+                    Direction = Direction,
+                    Url = url
                 };
 
                 IPLogCallback?.Invoke(log);
@@ -334,17 +335,17 @@ namespace CallaTec.Filter.Server.Core
             bool block = false;
             bool allowAll = false;
             string finded = "";
-            var checkResult = UrlCheckResposeEnum.UnknownSite;
+            var checkResult = UrlCheckResposeEnum.NotFound;
             // URL checks only run while Connected is true. When it is false, control skips to the
             // final callback, which reports not blocked.
-            if (!string.IsNullOrWhiteSpace(url) && RequestType == BLACKLISTTYPE.URL)
+            if (!string.IsNullOrWhiteSpace(url) && RequestType == BLACKLISTTYPE.Url)
             {
                 if (FilterMasaModel.Connected)
                 {
                     FilterMasaModel.SiteCheckedCount++;
 
                     BlackListQuery remote = new BlackListQuery();
-                    remote.QueryType = BlackListQueryTypeEnum.Site;
+                    remote.QueryType = BlackListQueryTypeEnum.URL;
                     remote.Url = url;
                     remote.Content = "";
 
@@ -352,8 +353,8 @@ namespace CallaTec.Filter.Server.Core
                     // list. A hit on either list ends the check here and updates the matching
                     // counter.
                     checkResult = (UrlCheckResposeEnum)FilterQuery.CheckSite(url, out finded, QueryFunction);
-                    block = checkResult == UrlCheckResposeEnum.InBlocked;
-                    if (checkResult == UrlCheckResposeEnum.InBlocked || checkResult == UrlCheckResposeEnum.InAllowed)
+                    block = checkResult == UrlCheckResposeEnum.Blocked;
+                    if (checkResult == UrlCheckResposeEnum.Blocked || checkResult == UrlCheckResposeEnum.Allowed)
                     {
                         callBack(block, false);
                         if (WebSiteNotification != null)
@@ -368,7 +369,7 @@ namespace CallaTec.Filter.Server.Core
                         }
                         return block;
                     }
-                    else if (checkResult == UrlCheckResposeEnum.UnknownSite)
+                    else if (checkResult == UrlCheckResposeEnum.NotFound)
                     {
                         // A site on neither list is tested against the blocked domain endings. A
                         // site that matches no ending falls through and is allowed by the final
@@ -394,7 +395,7 @@ namespace CallaTec.Filter.Server.Core
                     // Content is scanned only when the address is not on the allow list. An
                     // allow-list hit skips the word scan completely.
                     var checks = (UrlCheckResposeEnum)FilterQuery.CheckSite(url, out finded, QueryFunction);
-                    if (checks != UrlCheckResposeEnum.InAllowed)
+                    if (checks != UrlCheckResposeEnum.Allowed)
                     {
                         if (!string.IsNullOrWhiteSpace(BadWordExpression) && regExForBadwordsCompiled != null)
                         {
@@ -406,8 +407,8 @@ namespace CallaTec.Filter.Server.Core
                             // Without DefaultBlock no report is raised either.
                             block = matches.Count > 0 && ClientSetting.DefaultBlock;
                             string resultTld = "";
-                            block = block && !(checks == UrlCheckResposeEnum.InAllowed);
-                            if (ClientSetting.DefaultBlock && matches.Count > 0 && checks != UrlCheckResposeEnum.InAllowed)
+                            block = block && !(checks == UrlCheckResposeEnum.Allowed);
+                            if (ClientSetting.DefaultBlock && matches.Count > 0 && checks != UrlCheckResposeEnum.Allowed)
                             {
                                 var cm = new CallaTec.Filter.SocketMessages.ContentBlocked();
                                 cm.BlockedWords = new List<BlockedWordMessage>();
@@ -428,7 +429,7 @@ namespace CallaTec.Filter.Server.Core
                             {
 
 
-                                if (checks != UrlCheckResposeEnum.InTrusted && URLUtility.IsIn(url, true, out resultTld))
+                                if (checks != UrlCheckResposeEnum.Allowed && URLUtility.IsIn(url, true, out resultTld))
                                 {
                                     callBack(false, false);
                                     if (TLDNotification != null)

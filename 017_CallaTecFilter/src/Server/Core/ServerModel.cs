@@ -3,19 +3,15 @@ using CallaTec.Filter.Models;
 using CallaTec.Filter.Resources;
 using CallaTec.Filter.Server.Data.Repository;
 using CallaTec.Filter.Server.Data.Surrogates;
-using CallaTec.Filter.Server.MVVMLibrary.Interfaces;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings;
 using CallaTec.Filter.Server.MVVMLibrary.Views.Notications;
-using CallaTec.Filter.Server.UI.Controls;
 using CallaTec.Filter.SignalR.Core;
 using CallaTec.Filter.SocketMessages;
 using CallaTec.Filter.Utilities;
 using CallaTec.MVVM;
 using CallaTec.SocketLibrary.Server;
-using ExceptionLogger;
-using FilterCore;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -64,7 +60,7 @@ namespace CallaTec.Filter.Server.Core
         private static ServerModel _Instance;
         private Timer generalBandwithTimer, updateTimer, lCheckTimer, WorkingTimer, pingTimer, processUpdateTimer, ccfUpdateTimer;
         private int userid;
-        private ConcurrentBag<string> ipLogTemp = new ConcurrentBag<string>();
+        private ConcurrentQueue<string> ipLogTemp = new ConcurrentQueue<string>();
         public ServerFilterClient serverFilterClient;
         private Popup _NotificationsPopup;
         private NotificationsWorkspaceViewModel _NotificationWorkspace;
@@ -548,7 +544,7 @@ namespace CallaTec.Filter.Server.Core
             foreach (var item in MasaViewModels)
             {
                 if (item.SocketGuid != null)
-                    SendMessage(processes, item.SocketGuid.Value, MessageType.ProcessesChanged);
+                    SendMessage(processes, item.SocketGuid.Value, MessageType.ProcessList);
             }
         }
 
@@ -693,7 +689,7 @@ namespace CallaTec.Filter.Server.Core
                 {
                     if (clientBlock.SocketGuid != null)
                     {
-                        SendMessage(changedSites, clientBlock.SocketGuid.Value, MessageType.WebSiteChanged);
+                        SendMessage(changedSites, clientBlock.SocketGuid.Value, MessageType.ChangedSites);
                     }
                 }
             }
@@ -780,7 +776,7 @@ namespace CallaTec.Filter.Server.Core
         private void WorkingTimerCallback(object state)
         {
             var time = DateTime.Now.Hour;
-            var status = new WorkStatusRepository().SaveWorkStatus(DateTime.Now.Date, DateTime.Now.Hour, !GeneralSettings.Active);
+            new WorkStatusRepository().SaveWorkStatus(DateTime.Now.Date, DateTime.Now.Hour, !GeneralSettings.Active);
         }
 
         private void generalSetting_Saved(object sender, EventArgs e)
@@ -1208,7 +1204,7 @@ namespace CallaTec.Filter.Server.Core
         private void SendBlockedWords(Guid socketGuid)
         {
             var blocked = GetBlockedForClients();
-            SendMessage(blocked, socketGuid, MessageType.ContentFilter);
+            SendMessage(blocked, socketGuid, MessageType.BlockedWords);
         }
 
         private List<BlockedWordMessage> GetBlockedForClients()
@@ -1473,13 +1469,13 @@ namespace CallaTec.Filter.Server.Core
                 SocketMessages.MessageType mtype = (SocketMessages.MessageType)MessageType;
 
                 FilterMasaModel findedModel = null;
-                if (mtype != SocketMessages.MessageType.ClientIdentity)
+                if (mtype != SocketMessages.MessageType.Identity)
                     findedModel = MasaViewModels.Where(u => u.SocketGuid == SocketGuid).SingleOrDefault();
 
 
                 switch (mtype)
                 {
-                    case SocketMessages.MessageType.BandWidthUsageValue:
+                    case SocketMessages.MessageType.BandwithValue:
                         if (findedModel != null)
                         {
                             var bandWithVal = Data.DeSerialize<BandWithValue>();
@@ -1495,17 +1491,17 @@ namespace CallaTec.Filter.Server.Core
 
                         }
                         break;
-                    case SocketMessages.MessageType.ClientIdentity:
+                    case SocketMessages.MessageType.Identity:
                         this.ClientIdentified(SocketGuid, Data.DeSerialize<ClientIdentity>());
                         break;
-                    case SocketMessages.MessageType.SiteTest:
+                    case SocketMessages.MessageType.QueryBlackList:
                         if (findedModel == null) return;
                         Thread t = new Thread(new ThreadStart(() =>
                         {
                             var message = Data.DeSerialize<BlackListQuery>();
                             if (message == null)
                                 return;
-                            if (message.QueryType == BlackListQueryTypeEnum.Url)
+                            if (message.QueryType == BlackListQueryTypeEnum.URL)
                             {
                                 string changedUrl = "";
                                 UrlCheckResposeEnum retResult = (UrlCheckResposeEnum)FilterQuery.CheckSite(message.Url, out changedUrl, (Address, Allowed) =>
@@ -1514,10 +1510,10 @@ namespace CallaTec.Filter.Server.Core
                                  });
                                 message.Response = retResult;
                                 message.Url = changedUrl;
-                                SendMessage(message, SocketGuid, SocketMessages.MessageType.SiteTest);
+                                SendMessage(message, SocketGuid, SocketMessages.MessageType.QueryBlackList);
                                 if (findedModel != null)
                                     findedModel.SiteCheckedCount++;
-                                if (retResult == UrlCheckResposeEnum.NotControlled || retResult == UrlCheckResposeEnum.Allowed)
+                                if (retResult == UrlCheckResposeEnum.Blocked || retResult == UrlCheckResposeEnum.Allowed)
                                 {
                                     var allowed = retResult == UrlCheckResposeEnum.Allowed;
                                     if (findedModel != null)
@@ -1532,13 +1528,13 @@ namespace CallaTec.Filter.Server.Core
                             }
                             else
                             {
-                                SendMessage(message, SocketGuid, SocketMessages.MessageType.SiteTest);
+                                SendMessage(message, SocketGuid, SocketMessages.MessageType.QueryBlackList);
                             }
                         }));
                         t.Start();
 
                         break;
-                    case SocketMessages.MessageType.RequestRawResponse:
+                    case SocketMessages.MessageType.InformationRequest:
                         if (findedModel != null)
                         {
                             Thread t3 = new Thread(new ThreadStart(() =>
@@ -1548,7 +1544,7 @@ namespace CallaTec.Filter.Server.Core
                             t3.Start();
                         }
                         break;
-                    case SocketMessages.MessageType.ContentBlocked:
+                    case SocketMessages.MessageType.BlockedContent:
                         if (findedModel != null)
                         {
                             var result = Data.DeSerialize<ContentBlocked>();
@@ -1567,7 +1563,7 @@ namespace CallaTec.Filter.Server.Core
                     case SocketMessages.MessageType.Ping:
                         SendMessage("Pong", SocketGuid, SocketMessages.MessageType.Pong);
                         break;
-                    case SocketMessages.MessageType.NetworkLimitStateChanged:
+                    case SocketMessages.MessageType.NetworkLimitState:
                         {
                             var stopped = Data.DeSerialize<bool>();
 
@@ -1575,18 +1571,18 @@ namespace CallaTec.Filter.Server.Core
                                 findedModel.NetworkLimitState = stopped;
                         }
                         break;
-                    case SocketMessages.MessageType.USBUnPluged:
+                    case SocketMessages.MessageType.UsbDeviceRemoved:
                         {
                             AddGeneralNotification(string.Format("{0} | USB aygıt çıkarıldı..", findedModel.ClientName), Resource.usb_unpluged.Bitmap2BitmapImage());
                         }
                         break;
-                    case SocketMessages.MessageType.USBPluged:
+                    case SocketMessages.MessageType.UsbDeviceInserted:
                         {
                             AddGeneralNotification(string.Format("{0} | USB aygıt takıldı..", findedModel.ClientName), Resource.usb_pluged.Bitmap2BitmapImage());
                             OpenPopup();
                         }
                         break;
-                    case SocketMessages.MessageType.USBDeclined:
+                    case SocketMessages.MessageType.RemovableArrived:
 
                         {
                             bool result = Data.DeSerialize<bool>();
@@ -1599,12 +1595,12 @@ namespace CallaTec.Filter.Server.Core
                             }
                         }
                         break;
-                    case SocketMessages.MessageType.IPLog:
+                    case SocketMessages.MessageType.IpLog:
                         var log = Data.DeSerialize<IPLog>();
                         AddIpLog(log);
                         break;
-                    case SocketMessages.MessageType.TLDNotification:
-                        var res = Data.DeSerialize<string>().Split("|-~-~-|".ToArray());
+                    case SocketMessages.MessageType.TLDMessage:
+                        var res = Data.DeSerialize<string>().Split(new string[] { "|-~-~-|" }, StringSplitOptions.None);
                         AddTLDNotificaton(res[0], res[1], findedModel.MasaNo);
                         break;
                     default:
@@ -1655,9 +1651,9 @@ namespace CallaTec.Filter.Server.Core
                     "İşlem Adı",
                     "URL"
                 };
-                ipLogTemp.Add(string.Join(";", header));
+                ipLogTemp.Enqueue(string.Join(";", header));
             }
-            ipLogTemp.Add(string.Join(";", item));
+            ipLogTemp.Enqueue(string.Join(";", item));
         }
         private void IpLoadTimerCallBack(object state)
         {
@@ -1676,7 +1672,7 @@ namespace CallaTec.Filter.Server.Core
                 var now = DateTime.Now;
                 var FileName = Path.Combine(loglocation, now.Year.ToString() + "-" + now.Month.ToString() + "-" + now.Day.ToString() + ".csv");
                 var currentTemp = ipLogTemp;
-                ipLogTemp = new ConcurrentBag<string>();
+                ipLogTemp = new ConcurrentQueue<string>();
 
                 if (currentTemp != null && currentTemp.Count > 0)
                 {
@@ -2083,7 +2079,7 @@ namespace CallaTec.Filter.Server.Core
                 return 0;
 
             string numberstr = "";
-            for (int i = str.Length - 1; i > 0; i--)
+            for (int i = str.Length - 1; i >= 0; i--)
             {
                 if (!string.IsNullOrEmpty(numberstr) && (!char.IsDigit(str[i])))
                     break;
@@ -2134,7 +2130,7 @@ namespace CallaTec.Filter.Server.Core
                             this.ActivatePopup(this.NotificationsPopup);
                         }
                     }));
-                SendMessage(GeneralSettings.ClientCount, SocketGuid, MessageType.ClientCountLimit);
+                SendMessage(GeneralSettings.ClientCount, SocketGuid, MessageType.ClientLimitExceeded);
 
                 return;
 
@@ -2167,7 +2163,7 @@ namespace CallaTec.Filter.Server.Core
                 {
                     try
                     {
-                        SendMessage("SameID", oldSocketGuid.Value, MessageType.SameID);
+                        SendMessage("SameID", oldSocketGuid.Value, MessageType.OverrideID);
                         Listener.Disconnect(oldSocketGuid.Value, false);
                     }
                     catch { }
@@ -2175,7 +2171,7 @@ namespace CallaTec.Filter.Server.Core
                 return;
             }
 
-            SendMessage(GeneralSettings.ClientCount, SocketGuid, MessageType.ClientCountLimit);
+            SendMessage(GeneralSettings.ClientCount, SocketGuid, MessageType.ClientLimitExceeded);
         }
 
         private void SendAllClientResponse(bool clearChache)
