@@ -15,9 +15,9 @@ namespace CallaTec.Filter.Client.MVVMLibrary.Models
         public ClientSetting() { }
         public ClientSetting(SerializationInfo info, StreamingContext context)
         {
-            // Set first, so it stays None if the last group fails before reaching
+            // Set first, so it stays Monitor if the last group fails before reaching
             // DefaultProcessBehavior.
-            DefaultProcessBehavior = ProcessBehaviors.None;
+            DefaultProcessBehavior = ProcessBehaviors.Monitor;
 
             // These five entries have no fallback. If one is missing, the exception escapes and
             // the whole load fails.
@@ -107,7 +107,7 @@ namespace CallaTec.Filter.Client.MVVMLibrary.Models
             catch (Exception)
             {
                 // Only the lists are reset here. DNS stays null, FilterActive false and
-                // DefaultProcessBehavior None.
+                // DefaultProcessBehavior Monitor.
                 AllowedTlds = new List<string>();
                 BlockedTlds = new List<string>();
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using CallaTec.Filter.Client.MVVMLibrary.Models;
-using CallaTec.Filter.Client.MVVMLibrary.MVVM;
 using CallaTec.MVVM;
 using CallaTec.SocketLibrary.Common;
 

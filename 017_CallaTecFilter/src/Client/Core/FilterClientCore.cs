@@ -123,6 +123,10 @@ namespace CallaTec.Filter.Client.Core
             {
                 SetupModel.ClientSettingModel.SetupModel.ServerName = ClientModel.ServerName;
             }
+            else if (e.PropertyName == "Connected")
+            {
+                SetupModel.ClientSettingModel.Connected = ClientModel.Connected;
+            }
         }
 
         /// <summary>
@@ -138,7 +142,7 @@ namespace CallaTec.Filter.Client.Core
                 BandWithValue bandWithValue = new BandWithValue();
                 bandWithValue.ReceivedLen = filterCore.ReceivedData;
                 bandWithValue.SentLen = filterCore.ReceivedDataForSend;
-                ClientModel.SendMessage(bandWithValue, SocketMessages.MessageType.SenReceivedData);
+                ClientModel.SendMessage(bandWithValue, SocketMessages.MessageType.BandwithValue);
             }
             catch { }
         }
@@ -394,12 +398,16 @@ namespace CallaTec.Filter.Client.Core
              
 
         /// <summary>
-        /// The signature matches a WPF HwndSourceHook. The work runs on a new thread for each
-        /// message so the UI thread is not held while a drive is removed. "handled" is left false,
-        /// so other hooks still see the message.
+        /// The signature matches a WPF HwndSourceHook. Only a device arrival starts a thread, so
+        /// the UI thread is not held while a drive is removed; the volume behind lParam is copied
+        /// before the hook returns. "handled" is left false, so other hooks still see the message.
         /// </summary>
         public IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
+              if (msg != UsbNatives.WM_DEVICECHANGE || wParam.ToInt32() != UsbNatives.DBT_DEVICEARRIVAL || lParam == IntPtr.Zero)
+                  return IntPtr.Zero;
+              IntPtr volume = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UsbNatives.DEV_BROADCAST_VOLUME)));
+              Marshal.StructureToPtr(Marshal.PtrToStructure(lParam, typeof(UsbNatives.DEV_BROADCAST_VOLUME)), volume, false);
               Thread task = new Thread(new ThreadStart(() =>
                 {
                      // The setting is read when the thread runs, so a change to it affects
@@ -408,20 +416,21 @@ namespace CallaTec.Filter.Client.Core
                     {
                         try
                         {
-                            RemovableEnum sendA = UsbNatives.WndProc(hwnd, msg, wParam, lParam);
+                            RemovableEnum sendA = UsbNatives.WndProc(hwnd, msg, wParam, volume);
                             // NoEffect covers messages other than a volume arrival, and nothing is
                             // sent for them.
                             if (sendA == RemovableEnum.RemoveOk)
                             {
-                                ClientModel.SendMessage(true, SocketMessages.MessageType.RemovableRestriction);
+                                ClientModel.SendMessage(true, SocketMessages.MessageType.RemovableArrived);
                             }
                             else if(sendA == RemovableEnum.RemoveFail)
                             {
-                                ClientModel.SendMessage(false, SocketMessages.MessageType.RemovableRestriction);
+                                ClientModel.SendMessage(false, SocketMessages.MessageType.RemovableArrived);
                             }
                         }
                         catch { }
                     }
+                    Marshal.FreeHGlobal(volume);
                 }));
             task.Start();
             return IntPtr.Zero;
@@ -434,7 +443,7 @@ namespace CallaTec.Filter.Client.Core
             {
                 ManagementBaseObject instance = e.NewEvent["TargetInstance"] as ManagementBaseObject;
                 // A missing or non-string Name is reported as "Usb".
-                ClientModel.SendMessage(instance["Name"] as string != null ? instance["Name"] : "Usb", SocketMessages.MessageType.UsbPlugged);
+                ClientModel.SendMessage(instance["Name"] as string != null ? instance["Name"] : "Usb", SocketMessages.MessageType.UsbDeviceInserted);
             }
         }
 
@@ -443,7 +452,7 @@ namespace CallaTec.Filter.Client.Core
             if (ClientModel.ClientSetting.SendUsbChanges)
             {
                 ManagementBaseObject instance = e.NewEvent["TargetInstance"] as ManagementBaseObject;
-                ClientModel.SendMessage(instance["Name"] as string != null ? instance["Name"] : "Usb", SocketMessages.MessageType.UsbUnPlugged);
+                ClientModel.SendMessage(instance["Name"] as string != null ? instance["Name"] : "Usb", SocketMessages.MessageType.UsbDeviceRemoved);
             }
         }
         private void InsertWatcher()
@@ -474,7 +483,7 @@ namespace CallaTec.Filter.Client.Core
             // A new client with an unsecured HTTP binding is built for every report.
             System.ServiceModel.BasicHttpBinding basicHttp = new System.ServiceModel.BasicHttpBinding(System.ServiceModel.BasicHttpSecurityMode.None);
             System.ServiceModel.EndpointAddress endpoint = new System.ServiceModel.EndpointAddress("http://www.vendor.example/FilterWebService.svc");
-            using (Core.WebServiceProxy.FilterWebServiceClient client = new CallaTec.Filter.Client.Core.WebServiceProxy.FilterWebServiceClient(basicHttp, endpoint))
+            using (CallaTec.Filter.Server.Core.WebServiceProxy.FilterWebServiceClient client = new CallaTec.Filter.Server.Core.WebServiceProxy.FilterWebServiceClient(basicHttp, endpoint))
             {
                 // Every failure is swallowed so that reporting an error never raises another one.
                 try

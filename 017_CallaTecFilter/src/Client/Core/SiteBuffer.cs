@@ -29,8 +29,8 @@ namespace CallaTec.Filter.Client.Core
 
         public T Dequeue()
         {
-            // Last throws InvalidOperationException on an empty buffer.
-            T t = this.Last();
+            // First throws InvalidOperationException on an empty buffer.
+            T t = this.First();
             base.Remove(t);
             return t;
         }
