@@ -41,6 +41,8 @@ namespace CallaTec.Filter.Client
             ll.ExtErrorLog = _FilterCore.ErrorSender;
             _FilterCore.OnOverrideOrExceeded += _FilterCore_OnOverrideOrExceeded;
             new MessageWindow().Show();
+            // Tries the tray icon again every five seconds while MainWindow has none.
+            trayTimer = new Timer(trayTimerCallback, null, 5000, 5000);
             if (_FilterCore.SetupRequering)
             {
                 Application.Current.StartupUri = new Uri("SetupWindow.xaml", UriKind.Relative);
