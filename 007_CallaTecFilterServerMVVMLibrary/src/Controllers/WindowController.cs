@@ -3,7 +3,6 @@ using CallaTec.Filter.Server.MVVMLibrary.Resources;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings;
 using CallaTec.Filter.Server.MVVMLibrary.Views;
-using CallaTec.Filter.SignalR.Callbacks;
 using CallaTec.MVVM;
 using System;
 using System.Collections.Generic;

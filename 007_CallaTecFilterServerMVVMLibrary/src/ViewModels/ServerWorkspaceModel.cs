@@ -116,7 +116,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
             set
             {
                 _MasaWorkspace = value;
-                OnPropertyChanged("MasaWorkSpace");
+                OnPropertyChanged("MasaWorkspace");
             }
         }
 

@@ -21,8 +21,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.IPLogs
         ObservableCollection<IPLogViewModel> _Iplogs;
         RelayCommand _ExportCommand;
         /// <summary>
-        /// While the constructor sets Date, firstLoad is still true, so no logs are loaded. The
-        /// list stays empty until Refresh or a later date change.
+        /// While the constructor sets Date, firstLoad is still true, so the setter loads nothing;
+        /// the constructor then loads the chosen day's logs once.
         /// </summary>
         bool firstLoad = true;
         DateTime dateTime;
@@ -31,6 +31,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.IPLogs
         {
             this.Date = dateTime;
             firstLoad = false;
+            Refresh();
         }
 
         public DateTime Date

@@ -74,7 +74,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
             get { return _NotSubLink; }
             set
             {
-                _NotSubLink = value; OnPropertyChanged("NotSubLink");
+                _NotSubLink = value; OnPropertyChanged("NotSublink");
             }
         }
 
@@ -218,7 +218,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
                     var uri = new Uri(url);
                     var fixedUrl = Utilities.URLUtility.FixUrl(uri.Host + uri.AbsolutePath);
                     var repo = new Data.Repository.WebSiteRepository();
-                    this.validated = fixedUrl != null && Data.Repository.WebSiteRepository.BeniKapsayanWebSiteleri(fixedUrl, Data.Repository.WebSiteEnum.AllWebSites).Count < 1;
+                    this.validated = fixedUrl != null && Data.Repository.WebSiteRepository.BeniKapsayanWebSiteleri(fixedUrl, Data.Repository.WebSiteEnum.ALL).Count < 1;
                     return this.validateDictionary[oldUrl] = this.validated.Value;
                 }
                 catch (Exception ex)

@@ -279,7 +279,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.RecommendedSites
                 var host = URLUtility.FixUrl(uri.Host + uri.AbsolutePath);
                 WebSiteRepository dbContext2 = new WebSiteRepository();
                 // The result is stored in validated so the fallback branch above can reuse it.
-                validated = host != null && WebSiteRepository.BeniKapsayanWebSiteleri(host, WebSiteEnum.CafeTumu).Count < 1;
+                validated = host != null && WebSiteRepository.BeniKapsayanWebSiteleri(host, WebSiteEnum.ALLOWED_BLOCKED | WebSiteEnum.EDITABLE).Count < 1;
                 return validated.Value;
             }
             catch (Exception)

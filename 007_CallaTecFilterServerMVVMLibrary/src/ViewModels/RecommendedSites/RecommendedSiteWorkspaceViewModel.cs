@@ -354,8 +354,24 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.RecommendedSites
                 TotalRightDecide = item.RightDecided,
                 RemoveEnable = this.UserID == item.LicenceID,
                 RemoveMe = new Action<RecommendedSiteViewModel>(RemoveRecommendSite),
+                RecommendAddToList = new Func<string, int, bool>(OnRecommendAddToList),
                 SiteRecommendType = item.SiteType
             };
+        }
+
+        /// <summary>
+        /// "Add to list" of one item goes the same way as an accepted item in OnApply.
+        /// </summary>
+        private bool OnRecommendAddToList(string address, int siteType)
+        {
+            if (AddWebSiteToRepository == null)
+                return false;
+            AddWebSiteToRepository(address, siteType, () =>
+            {
+                foreach (var item in this.RecommendedSites.Where(u => u.Address == address).ToList())
+                    item.RaisePropertyChanged("IsEnableCanAdd");
+            });
+            return true;
         }
 
         private void RemoveRecommendSite(RecommendedSiteViewModel obj)

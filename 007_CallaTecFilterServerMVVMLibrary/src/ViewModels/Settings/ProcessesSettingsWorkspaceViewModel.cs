@@ -221,22 +221,24 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         counter++;
                         this.ImportExportLog = string.Format("{0:0.00}% tamamlandı. Lütfen tamamlanıncaya kadar bu pencerede kalın.", (100d / totalLine) * counter) + Environment.NewLine;
                         string name2import = "";
-                        // One entry per line: the name, then optionally a tab and a second column.
-                        // Only the part before the first tab becomes the name.
+                        // One entry per line: the name, then optionally a tab and the behavior
+                        // number that OnExport writes. Only the part before the first tab becomes
+                        // the name.
                         var creds = line.Split("\t".ToCharArray());
                         name2import = creds[0];
+                        int behavior = 0;
                         if (creds.Count() == 2)
                         {
-                            var bbool = convertToBool(creds[1]);
+                            int.TryParse(creds[1], out behavior);
                         }
 
                         // The check also looks at added, so a name that appears twice in the file
                         // is counted once as added and once as rejected.
                         if (ValidateNewWord(name2import))
                         {
-                            // Imported entries always start with behavior 0, whatever the second
-                            // column holds.
-                            ProcessSettingViewModel model = new ProcessSettingViewModel(new ProcessSurrogate { Behavior = 0 })
+                            // Imported entries take the behavior of the second column, or 0 when
+                            // it is missing or not a number.
+                            ProcessSettingViewModel model = new ProcessSettingViewModel(new ProcessSurrogate { Behavior = behavior })
                             {
                                 Name = name2import
                             };

@@ -1,15 +1,18 @@
 using CallaTec.Filter.Models;
 using CallaTec.Filter.Server.Data.Surrogates;
-using CallaTec.Filter.Server.MVVMLibrary.Libraries;
+using CallaTec.Filter.Server.MVVMLibrary.Controllers;
 using CallaTec.Filter.Server.MVVMLibrary.MVVM;
-using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings.Tabs;
-using CallaTec.Filter.SignalR.Callbacks;
+using CallaTec.MVVM;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media.Animation;
 using Resources = CallaTec.Filter.Server.MVVMLibrary.Resources;
 
 namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
 {
     /// <summary>
-    /// Raised when the settings screen switches to another page, passing that page's view model.
+    /// Passes the list of top-level-domain rules that were changed, so listeners can apply them
+    /// together.
     /// </summary>
-    public delegate void WorkspaceChanged(SettingsWorkspaceViewModelBase Workspace);
+    public delegate void TLDChangesDelegate(List<TLDRuleSurrogate> ChangesTLDs);
 }

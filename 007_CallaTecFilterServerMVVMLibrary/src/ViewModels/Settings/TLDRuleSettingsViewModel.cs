@@ -2,7 +2,6 @@ using CallaTec.Filter.Server.Data.Repository;
 using CallaTec.Filter.Server.Data.Surrogates;
 using CallaTec.Filter.Server.MVVMLibrary.MVVM;
 using CallaTec.MVVM;
-using CallaTecUtilities.Logging;
 using PublicSuffix;
 using System;
 using System.Collections.Generic;

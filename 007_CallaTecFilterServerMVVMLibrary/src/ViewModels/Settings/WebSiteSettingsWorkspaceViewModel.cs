@@ -47,8 +47,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         /// </summary>
         private List<WebSiteSettingViewModel> orj = new List<WebSiteSettingViewModel>();
         /// <summary>
-        /// Entries added by hand in this session. ValidateUrl checks new addresses against them as
-        /// well as against the database.
+        /// Entries added in this session, by hand or by import. ValidateUrl checks new addresses
+        /// against them as well as against the database.
         /// </summary>
         private List<WebSiteSettingViewModel> added = new List<WebSiteSettingViewModel>();
         /// <summary>
@@ -346,6 +346,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                             vm.Address = address;
                             vm.Selected += model_Selected;
                             validatedItems.Add(vm);
+                            added.Add(vm);
                             validatedCounter++;
                         }
                         else
@@ -362,8 +363,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         newSites.Add(site);
                     }
                     int c = 0;
-                    // The last imported entry becomes the selection. Imported entries go into orj
-                    // but not into added, so later manual adds are not checked against them.
+                    // The last imported entry becomes the selection. Imported entries went into
+                    // added as they were read, so later lines and manual adds are checked against
+                    // them.
                     foreach(WebSiteSettingViewModel site in validatedItems)
                     {
                         c++;
@@ -506,7 +508,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         /// </summary>
         private bool ValidateUrl(string url)
         {
-            if (!string.IsNullOrWhiteSpace(url) && Regex.IsMatch(url, @"(?<domain>((?=[a-z0-9-]{1,63}\.)[a-z0-9]+(-|[a-z0-9]+)*\.)+[a-z]{2,63}|(?:[0-9]{1,3}\.){3}[0-9]{1,3})(?<file>/[-A-Z0-9+&@#/%=~_|!:,.;]*)?(?<parameters>\?[A-Z0-9+&@#/%=~_|!:,.;]*)?", RegexOptions.IgnoreCase))
+            if (!string.IsNullOrWhiteSpace(url) && Regex.IsMatch(url, @"(?<domain>((?=[a-z0-9-]{1,63}\.)[a-z0-9]+(-[a-z0-9]+)*\.)+[a-z]{2,63}|(?:[0-9]{1,3}\.){3}[0-9]{1,3})(?<file>/[-A-Z0-9+&@#/%=~_|!:,.;]*)?(?<parameters>\?[A-Z0-9+&@#/%=~_|!:,.;]*)?", RegexOptions.IgnoreCase))
             {
                 url = URLUtility.FixUrl(url);
                 try
@@ -523,12 +525,12 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         wssriv.Add(ss);
                     }
 
-                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.Allowed_Blocked_Database, wssriv).Count == 0;
+                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.ALL, wssriv).Count == 0;
                     if (!retval)
                     {
                         return retval;
                     }
-                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.Allowed_Blocked_Database).Count == 0;
+                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.ALL).Count == 0;
                     return retval;
                 }
                 catch (Exception)

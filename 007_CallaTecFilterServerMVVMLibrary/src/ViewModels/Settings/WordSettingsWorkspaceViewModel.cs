@@ -230,7 +230,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                     }
 
                     // Words is rebuilt from the visible words plus everything in added. Words
-                    // added earlier by hand are both in Words and in added.
+                    // added earlier by hand are both in Words and in added, so Contains skips them.
                     ObservableCollection<WordSettingViewModel> newWords = new ObservableCollection<WordSettingViewModel>();
                     foreach (WordSettingViewModel m in this.Words)
                     {
@@ -238,7 +238,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                     }
                     foreach (WordSettingViewModel m in this.added)
                     {
-                        newWords.Add(m);
+                        if (!newWords.Contains(m))
+                            newWords.Add(m);
                     }
                     this.Words = newWords;
                     file.Close();

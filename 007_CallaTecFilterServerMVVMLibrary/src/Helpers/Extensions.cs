@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
-namespace CallaTec.Filter.Server.Core
+namespace CallaTec.Filter.Server
 {
     public static class Extensions
     {
