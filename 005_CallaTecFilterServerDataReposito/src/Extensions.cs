@@ -3,11 +3,13 @@ using System.Reflection.Emit;
 using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace CallaTec.Filter.Server.Data.Repository
 {
     /// <summary>
-    /// String helpers used by the filter.
+    /// String and list helpers used by the filter.
     /// </summary>
     public static class Extensions
     {
@@ -18,6 +20,16 @@ namespace CallaTec.Filter.Server.Data.Repository
         public static bool Cont(this string source, string destination)
         {
             return Regex.IsMatch(source, destination);
+        }
+
+        /// <summary>
+        /// One page of the list: page is zero-based, and totalCount receives the size of the whole
+        /// source, so a caller can tell whether more pages follow.
+        /// </summary>
+        public static IEnumerable<T> ToPaged<T>(this IEnumerable<T> source, int pageSize, int page, out int totalCount)
+        {
+            totalCount = source.Count();
+            return source.Skip(page * pageSize).Take(pageSize);
         }
     }
 }

@@ -45,13 +45,21 @@ namespace CallaTec.Filter.Server.Data.Repository
 
         /// <summary>
         /// Creates the database from the model only when it is absent; an existing database is left
-        /// as is, even when its schema differs.
+        /// as is, even when its schema differs. The model creates only tables, so a new database
+        /// also gets the GetRowNumber function here: the 1-based position of an address among the
+        /// sites with the same allowed flag, in address order.
         /// </summary>
         public void CreateDatebaseIfNotExist()
         {
             using (var DbContext = new Data.CCTibContext(EFConnection.ConnectionString()))
             {
-                DbContext.Database.CreateIfNotExists();
+                if (DbContext.Database.CreateIfNotExists())
+                {
+                    DbContext.Database.ExecuteSqlCommand(
+                        "CREATE FUNCTION [dbo].[GetRowNumber] (@Address nvarchar(450), @Allowed bit) RETURNS TABLE AS RETURN " +
+                        "(SELECT RowNumber FROM (SELECT webaddress, ROW_NUMBER() OVER (ORDER BY webaddress) AS RowNumber " +
+                        "FROM [dbo].[WebSites] WHERE allowed = @Allowed) AS numbered WHERE webaddress = @Address)");
+                }
             }
         }
 

@@ -11,7 +11,7 @@ namespace CallaTec.Filter.Server.Data.Repository
         /// A null behaviour returns every process; otherwise only processes with that exact
         /// behaviour value.
         /// </summary>
-        public List<ProcessSurrogate> GetAllProcess(int? behaviour)
+        public List<ProcessSurrogate> GetAllProcess(int? behaviour = null)
         {
             var processes = new List<ProcessSurrogate>();
             using (CCTibContext db = new CCTibContext(EFConnection.ConnectionString()))

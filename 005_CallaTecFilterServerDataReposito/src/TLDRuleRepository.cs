@@ -20,7 +20,7 @@ namespace CallaTec.Filter.Server.Data.Repository
             return rules;
         }
 
-        public TLDRuleSurrogate Get(string TLD, bool? Allowed)
+        public TLDRuleSurrogate Get(string TLD, bool? Allowed = null)
         {
             TLDRuleSurrogate surrogate = null;
             using (CCTibContext db = new CCTibContext(EFConnection.ConnectionString()))

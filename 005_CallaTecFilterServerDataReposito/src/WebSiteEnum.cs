@@ -7,6 +7,8 @@ namespace CallaTec.Filter.Server.Data.Repository {
         BLOCKED=2,
         EDITABLE=4,
         NONEDITABLE=8,
-        ALL=15
+        ALL=15,
+        ALLOWED_BLOCKED=3,
+        TIB_NONTIB=12
     }
 }

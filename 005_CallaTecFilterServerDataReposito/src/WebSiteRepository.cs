@@ -1323,7 +1323,7 @@ namespace CallaTec.Filter.Server.Data.Repository
             }
             else
             {
-                cumle.Add(Address);
+                cumle.Add(inputUri.Host);
             }
 
             return cumle;
