@@ -100,7 +100,7 @@ namespace CallaTec.Filter.Utilities
             }
             if (url.IndexOf("https://") == 0)
             {
-                url = url.Replace("https://", "");
+                url = url.Substring("https://".Length);
             }
 
             if (url.IndexOf("http://") != 0)
@@ -115,7 +115,7 @@ namespace CallaTec.Filter.Utilities
                 path = path.Trim() == "/" ? "" : path;
                 if (host.StartsWith("www."))
                 {
-                    host = host.Replace("www.", "");
+                    host = host.Substring("www.".Length);
                 }
                 if (host.StartsWith("www"))
                 {
@@ -123,7 +123,7 @@ namespace CallaTec.Filter.Utilities
                     {
                         if (host.StartsWith("www" + i + "."))
                         {
-                            host = host.Replace("www" + i + ".", "");
+                            host = host.Substring(("www" + i + ".").Length);
                         }
                     }
                 }
@@ -217,7 +217,7 @@ namespace CallaTec.Filter.Utilities
             bool result = false;
             try
             {
-                result = Regex.IsMatch(addr, @"\b(?:[0-9]{1,3}\.){3}[0-9]{1,3}\b");
+                result = Regex.IsMatch(addr, @"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
             }
             catch
             {
