@@ -254,7 +254,7 @@ namespace CallaTec.Filter.Client.Core
             SetServerControlledItems(ClientSetting.ServerControlledItem);
             OnApplyLimiter?.Invoke(ClientSetting.NetworkLimit, ClientSetting.NetworkLimitTimer, ClientSetting.NetworkUploadLimit, ClientSetting.NetworkUploadLimitTimer);
             OnBlockedContentChange?.Invoke(ClientSetting.BlockedPageHtml);
-            OnFilterResponseChange?.Invoke(!ClientSetting.FilterActive);
+            OnFilterResponseChange?.Invoke(!ClientSetting.ContentFilterActive);
             OnNetworkBlocked?.Invoke(response.NetworkStopped);
             OnSetDNS?.Invoke(ClientSetting.DNS);
             FileOperations.SaveClientSetting(ClientSetting);

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net;
+using CallaTec.Filter.Client.Core;
+using CallaTec.Filter.Client.MVVMLibrary.Models;
+using CallaTec.Filter.Commons;
+using CallaTec.Filter.Core;
+using CallaTec.Filter.SocketMessages;
+using CallaTec.Filter.Utilities;
+using CallaTec.SocketLibrary.Server;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// A SocketListener on loopback plays the server's part, with 010's messages as ServerModel
+    /// sends them, against the one FilterClientModel of the process.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public const int Port = 43321;
+        public readonly SocketListener Listener = new SocketListener(4, 8192);
+        public readonly BlockingCollection<Tuple<Guid, MessageType, byte[]>> Received = new BlockingCollection<Tuple<Guid, MessageType, byte[]>>();
+        public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
+        public readonly FilterClientModel Model = FilterClientModel.Instance;
+        public Guid Client;
+
+        public ServerFixture()
+        {
+            Listener.Init();
+            Listener.DataReceived += (guid, type, data, remote) => Received.Add(Tuple.Create(guid, (MessageType)type, data));
+            Listener.Start(new IPEndPoint(IPAddress.Loopback, Port));
+            Model.ClientSetting = new ClientSetting() { ServerName = "127.0.0.1", Port = Port, MasaNo = 3, ClientName = "Masa-3", FilterActive = true };
+            Model.OnApplyLimiter = (limit, timer, upload, uploadTimer) => Callbacks.Add(string.Format("limits {0} {1} {2} {3}", limit, timer, upload, uploadTimer));
+            Model.OnSetDNS = dns => Callbacks.Add("dns " + dns);
+            Model.OnBlockedContentChange = page => Callbacks.Add("page " + page);
+            Model.OnOverrideOrExceeded = () => Callbacks.Add("exceeded");
+            Model.Connect();
+        }
+
+        public T Take<T>(MessageType type, int wait = 10000)
+        {
+            Tuple<Guid, MessageType, byte[]> message;
+            while (Received.TryTake(out message, wait))
+            {
+                if (message.Item2 == type)
+                {
+                    Client = message.Item1;
+                    return message.Item3.DeSerialize<T>();
+                }
+            }
+            throw new TimeoutException(type.ToString());
+        }
+
+        public void Send(object data, MessageType type)
+        {
+            Listener.SendData(Client, Extensions.Serialize<object>(data), (int)type);
+        }
+
+        public string Callback(string prefix)
+        {
+            string item;
+            while (Callbacks.TryTake(out item, 10000))
+            {
+                if (item.StartsWith(prefix))
+                    return item;
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            Listener.Stop();
+        }
+    }
+
+    public class FilterClientModelTests : IClassFixture<ServerFixture>
+    {
+        ServerFixture server;
+        static bool identified;
+
+        public FilterClientModelTests(ServerFixture server)
+        {
+            this.server = server;
+            if (!identified)
+            {
+                var identity = server.Take<ClientIdentity>(MessageType.Identity);
+                Assert.Equal(3, identity.MasaNo);
+                Assert.Equal("Masa-3", identity.ClientName);
+                identified = true;
+            }
+        }
+
+        static BlockingCollection<Tuple<bool, bool>> Query(BLACKLISTTYPE type, string url, string content = "")
+        {
+            var answers = new BlockingCollection<Tuple<bool, bool>>();
+            FilterClientModel.Instance.QueryBlackList(type, url, ref content, false, true, (blocked, allowAll) => answers.Add(Tuple.Create(blocked, allowAll)));
+            return answers;
+        }
+
+        static bool Answer(BlockingCollection<Tuple<bool, bool>> answers, int wait = 2000)
+        {
+            Tuple<bool, bool> answer;
+            Assert.True(answers.TryTake(out answer, wait), "no answer");
+            return answer.Item1;
+        }
+
+        [Fact]
+        public void IdentifiesItselfAndAnswersPing()
+        {
+            Assert.True(server.Model.Connected);
+            server.Send("ping", MessageType.Ping);
+            Assert.Equal("Pong", server.Take<string>(MessageType.Pong));
+        }
+
+        [Fact]
+        public void AppliesClientResponseThroughItsCallbacksAndSavesIt()
+        {
+            server.Send(new ClientResponse()
+            {
+                FilterActive = true, WordBlock = true, ContentFilterBlock = true, ClientPassword = "242424".ToMD5(),
+                NetworkLimit = 5, NetworkLimitTimer = 10, NetworkUploadLimit = 2.5M, NetworkUploadLimitTimer = 20,
+                DNS = "127.0.0.53", BlockedPageContent = "<b>engellendi</b>",
+                BlockedWords = new List<BlockedWordMessage>() { new BlockedWordMessage() { Word = "Kumar", MatchWholeWord = true } },
+                AllowedTLDs = new List<string>() { "edu.tr" }, BlockedTLDs = new List<string>() { "xyz" }
+            }, MessageType.ClientResponse);
+            Assert.Equal("limits 5 10 2.5 20", server.Callback("limits"));
+            Assert.Equal("page <b>engellendi</b>", server.Callback("page"));
+            Assert.Equal("dns 127.0.0.53", server.Callback("dns"));
+
+            // Saved last; read back as FilterClientCore.SetupRequering reads it.
+            ClientSetting saved = null;
+            for (int i = 0; i < 50 && (saved == null || saved.DNS != "127.0.0.53"); i++, System.Threading.Thread.Sleep(100))
+                saved = new GZip().Decompress<ClientSetting>(FileOperations.ReadClientSetting());
+            Assert.Equal("127.0.0.53", saved.DNS);
+            Assert.Equal("242424".ToMD5(), saved.ClientPassword);
+            Assert.Equal(Tuple.Create(3, ServerFixture.Port, 5, 2.5M), Tuple.Create(saved.MasaNo, saved.Port, saved.NetworkLimit, saved.NetworkUploadLimit));
+            Assert.Equal(new[] { "xyz" }, saved.BlockedTlds);
+
+            // The words and domain endings it sent now decide locally: a listed word blocks a page
+            // and is reported, unless the page is under an allowed ending; clean text passes.
+            Assert.True(Answer(Query(BLACKLISTTYPE.Word, "a.example/-/-|-/-1.2.3.4", "Bugün kumar oyna")));
+            Assert.Equal("kumar", server.Take<ContentBlocked>(MessageType.BlockedContent).BlockedWords[0].Word);
+            Assert.False(Answer(Query(BLACKLISTTYPE.Word, "okul.edu.tr/-/-|-/-1.2.3.4", "kumar")));
+            Assert.False(Answer(Query(BLACKLISTTYPE.Word, "a.example/", "kumarhane değil")));
+        }
+
+        [Fact]
+        public void QueryBlackListGetsItsAnswerThroughTheGuidOrTimesOut()
+        {
+            server.Model.SetTlds(null, new List<string>() { "xyz" });
+            var blocked = Query(BLACKLISTTYPE.Url, "blocked.example/a-/-|-/-1.2.3.4");
+            var query = server.Take<BlackListQuery>(MessageType.QueryBlackList);
+            Assert.Equal("blocked.example/a-/-|-/-1.2.3.4", query.Url);
+            query.Response = UrlCheckResposeEnum.Blocked;
+            server.Send(query, MessageType.QueryBlackList);
+            Assert.True(Answer(blocked));
+            // The answer is kept: asked again, it comes at once without the server.
+            Assert.True(Answer(Query(BLACKLISTTYPE.Url, "blocked.example/a-/-|-/-1.2.3.4"), 0));
+
+            // Unlisted, but under a blocked domain ending: blocked, and the server hears of it.
+            var tld = Query(BLACKLISTTYPE.Url, "site.xyz/");
+            query = server.Take<BlackListQuery>(MessageType.QueryBlackList);
+            query.Response = UrlCheckResposeEnum.NotFound;
+            query.Url = "site.xyz";
+            server.Send(query, MessageType.QueryBlackList);
+            Assert.True(Answer(tld));
+            Assert.Equal("xyz|-~-~-|site.xyz", server.Take<string>(MessageType.TLDMessage));
+
+            // No answer: the wrapper gives up after its ten seconds, not blocked.
+            var unanswered = Query(BLACKLISTTYPE.Url, "slow.example/");
+            server.Take<BlackListQuery>(MessageType.QueryBlackList);
+            Assert.False(Answer(unanswered, 15000));
+        }
+
+        [Fact]
+        public void ClientLimitExceededRaisesOnOverrideOrExceeded()
+        {
+            server.Send(30, MessageType.ClientLimitExceeded);
+            Assert.Equal("exceeded", server.Callback("exceeded"));
+        }
+
+        [Fact]
+        public void ConnectsAgainAfterTheListenerDropsIt()
+        {
+            var first = server.Client;
+            server.Listener.Disconnect(first, false);
+            var identity = server.Take<ClientIdentity>(MessageType.Identity, 15000);
+            Assert.NotEqual(first, server.Client);
+            Assert.Equal(3, identity.MasaNo);
+            Assert.True(server.Model.Connected);
+        }
+    }
+}
