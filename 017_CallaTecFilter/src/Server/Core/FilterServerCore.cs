@@ -11,6 +11,7 @@ using System;
 using System.Security.Principal;
 using CallaTec.SocketLibrary.UDP;
 using CallaTec.Filter.Resources;
+using CallaTec.Filter.Server.Data.Repository;
 
 namespace CallaTec.Filter.Server.Core
 {
@@ -79,6 +80,8 @@ namespace CallaTec.Filter.Server.Core
             // The SQL Server service has to be running before ServerModel.Instance is created
             // below; without administrator rights the process is killed here.
             SqlServerStart();
+            // The database is created from the model when absent, once its server runs.
+            new GeneralSettingRepository().CreateDatebaseIfNotExist();
 
             ExceptionLogger = new ExceptionLogger(false);
             ExceptionLogger.NotificationType = NotificationType.CriticalWarnings;
