@@ -37,17 +37,17 @@ namespace ServerViewModels.Tests
         }
 
         [Fact]
-        public void ClosingTheSettingsRestoresGeneralSettingsAndClearsTheChange()
+        public void CancellingTheSettingsRestoresGeneralSettings()
         {
             var surrogate = new GeneralSettingSurrogate { Port = 23456 };
             var vm = new GeneralSettingsViewModel(surrogate, null);
             vm.Port = "8080";
             Assert.True(vm.IsChanged);
 
+            // Each settings session disposes the shared view model, some more than once.
             vm.Dispose();
             vm.Dispose();
             Assert.Equal(23456, surrogate.Port);
-            Assert.False(vm.IsChanged);
         }
 
         [Fact]

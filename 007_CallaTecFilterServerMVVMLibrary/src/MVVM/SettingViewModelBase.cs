@@ -5,8 +5,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.MVVM
 {
     /// <summary>
     /// One editable setting of a settings page. Any property change but selection marks it
-    /// changed, so edited, added and imported items are saved; AcceptChanges and the end of an
-    /// editing session (Dispose) clear the mark. Setting IsSelected true raises Selected.
+    /// changed, so edited, added and imported items are saved; AcceptChanges clears the mark.
+    /// Setting IsSelected true raises Selected.
     /// </summary>
     public abstract class SettingViewModelBase : ViewModelBaseWithValidation
     {
@@ -38,12 +38,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.MVVM
             if (propertyName != "IsSelected")
                 IsChanged = true;
             base.OnPropertyChanged(propertyName);
-        }
-
-        protected override void OnDispose()
-        {
-            AcceptChanges();
-            base.OnDispose();
         }
 
         public abstract void Save();
