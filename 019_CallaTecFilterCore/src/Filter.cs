@@ -12,7 +12,6 @@ using System.Text;
 using CallaTec.Filter.Commons;
 using nfapinet;    // for NF_RULE and NF_BUFFER classes
 using pfapinet;    // for wrapper functions
-using FilterCore;
 using CallaTec.Filter.Core;
 using System.Collections.Concurrent;
 
@@ -71,7 +70,7 @@ namespace CallaTec.Filter.Core
                 var proc_behavior = ProcessManager.GetProcessBehaviorOrDefault(processname); 
 
 
-                if (proc_behavior == ProcessBehaviors.Normal)
+                if (proc_behavior == ProcessBehaviors.Monitor)
                 { 
                     // Hashtable.Add throws on a duplicate id; entries are removed only in
                     // tcpClosed.
@@ -82,9 +81,9 @@ namespace CallaTec.Filter.Core
 
 
                 } 
-                else if (proc_behavior == ProcessBehaviors.Excluded)
+                else if (proc_behavior == ProcessBehaviors.Blocked)
                 {
-                    // For an excluded process the flag is set to NF_BLOCK and a matching TCP
+                    // For a blocked process the flag is set to NF_BLOCK and a matching TCP
                     // process rule is registered.
                     pConnInfo.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_BLOCK;
                     RuleManeger.AddProcessRule(0, 0,pConnInfo.processId, pConnInfo.filteringFlag, 6/*TCP*/, 1);
@@ -128,7 +127,7 @@ namespace CallaTec.Filter.Core
                 return "";
             }
 
-            byte[] chars = new byte[pStream.size() + 1];
+            byte[] chars = new byte[pStream.size()];
             Encoding encoding = null;
 
             if (deCompress)
@@ -534,8 +533,7 @@ namespace CallaTec.Filter.Core
                 "        </div>" +
                 "    </div></body></html>" : BlockedPageContent));
 
-            hd.Add("Content-Type", "text/html");
-            hd.Add("Content-Encoding", "ISO-8859-9");
+            hd.Add("Content-Type", "text/html; charset=ISO-8859-9");
             hd.Add("Content-Length", buffer.Length.ToString()); // Should be as long as the string above is.
             hd.Add("Connection", "close");
 
@@ -598,6 +596,7 @@ namespace CallaTec.Filter.Core
 
             
                 item.Clone = pObject;
+                item.ConnectionInfo = conn;
                 item.Content = "";
                 item.URL = url + "-/-|-/-" + address;
                 item.HttpType = HttpType.Response;

@@ -186,7 +186,7 @@ namespace CallaTec.Filter.Core
                 {
                     var processname = Path.GetFileName(path);
                     var processbehavor = ProcessManager.GetProcessBehaviorOrDefault(processname);
-                    if (processbehavor == ProcessBehaviors.永久不允许)
+                    if (processbehavor == ProcessBehaviors.Blocked)
                     {
                         pConnInfo.filteringFlag = (uint)NF_FILTERING_FLAG.NF_BLOCK;
                     }
@@ -291,9 +291,9 @@ namespace CallaTec.Filter.Core
                     var processbehavor = ProcessManager.GetProcessBehaviorOrDefault(processname);
                     // Only a known behaviour overrides the flag: allowed programs pass without
                     // flow control, and every other known behaviour is blocked.
-                    if (processbehavor != ProcessBehaviors.未知)
+                    if (processbehavor != ProcessBehaviors.Monitor)
                     {
-                        pConnReq.filteringFlag = (uint)(processbehavor == ProcessBehaviors.允许 ? NF_FILTERING_FLAG.NF_ALLOW : NF_FILTERING_FLAG.NF_BLOCK);
+                        pConnReq.filteringFlag = (uint)(processbehavor == ProcessBehaviors.Allowed ? NF_FILTERING_FLAG.NF_ALLOW : NF_FILTERING_FLAG.NF_BLOCK);
                         if (pConnReq.filteringFlag == (uint)NF_FILTERING_FLAG.NF_ALLOW)
                         {
                             NFAPI.nf_setUDPFlowCtl(id, 0);
@@ -392,9 +392,9 @@ namespace CallaTec.Filter.Core
             {
                 var addressremote = NFUtil.ipendPoint(remoteAddress);
 
-                // IPv4 datagrams to port 53 are returned here whether or not they are sent. Only
-                // the first datagram on a tracked, unredirected socket is redirected and
-                // forwarded; the rest are not passed on.
+                // IPv4 datagrams to port 53 on a tracked socket go to the configured server; the
+                // first one saves the real destination for rewriting replies. Datagrams of
+                // untracked sockets are forwarded unchanged.
                 if (addressremote.AddressFamily==AddressFamily.InterNetwork && addressremote.Port == 53)
                 {
                     ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
@@ -407,11 +407,9 @@ namespace CallaTec.Filter.Core
                         {
                             Marshal.Copy(remoteAddress, info.remoteAddress, 0, 28);
                             info.redirected = true;
-                            Marshal.Copy(dnsBytes, 0, remoteAddress, 28);
-                            pfNFEventHandler.udpSend(id, remoteAddress, buf, len, options);
                         }
+                        Marshal.Copy(dnsBytes, 0, remoteAddress, 28);
                     }
-                    return;
 
                 }
             }
@@ -445,11 +443,13 @@ namespace CallaTec.Filter.Core
         {
             lock (this.syncObject)
             {
+                ProcessManager.Add(process);
             }
         }
 
         internal void ClearExcludedProcess()
         {
+            ProcessManager.Clear();
         }
     }
 }
