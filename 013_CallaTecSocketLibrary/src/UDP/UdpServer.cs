@@ -15,11 +15,20 @@ namespace CallaTec.SocketLibrary.UDP
         private UdpClient udpClient;
 
         /// <summary>
-        /// Blocks, answering each search, until Stop is called; throws when the port is taken.
+        /// Blocks, answering each search, until Stop is called. It runs on a thread of its own
+        /// with nothing to catch a throw, so a port already taken only ends it.
         /// </summary>
         public void Start(int port)
         {
-            var client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+            UdpClient client;
+            try
+            {
+                client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+            }
+            catch (SocketException)
+            {
+                return;
+            }
             udpClient = client;
             byte[] answer = Encoding.ASCII.GetBytes(ServerFinder.Answer);
             while (udpClient == client)
