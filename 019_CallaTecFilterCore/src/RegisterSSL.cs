@@ -30,7 +30,7 @@ namespace CallaTec.Filter.Core
             // If the CA file is absent, no store is touched.
             if (File.Exists(cer)) {
                 p.Start(path,
-                @"-A -t ""TCu"" -i """ + cer + @""" -n CallaTecFilterCA -d """ + cert8Path + @"""",
+                @"-A -t ""TCu"" -i """ + cer + @""" -n CallaTecFilterCA -d """ + Path.GetDirectoryName(cert8Path) + @"""",
                 pdir
                 );
             }
