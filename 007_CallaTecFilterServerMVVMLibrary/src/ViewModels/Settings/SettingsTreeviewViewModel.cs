@@ -159,7 +159,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         }
         /// <summary>
         /// childnum is -1 only on the first call, so the clicked item keeps its own selection
-        /// state. Each deeper level uses the next child index, which is 0 at the first level down.
+        /// state. Each deeper level takes the first child.
         /// </summary>
         private TreeViewItemViewModel findSettedSettingViewModel(TreeViewItemViewModel itemModel, int childnum)
         {
@@ -175,7 +175,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             {
                 if (itemModel.Childs != null && itemModel.Childs.Count > 0)
                 {
-                    TreeViewItemViewModel found = findSettedSettingViewModel(itemModel.Childs[childnum + 1], childnum + 1);
+                    TreeViewItemViewModel found = findSettedSettingViewModel(itemModel.Childs[0], childnum + 1);
                     if (found != null)
                     {
                         itemModel.IsSelected = false;
