@@ -56,7 +56,7 @@ namespace CallaTec.Filter.Client.Core
             return letter;
         }
 
-        static bool EjectDrive(char driveLetter)
+        internal static bool EjectDrive(char driveLetter)
         {
             IntPtr handle = CreateFile(@"\\.\" + driveLetter + ':', GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE | FILE_SHARE_DELETE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
 
@@ -71,7 +71,7 @@ namespace CallaTec.Filter.Client.Core
             int bytesReturned = 0;
             bool ejectSucceeded = Convert.ToBoolean(DeviceIoControl(handle, IOCTL_STORAGE_EJECT_MEDIA, IntPtr.Zero, 0, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero));
             CloseHandle(handle);
-            return true;
+            return ejectSucceeded;
         }
 
         /// <summary>
