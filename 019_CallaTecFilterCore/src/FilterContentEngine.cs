@@ -107,10 +107,6 @@ namespace CallaTec.Filter.Core
         {
             if (sender is DataPacket)
             {
-                // The whole decision runs under the lock that AddPackage and the DisconnectObj
-                // setter take, so a packet added meanwhile is not left unsent.
-                lock (syncLock)
-                {
                 var wait = false;
                 if (!ReadyForDisconnect)
                 {
@@ -151,7 +147,6 @@ namespace CallaTec.Filter.Core
                 {
                     ReadyForDisconnect = !wait;
                 }
-                }
             }
         }
 
@@ -162,8 +157,6 @@ namespace CallaTec.Filter.Core
         {
             get { return _DisconnectObj; }
             set {
-                lock (syncLock)
-                {
                 _DisconnectObj = value;
                 // When every packet has already been sent, the disconnect is posted as soon as it
                 // is assigned.
@@ -173,7 +166,6 @@ namespace CallaTec.Filter.Core
                     if (RemoveMe != null) {
                         RemoveMe(this);
                     }
-                }
                 }
             }
         }

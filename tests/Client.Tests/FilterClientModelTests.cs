@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using CallaTec.Filter.Client.Core;
 using CallaTec.Filter.Client.MVVMLibrary.Models;
@@ -25,6 +26,11 @@ namespace Client.Tests
         public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
         public readonly FilterClientModel Model = FilterClientModel.Instance;
         public Guid Client;
+        // The model saves its settings into this machine's data folder; they are put back on Dispose.
+        static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CallaTecFilter");
+        static readonly string SettingFile = Path.Combine(Folder, "ClientSetting.dat");
+        readonly bool hadFolder = Directory.Exists(Folder);
+        readonly byte[] settingBefore = File.Exists(SettingFile) ? File.ReadAllBytes(SettingFile) : null;
 
         public ServerFixture()
         {
@@ -72,6 +78,13 @@ namespace Client.Tests
         public void Dispose()
         {
             Listener.Stop();
+            if (settingBefore != null)
+                File.WriteAllBytes(SettingFile, settingBefore);
+            else if (File.Exists(SettingFile))
+                File.Delete(SettingFile);
+            // Not while another test project's files are in it.
+            if (!hadFolder && Directory.Exists(Folder) && Directory.GetFileSystemEntries(Folder).Length == 0)
+                Directory.Delete(Folder);
         }
     }
 

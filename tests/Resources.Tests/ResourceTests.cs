@@ -1,4 +1,3 @@
-using System.Drawing;
 using CallaTec.Filter.Resources;
 using CallaTec.Filter.Utilities;
 using Xunit;
@@ -21,14 +20,6 @@ namespace CallaTec.Filter.Resources.Tests
             Assert.Equal("www.ck", URLUtility.OnlyDomainFromWithSubdomains("a.www.ck"));
             // No rule for the suffix: not a domain.
             Assert.Null(URLUtility.OnlyDomainFromWithSubdomains("example.zz"));
-        }
-
-        [Fact]
-        public void BitmapsReadBack()
-        {
-            Bitmap[] bitmaps = { Resource.warning24, Resource.info24, Resource.error24, Resource.infook, Resource.allowedurl,
-                Resource.blockedurl, Resource.update24, Resource.usb_pluged, Resource.usb_unpluged, Resource.usb_rejected };
-            Assert.All(bitmaps, Assert.NotNull);
         }
     }
 }

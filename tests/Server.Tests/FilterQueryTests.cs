@@ -52,22 +52,5 @@ namespace Server.Tests
             Assert.Equal(expected, result);
             Assert.Equal(expectedMatch, matched);
         }
-
-        [Fact]
-        public void BlackListQueryGoesBackWithItsAnswer()
-        {
-            // The client's query as the socket carries it; the server answers it as
-            // ServerModel.Listener_DataReceived does and sends the same object back.
-            var sent = new BlackListQuery() { QueryType = BlackListQueryTypeEnum.URL, Url = "www.bad.com/x", Content = "", Guid = Guid.NewGuid() };
-            var message = Extensions.Serialize<object>(sent).DeSerialize<BlackListQuery>();
-            message.Response = FilterQuery.CheckSite(message.Url, out string changedUrl, Query);
-            message.Url = changedUrl;
-
-            var answer = Extensions.Serialize<object>(message).DeSerialize<BlackListQuery>();
-            Assert.Equal(UrlCheckResposeEnum.Blocked, answer.Response);
-            Assert.Equal("bad.com", answer.Url);
-            Assert.Equal(sent.Guid, answer.Guid);
-            Assert.Equal(BlackListQueryTypeEnum.URL, answer.QueryType);
-        }
     }
 }

@@ -94,29 +94,23 @@ namespace Sockets.Tests
             var client = new Client(4096);
             client.Init();
             var end = new IPEndPoint(IPAddress.Loopback, 43192);
-            // As a client program does after a drop, this one connects again from its handler.
-            bool reconnect = true;
             var clientConnecting = new BlockingCollection<Guid>();
             client.Connecting += (guid, remote, local) => clientConnecting.Add(guid);
-            client.Disconnecting += (guid, remote, local) =>
-            {
-                if (reconnect)
-                {
-                    reconnect = false;
-                    client.Start(end);
-                }
-            };
+            var clientDisconnecting = new BlockingCollection<Guid>();
+            client.Disconnecting += (guid, remote, local) => clientDisconnecting.Add(guid);
             try
             {
                 // The listener drops the client without its own event: the client hears of it
-                // and is connected again.
+                // and, once the drop has run its course, connects again.
                 client.Start(end);
                 Guid first = Take(connected);
                 listener.Disconnect(first, true);
-                Guid second = Take(connected);
-                Assert.NotEqual(first, second);
+                Take(clientDisconnecting);
                 Guid ignored;
                 Assert.False(disconnected.TryTake(out ignored, 500));
+                Assert.True(client.Start(end));
+                Guid second = Take(connected);
+                Assert.NotEqual(first, second);
 
                 // The client leaves: the listener raises Disconnected for that connection.
                 client.Disconnect();

@@ -314,11 +314,6 @@ namespace CallaTec.SocketLibrary.Client
 			if (sendToken != null)
 				sendToken.Socket = null;
 
-			// Cleared before Disconnecting is raised, so a handler may Start again at once.
-			ClientSocket.Reset(BufferManager, IO_Completed);
-			if (ClientSocket.Socket != null)
-				ClientSocket.Socket.Close();
-
 			// The flag on this args' token, set by StartDisconnect, decides whether Disconnecting
 			// is raised.
 			if (token != null)
@@ -346,6 +341,9 @@ namespace CallaTec.SocketLibrary.Client
 						});
 				}
 
+			ClientSocket.Reset(BufferManager, IO_Completed);
+			if (ClientSocket.Socket != null)
+				ClientSocket.Socket.Close();
 			disconnectProcessInProgress = false;
 		}
 
