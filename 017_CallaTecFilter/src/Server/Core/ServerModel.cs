@@ -131,7 +131,6 @@ namespace CallaTec.Filter.Server.Core
 
                 ServerViewModel.RecommendedSiteWorkspace.UserID = userid;
                 ServerViewModel.RecommendedSiteWorkspace.SignalRClient = this.signalRClient;
-                this.ServerViewModel.ExcludedProgressViewModel = new ExcludedProgressViewModel();
                 this.ServerViewModel.ExcludedProgressViewModel.RecommendProcess = this.RecommendProcess;
                 this.signalRClient.NewMessage = this.SignalRNewMessage;
                 this.signalRClient.RestartFilter = this.RestartFilter;
@@ -401,6 +400,7 @@ namespace CallaTec.Filter.Server.Core
             ServerViewModel.NotificationWorkspaceViewModel.ShowPopup += NotificationWorkspaceViewModel_ShowPopup;
             ServerViewModel.AppExit += ServerViewModel_AppExit;
             ServerViewModel.RecommendedSiteWorkspace.AddWebSiteToRepository = recommend_AddWebSite;
+            ServerViewModel.ExcludedProgressViewModel = new ExcludedProgressViewModel();
             ServerViewModel.MainWindow = MainWindow;
             ServerViewModel.Version = string.Format("Sürüm: {0}", AssemblyVersion);
 
@@ -1812,7 +1812,7 @@ namespace CallaTec.Filter.Server.Core
 
                         this.LicenceInfo(out int userid, out string token);
 
-                        this.signalRClient.AddRecommendSite(userid, 0, model.SelectedUrl, true);
+                        this.signalRClient?.AddRecommendSite(userid, 0, model.SelectedUrl, true);
 
                         try
                         {
@@ -1851,7 +1851,7 @@ namespace CallaTec.Filter.Server.Core
 
                         this.LicenceInfo(out int userid, out string token);
 
-                        this.signalRClient.AddRecommendSite(userid, 1, model.SelectedUrl, true);
+                        this.signalRClient?.AddRecommendSite(userid, 1, model.SelectedUrl, true);
                     }
                 }));
                 t.Start();
