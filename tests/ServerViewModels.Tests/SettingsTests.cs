@@ -83,7 +83,7 @@ namespace ServerViewModels.Tests
         [Fact]
         public void RecommendedSiteAddressIsAcceptedOrRefused()
         {
-            var workspace = new RecommendedSiteWorkspaceViewModel(null);
+            var workspace = new RecommendedSiteWorkspaceViewModel(null) { SignalRClient = new CallaTec.Filter.SignalR.Core.SignalRClientForServer("1", "pc", "1.0") };
             workspace.Address = "www.example.com/page";
             Assert.True(workspace.AddSiteCommand.CanExecute(null));
             workspace.Address = "example";

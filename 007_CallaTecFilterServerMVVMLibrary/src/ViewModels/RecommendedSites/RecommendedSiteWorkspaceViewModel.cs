@@ -181,7 +181,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.RecommendedSites
 
         private bool CanAddSite(object param)
         {
-            return ValidateUrl(this.Address);
+            return SignalRClient != null && ValidateUrl(this.Address);
         }
 
         private void OnAddSite(object param)
