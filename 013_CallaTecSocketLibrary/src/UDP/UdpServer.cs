@@ -15,20 +15,11 @@ namespace CallaTec.SocketLibrary.UDP
         private UdpClient udpClient;
 
         /// <summary>
-        /// Blocks, answering each search, until Stop is called. It runs on a thread of its own
-        /// with nothing to catch a throw, so a port already taken only ends it.
+        /// Blocks, answering each search, until Stop is called; throws when the port is taken.
         /// </summary>
         public void Start(int port)
         {
-            UdpClient client;
-            try
-            {
-                client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
-            }
-            catch (SocketException)
-            {
-                return;
-            }
+            var client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             udpClient = client;
             byte[] answer = Encoding.ASCII.GetBytes(ServerFinder.Answer);
             while (udpClient == client)

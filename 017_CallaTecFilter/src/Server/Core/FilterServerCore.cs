@@ -226,6 +226,8 @@ namespace CallaTec.Filter.Server.Core
                 ServerModel.serverFilterClient.StopFilter();
             if (ServerModel != null)
                 ServerModel.ReadyToFall();
+            if (udpServer != null)
+                udpServer.Stop();
             // Disposes the single-instance mutex, so a new instance can acquire it after shutdown.
             _single.Dispose();
         }
