@@ -1987,7 +1987,8 @@ namespace CallaTec.Filter.Server.Core
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (!NotificationsPopup.IsOpen && (GeneralSettings.Notification || forceOpen) && NotificationsWorkspace.Notifications.Count > 0)
+                // MainWindow is set once the password is passed; until then no popup shows.
+                if (MainWindow != null && !NotificationsPopup.IsOpen && (GeneralSettings.Notification || forceOpen) && NotificationsWorkspace.Notifications.Count > 0)
                 {
                     NotificationsWorkspace.Notifications[0].IsSelected = true;
                     NotificationsPopup.IsOpen = true;
