@@ -218,6 +218,17 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
                 UpdateCheck(this, EventArgs.Empty);
         }
 
+        private RelayCommand _NotificationsCommand;
+        public RelayCommand NotificationsCommand
+        {
+            get
+            {
+                if (_NotificationsCommand == null)
+                    _NotificationsCommand = new RelayCommand((obj) => NotificationWorkspaceViewModel.RaiseShowPopupEvent());
+                return _NotificationsCommand;
+            }
+        }
+
         /// <summary>
         /// AppExit is raised before Shutdown so that its handlers run while the application is
         /// still up.
