@@ -42,7 +42,8 @@ namespace PublicSuffix.Rules
         
         public virtual bool IsMatch(string url, string[] host)
         {
-            var isMatch = true;
+            // A rule longer than the host never matches it.
+            var isMatch = Length <= host.Length;
             // Only labels within the rule's length are compared; extra host labels are ignored,
             // and a "*" part matches any label.
             for (int i = 0; i < host.Length; i++)
