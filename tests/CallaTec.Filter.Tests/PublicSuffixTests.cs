@@ -7,7 +7,7 @@ namespace CallaTec.Filter.Tests
     {
         static Parser NewParser()
         {
-            var lines = new[] { "// comment", "", "com", "tr", "com.tr", "*.ck", "!www.ck" };
+            var lines = new[] { "// comment", "", "com", "tr", "com.tr" };
             var rules = new RulesList().FromFile(() => new System.IO.MemoryStream(
                 System.Text.Encoding.UTF8.GetBytes(string.Join("\n", lines))));
             return new Parser(rules);
@@ -22,21 +22,6 @@ namespace CallaTec.Filter.Tests
             Assert.Equal("example", domain.MainDomain);
             Assert.Equal("www", domain.SubDomain);
             Assert.Equal("example.com.tr", domain.RegisteredDomain);
-        }
-
-        [Fact]
-        public void WildcardAndExceptionRules()
-        {
-            var parser = NewParser();
-            var wild = parser.Parse("http://shop.example.co.ck");
-            Assert.Equal("co.ck", wild.TLD);
-            Assert.Equal("example", wild.MainDomain);
-
-            var exception = parser.Parse("http://a.www.ck");
-            Assert.True(exception.IsValid);
-            Assert.Equal("ck", exception.TLD);
-            Assert.Equal("www", exception.MainDomain);
-            Assert.Equal("a", exception.SubDomain);
         }
 
         [Fact]

@@ -13,9 +13,10 @@ namespace CallaTec.Filter.Resources.Tests
             // As FilterServerCore.init does it.
             URLUtility.init(new System.IO.MemoryStream(Resource.tld_names));
 
-            Assert.Equal("example.com", URLUtility.OnlyDomainFromWithSubdomains("www.example.com"));
-            Assert.Equal("example.com.tr", URLUtility.OnlyDomainFromWithSubdomains("mail.example.com.tr"));
-            Assert.Equal("example.gov.nc.tr", URLUtility.OnlyDomainFromWithSubdomains("example.gov.nc.tr"));
+            Assert.Equal("bbc.co.uk", URLUtility.OnlyDomainFromWithSubdomains("news.bbc.co.uk"));
+            Assert.Equal("example.de", URLUtility.OnlyDomainFromWithSubdomains("www.example.de"));
+            // Longer rules under it (*.compute.amazonaws.com) do not take a shorter host.
+            Assert.Equal("amazonaws.com", URLUtility.OnlyDomainFromWithSubdomains("amazonaws.com"));
             // Wildcard rule *.ck and its exception !www.ck.
             Assert.Equal("shop.example.ck", URLUtility.OnlyDomainFromWithSubdomains("a.shop.example.ck"));
             Assert.Equal("www.ck", URLUtility.OnlyDomainFromWithSubdomains("a.www.ck"));

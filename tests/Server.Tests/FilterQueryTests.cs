@@ -26,6 +26,7 @@ namespace Server.Tests
         static readonly List<Tuple<string, bool, bool?>> Sites = new List<Tuple<string, bool, bool?>>
         {
             Tuple.Create("bad.com", false, (bool?)null),
+            Tuple.Create("bad.co.uk", false, (bool?)null),
             Tuple.Create("example.org", false, (bool?)null),
             Tuple.Create("example.org/docs", true, (bool?)null),
             Tuple.Create("news.net/today", true, (bool?)true),
@@ -39,7 +40,7 @@ namespace Server.Tests
 
         [Theory]
         [InlineData("http://www.bad.com", UrlCheckResposeEnum.Blocked, "bad.com")]
-        [InlineData("sub.bad.com/a/b?x=1", UrlCheckResposeEnum.Blocked, "bad.com")]
+        [InlineData("sub.bad.co.uk/a/b?x=1", UrlCheckResposeEnum.Blocked, "bad.co.uk")]
         [InlineData("news.net/today-/-|-/-10.0.0.9", UrlCheckResposeEnum.Allowed, "news.net/today")]
         [InlineData("example.org/docs/intro", UrlCheckResposeEnum.Allowed, "example.org/docs")]
         [InlineData("example.org/shop", UrlCheckResposeEnum.Blocked, "example.org")]

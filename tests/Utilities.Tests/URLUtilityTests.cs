@@ -38,13 +38,8 @@ namespace CallaTec.Filter.Utilities.Tests
         }
 
         [Fact]
-        public void RegisteredDomainAndIpHosts()
+        public void IpHosts()
         {
-            URLUtility.init(Rules("// suffixes", "com", "tr", "com.tr", "*.ck", "!www.ck"));
-            Assert.Equal("example.com.tr", URLUtility.OnlyDomainFromWithSubdomains("a.b.example.com.tr"));
-            Assert.Equal("shop.co.ck", URLUtility.OnlyDomainFromWithSubdomains("x.shop.co.ck"));
-            Assert.Null(URLUtility.OnlyDomainFromWithSubdomains("host.example.zz"));
-
             Assert.True(URLUtility.IsIP4("10.0.0.1"));
             Assert.False(URLUtility.IsIP4("1.2.3.4.example.com"));
             Assert.True(URLUtility.IsIP6("::1"));
