@@ -85,6 +85,32 @@ namespace Sockets.Tests
         }
 
         [Fact]
+        public void WhatIsSentJustBeforeDisconnectArrives()
+        {
+            var connected = new BlockingCollection<Guid>();
+            var listener = StartListener(43193, connected, new BlockingCollection<Guid>(), new BlockingCollection<Tuple<Guid, int, byte[]>>());
+            var client = new Client(4096);
+            client.Init();
+            var clientReceived = new BlockingCollection<Tuple<Guid, int, byte[]>>();
+            client.DataReceived += (guid, type, data, remote) => clientReceived.Add(Tuple.Create(guid, type, data));
+            try
+            {
+                // As ServerModel tells a displaced station: a message (here one of many blocks),
+                // then the disconnect at once.
+                client.Start(new IPEndPoint(IPAddress.Loopback, 43193));
+                Guid socketGuid = Take(connected);
+                listener.SendData(socketGuid, Bytes(300000, 5), 7);
+                listener.Disconnect(socketGuid, false);
+                Assert.Equal(Bytes(300000, 5), Take(clientReceived).Item3);
+            }
+            finally
+            {
+                client.Dispose();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void DisconnectsReachTheOtherSideAndTheClientConnectsAgain()
         {
             var connected = new BlockingCollection<Guid>();

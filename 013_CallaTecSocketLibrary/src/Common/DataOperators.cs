@@ -112,6 +112,11 @@ namespace CallaTec.SocketLibrary.Common
         }
 
         /// <summary>
+        /// True while a send chain runs, until GetNextBlock has handed out the last block.
+        /// </summary>
+        public bool Sending { get { lock (lockObj) return sending; } }
+
+        /// <summary>
         /// The next block to send, or null when all is sent, which ends the chain.
         /// </summary>
         public byte[] GetNextBlock()

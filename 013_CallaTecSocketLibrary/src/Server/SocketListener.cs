@@ -18,6 +18,7 @@ namespace CallaTec.SocketLibrary.Server
             public UserToken Token;
             public EndPoint RemoteEndPoint;
             public EndPoint LocalEndPoint;
+            public bool Closing;
         }
 
         private readonly int maxConnections;
@@ -210,7 +211,15 @@ namespace CallaTec.SocketLibrary.Server
                 }
                 byte[] data = token.SendDataOperator.GetNextBlock();
                 if (data == null)
+                {
+                    // The last block is out: a disconnect that waited for it closes now.
+                    if (connection.Closing)
+                    {
+                        Shutdown(token.Socket);
+                        token.Socket.Close();
+                    }
                     return;
+                }
                 Buffer.BlockCopy(data, 0, e.Buffer, e.Offset, data.Length);
                 e.SetBuffer(e.Offset, data.Length);
                 try
@@ -225,7 +234,8 @@ namespace CallaTec.SocketLibrary.Server
         }
 
         /// <summary>
-        /// Closes the connection; with NoExecuteDisconnectEvent no Disconnected event follows.
+        /// Closes the connection once what is queued for it is sent; with NoExecuteDisconnectEvent
+        /// no Disconnected event follows.
         /// </summary>
         public void Disconnect(Guid SocketGuid, bool NoExecuteDisconnectEvent)
         {
@@ -235,7 +245,9 @@ namespace CallaTec.SocketLibrary.Server
             connection.Token.NoExecuteDisconnectEvent = NoExecuteDisconnectEvent;
             lock (connection.Token)
             {
-                if (connection.Token.Socket != null)
+                connection.Closing = true;
+                // While sends are queued, ProcessSend closes after the last one.
+                if (connection.Token.Socket != null && !connection.Token.SendDataOperator.Sending)
                 {
                     // The pending receive completes and CloseClientSocket ends the connection.
                     Shutdown(connection.Token.Socket);
