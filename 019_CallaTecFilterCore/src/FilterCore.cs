@@ -48,7 +48,10 @@ namespace CallaTec.Filter.Core
         /// </summary>
         public Action<IPEndPoint, IPEndPoint, long, string, byte, string> LogCallBack { get => filter.LogCallBack; set => filter.LogCallBack = value; }
 
-        public bool NoFilterResponse { get => Filter.NoFilterResponse; set => Filter.NoFilterResponse = value; }
+        /// <summary>
+        /// True while the content filter is off; pages are read while it is on (or ads are).
+        /// </summary>
+        public bool NoFilterResponse { get => Filter.NoFilterResponse; set { Filter.NoFilterResponse = value; filter.ContentRead = !value || withAds; } }
 
         /// <summary>
         /// The page sent with status 403 for a blocked page; empty gives the built-in one.

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Text;
+using System.Threading;
 using CallaTec.Filter.Client.Core;
 using CallaTec.Filter.Client.MVVMLibrary.Models;
 using CallaTec.Filter.Commons;
@@ -9,6 +12,8 @@ using CallaTec.Filter.Core;
 using CallaTec.Filter.SocketMessages;
 using CallaTec.Filter.Utilities;
 using CallaTec.SocketLibrary.Server;
+using FilterDriverSdk;
+using pfapinet;
 using Xunit;
 
 namespace Client.Tests
@@ -24,6 +29,8 @@ namespace Client.Tests
         public readonly BlockingCollection<Tuple<Guid, MessageType, byte[]>> Received = new BlockingCollection<Tuple<Guid, MessageType, byte[]>>();
         public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
         public readonly FilterClientModel Model = FilterClientModel.Instance;
+        // Built, set up and started as 018's App does; the callbacks set below replace some of its own.
+        public readonly FilterClientCore Core = new FilterClientCore();
         public Guid Client;
 
         public ServerFixture()
@@ -31,12 +38,15 @@ namespace Client.Tests
             Listener.Init();
             Listener.DataReceived += (guid, type, data, remote) => Received.Add(Tuple.Create(guid, (MessageType)type, data));
             Listener.Start(new IPEndPoint(IPAddress.Loopback, Port));
+            // As App reads the settings, and MainWindow links its status model, before Start.
+            var setupRequering = Core.SetupRequering;
+            new CallaTec.Filter.Client.MVVMLibrary.ViewModels.ClientSettingModel(Core.SetupModel);
             Model.ClientSetting = new ClientSetting() { ServerName = "127.0.0.1", Port = Port, MasaNo = 3, ClientName = "Masa-3", FilterActive = true };
             Model.OnApplyLimiter = (limit, timer, upload, uploadTimer) => Callbacks.Add(string.Format("limits {0} {1} {2} {3}", limit, timer, upload, uploadTimer));
             Model.OnSetDNS = dns => Callbacks.Add("dns " + dns);
             Model.OnBlockedContentChange = page => Callbacks.Add("page " + page);
             Model.OnOverrideOrExceeded = () => Callbacks.Add("exceeded");
-            Model.Connect();
+            Assert.True(Core.Start());
         }
 
         public T Take<T>(MessageType type, int wait = 10000)
@@ -172,6 +182,53 @@ namespace Client.Tests
             var unanswered = Query(BLACKLISTTYPE.Url, "slow.example/");
             server.Take<BlackListQuery>(MessageType.QueryBlackList);
             Assert.False(Answer(unanswered, 15000));
+        }
+
+        static unsafe void Deliver(ulong id, PF_ObjectType type, string firstLine, string body, string header, string value)
+        {
+            var obj = PFObject.create(type, 3);
+            var headers = new PFHeader();
+            headers.Add(header, value);
+            PFAPI.pf_writeHeader(obj.getStream(1), headers);
+            foreach (var part in new[] { Tuple.Create(0, firstLine + "\r\n"), Tuple.Create(2, body) })
+            {
+                var bytes = Encoding.UTF8.GetBytes(part.Item2);
+                fixed (byte* p = bytes)
+                    if (bytes.Length > 0)
+                        obj.getStream(part.Item1).write((IntPtr)p, (uint)bytes.Length);
+            }
+            Network.Deliver(id, obj);
+        }
+
+        /// <summary>
+        /// The console turns the word filter on (no ServerControlledItems); then a browser gets a
+        /// page with a listed word through the client's engine, the console answering the site's
+        /// query. Returns the status line the browser gets.
+        /// </summary>
+        string Visit(ulong id, string host, UrlCheckResposeEnum answer)
+        {
+            string stale;
+            while (server.Callbacks.TryTake(out stale)) { }
+            server.Send(new ClientResponse() { FilterActive = true, WordBlock = true, ContentFilterBlock = true,
+                BlockedWords = new List<BlockedWordMessage>() { new BlockedWordMessage() { Word = "kumar" } } }, MessageType.ClientResponse);
+            Assert.NotNull(server.Callback("dns"));
+            Network.Processes[4100] = "C:/Program Files/Browser/browser.exe";
+            Network.TcpConnect(id, 4100, new IPEndPoint(IPAddress.Loopback, 50000 + (int)id), new IPEndPoint(IPAddress.Loopback, 80));
+            Deliver(id, PF_ObjectType.OBJ_HTTP_REQUEST, "GET / HTTP/1.1", "", "Host", host);
+            Deliver(id, PF_ObjectType.OBJ_HTTP_RESPONSE, "HTTP/1.1 200 OK", "<html>canlı kumar oyna</html>", "Content-Type", "text/html; charset=utf-8");
+            var query = server.Take<BlackListQuery>(MessageType.QueryBlackList);
+            query.Response = answer;
+            server.Send(query, MessageType.QueryBlackList);
+            PostedObject page = null;
+            for (int i = 0; i < 100 && page == null; i++, Thread.Sleep(50))
+                page = Network.Posted.FirstOrDefault(u => u.Id == id && u.Type == PF_ObjectType.OBJ_HTTP_RESPONSE);
+            return Encoding.UTF8.GetString(page.Streams[0]);
+        }
+
+        [Fact]
+        public void WithTheConsolesWordFilterOnAPageWithAListedWordIsBlocked()
+        {
+            Assert.StartsWith("HTTP/1.1 403", Visit(61, "news.example", UrlCheckResposeEnum.NotFound));
         }
 
         [Fact]
