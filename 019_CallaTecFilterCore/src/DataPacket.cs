@@ -31,6 +31,7 @@ namespace CallaTec.Filter.Core
         private bool contentChanged;
         private string codec;
         private object syncObj = new object();
+        private System.Threading.ManualResetEventSlim answered = new System.Threading.ManualResetEventSlim();
 
         public PFHeader Header { get; set; }
         public PFObject Clone { get; set; }
@@ -44,6 +45,10 @@ namespace CallaTec.Filter.Core
         public ConnectionInfo ConnectionInfo { get; set; }
         public bool QueryCompleted { get; private set; }
         public bool Sended { get; set; }
+        /// <summary>
+        /// A page's fake request: the page's words are checked once its site has its answer.
+        /// </summary>
+        public DataPacket Request { get; set; }
 
         public event EventHandler Finished;
 
@@ -71,6 +76,7 @@ namespace CallaTec.Filter.Core
                     var contentEncoding = Header["Content-Encoding"];
                     var page = Filter.loadStringWithCodec(Clone.getStream(2), ref codec, contentEncoding != null && contentEncoding.Contains("gzip"));
                     var content = page;
+                    Request?.answered.Wait();
                     CheckBlackList(BLACKLISTTYPE.Word, URL, ref content, false, false, (block, allowAll) =>
                     {
                         Content = content;
@@ -96,6 +102,7 @@ namespace CallaTec.Filter.Core
                 blocked = block;
                 QueryCompleted = true;
             }
+            answered.Set();
             if (Finished != null)
                 Finished(this, EventArgs.Empty);
         }

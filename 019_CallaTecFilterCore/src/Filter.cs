@@ -625,6 +625,7 @@ namespace CallaTec.Filter.Core
                     fake.URL = url + "-/-|-/-" + address;
                     fake.HttpType = HttpType.Request;
                     fake.CheckBlackList = CheckBlackList;
+                    item.Request = fake;
 
                     queue.AddPackage(fake);
                 }  

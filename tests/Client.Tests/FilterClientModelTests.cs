@@ -232,6 +232,12 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void AnAllowedSitesPageWithAListedWordPassesOnItsFirstVisit()
+        {
+            Assert.Equal("HTTP/1.1 200 OK\r\n", Visit(62, "okul.example", UrlCheckResposeEnum.Allowed));
+        }
+
+        [Fact]
         public void ClientLimitExceededRaisesOnOverrideOrExceeded()
         {
             server.Send(30, MessageType.ClientLimitExceeded);
