@@ -8,7 +8,8 @@ namespace CallaTec.MVVM
     /// <summary>
     /// View model that keeps validation messages per property and shows them to WPF through
     /// INotifyDataErrorInfo. A message added as a warning is shown like an error but leaves
-    /// IsValid true: callers add warnings only where the bad value was not stored.
+    /// IsValid true: callers add warnings only where the bad value was not stored. Dispose drops
+    /// every message.
     /// </summary>
     public abstract class ViewModelBaseWithValidation : ViewModelBase, INotifyDataErrorInfo
     {
@@ -68,6 +69,13 @@ namespace CallaTec.MVVM
             if (messages[propertyName].Count == 0)
                 messages.Remove(propertyName);
             return true;
+        }
+
+        protected override void OnDispose()
+        {
+            errors.Clear();
+            warnings.Clear();
+            base.OnDispose();
         }
 
         private void OnErrorsChanged(string propertyName)

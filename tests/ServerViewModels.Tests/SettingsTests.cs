@@ -51,6 +51,22 @@ namespace ServerViewModels.Tests
         }
 
         [Fact]
+        public void CancelledSettingsReopenValidWithTheStoredDns()
+        {
+            var surrogate = new GeneralSettingSurrogate { Port = 23456, IPLogExportPath = @"C:\IP Log" };
+            var vm = new GeneralSettingsViewModel(surrogate, null);
+            var page = new GeneralSettingsWorkspaceViewModel(vm);
+            vm.DNS = "8.8.8";
+            vm.Port = "0";
+            vm.IPLogExportPath = "";
+
+            page.Dispose();
+            page = new GeneralSettingsWorkspaceViewModel(vm);
+            Assert.Null(vm.DNS);
+            Assert.True(page.IsValid);
+        }
+
+        [Fact]
         public void EditingAWordMarksItChangedSelectingDoesNot()
         {
             var vm = new WordSettingViewModel(new BlockedWordSurrogate { Word = "kumar" });

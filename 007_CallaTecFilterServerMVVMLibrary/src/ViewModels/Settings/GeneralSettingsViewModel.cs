@@ -413,6 +413,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 item.GetValue(backupSettings, null);
                 property.SetValue(generalSettingSurrogate, item.GetValue(backupSettings, null), null);
             }
+            _dns = generalSettingSurrogate.DNS;
             base.OnDispose();
         }
 
