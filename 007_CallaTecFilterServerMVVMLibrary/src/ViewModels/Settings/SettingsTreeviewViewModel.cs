@@ -116,7 +116,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
 
         /// <summary>
         /// The finalizer disposes each item's workspace. It assumes every top-level item has a
-        /// SettingViewModel.
+        /// SettingViewModel. SaveChanges and CancelChanges dispose them and suppress it, so it never
+        /// reaches the shared general settings of a later window.
         /// </summary>
         ~SettingsTreeviewViewModel()
         {
@@ -283,6 +284,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         /// </summary>
         public void SaveChanges()
         {
+            GC.SuppressFinalize(this);
             foreach (var item in TreeViewItemViewModels)
             {
                 item.SaveChanges();
@@ -292,6 +294,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
 
         internal void CancelChanges()
         {
+            GC.SuppressFinalize(this);
             foreach (var item in TreeViewItemViewModels)
             {
                 item.Dispose();
