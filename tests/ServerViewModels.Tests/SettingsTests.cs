@@ -67,6 +67,23 @@ namespace ServerViewModels.Tests
         }
 
         [Fact]
+        public void SavedSettingsReopenUnchanged()
+        {
+            var surrogate = new GeneralSettingSurrogate { Port = 23456 };
+            var vm = new GeneralSettingsViewModel(surrogate, null);
+            var page = new GeneralSettingsWorkspaceViewModel(vm);
+            vm.Port = "8080";
+
+            // OK: the repository writes the row and raises Saved (no SQL Server here), then the
+            // page is disposed.
+            surrogate.RaiseSaved();
+            page.Dispose();
+            page = new GeneralSettingsWorkspaceViewModel(vm);
+            Assert.Equal(8080, surrogate.Port);
+            Assert.False(page.IsWorkspaceChanged);
+        }
+
+        [Fact]
         public void EditingAWordMarksItChangedSelectingDoesNot()
         {
             var vm = new WordSettingViewModel(new BlockedWordSurrogate { Word = "kumar" });

@@ -10,6 +10,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             GeneralSettingRepository generalSettingRepository = new GeneralSettingRepository();
 
             this.CurrentSetting = generalSettingViewModel;
+            // A window starts from the stored settings: the last OK saved them, a Cancel restored them.
+            generalSettingViewModel.AcceptChanges();
         }
 
         #region Override methods

@@ -520,7 +520,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             Thread saveThread = new Thread(() =>
             {
-                GeneralSetting.Save();
+                if (GeneralSetting.IsChanged)
+                    GeneralSetting.Save();
                 bool somethingChanged = false;
                 foreach (ProcessSettingViewModel BlockedProcessSelectedView in DeletedProcesses)
                 {
