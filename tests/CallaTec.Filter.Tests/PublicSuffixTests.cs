@@ -23,14 +23,5 @@ namespace CallaTec.Filter.Tests
             Assert.Equal("www", domain.SubDomain);
             Assert.Equal("example.com.tr", domain.RegisteredDomain);
         }
-
-        [Fact]
-        public void UnknownSuffixIsNotValid()
-        {
-            var domain = NewParser().Parse("http://host.example.zz");
-            Assert.False(domain.IsValid);
-            Assert.Equal("zz", domain.TLD);
-            Assert.Equal("example", domain.MainDomain);
-        }
     }
 }

@@ -38,7 +38,7 @@ namespace CallaTec.Filter.Utilities.Tests
         }
 
         [Fact]
-        public void IpHosts()
+        public void IpAddressesAreRecognisedAsHosts()
         {
             Assert.True(URLUtility.IsIP4("10.0.0.1"));
             Assert.False(URLUtility.IsIP4("1.2.3.4.example.com"));
