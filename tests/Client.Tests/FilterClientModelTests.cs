@@ -16,6 +16,7 @@ using CallaTec.SocketLibrary.Server;
 using FilterDriverSdk;
 using pfapinet;
 using Xunit;
+using static FilterEngine.Tests.HttpObjects;
 
 namespace Client.Tests
 {
@@ -197,22 +198,6 @@ namespace Client.Tests
             Assert.False(Answer(unanswered, 15000));
         }
 
-        static unsafe void Deliver(ulong id, PF_ObjectType type, string firstLine, string body, string header, string value)
-        {
-            var obj = PFObject.create(type, 3);
-            var headers = new PFHeader();
-            headers.Add(header, value);
-            PFAPI.pf_writeHeader(obj.getStream(1), headers);
-            foreach (var part in new[] { Tuple.Create(0, firstLine + "\r\n"), Tuple.Create(2, body) })
-            {
-                var bytes = Encoding.UTF8.GetBytes(part.Item2);
-                fixed (byte* p = bytes)
-                    if (bytes.Length > 0)
-                        obj.getStream(part.Item1).write((IntPtr)p, (uint)bytes.Length);
-            }
-            Network.Deliver(id, obj);
-        }
-
         /// <summary>
         /// The console turns the word filter on (no ServerControlledItems); then a browser gets a
         /// page with a listed word through the client's engine, the console answering the site's
@@ -227,8 +212,8 @@ namespace Client.Tests
             Assert.NotNull(server.Callback("dns"));
             Network.Processes[4100] = "C:/Program Files/Browser/browser.exe";
             Network.TcpConnect(id, 4100, new IPEndPoint(IPAddress.Loopback, 50000 + (int)id), new IPEndPoint(IPAddress.Loopback, 80));
-            Deliver(id, PF_ObjectType.OBJ_HTTP_REQUEST, "GET / HTTP/1.1", "", "Host", host);
-            Deliver(id, PF_ObjectType.OBJ_HTTP_RESPONSE, "HTTP/1.1 200 OK", "<html>canlı kumar oyna</html>", "Content-Type", "text/html; charset=utf-8");
+            Network.Deliver(id, Http(PF_ObjectType.OBJ_HTTP_REQUEST, "GET / HTTP/1.1", "", "Host", host));
+            Network.Deliver(id, Http(PF_ObjectType.OBJ_HTTP_RESPONSE, "HTTP/1.1 200 OK", "<html>canlı kumar oyna</html>", "Content-Type", "text/html; charset=utf-8"));
             var query = server.Take<BlackListQuery>(MessageType.QueryBlackList);
             query.Response = answer;
             server.Send(query, MessageType.QueryBlackList);

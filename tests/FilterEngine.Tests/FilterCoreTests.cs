@@ -11,6 +11,7 @@ using FilterDriverSdk;
 using nfapinet;
 using pfapinet;
 using Xunit;
+using static FilterEngine.Tests.HttpObjects;
 
 namespace FilterEngine.Tests
 {
@@ -56,23 +57,6 @@ namespace FilterEngine.Tests
         static void Connect(ulong id)
         {
             Network.TcpConnect(id, BrowserPid, new IPEndPoint(IPAddress.Loopback, 50000 + (int)id), new IPEndPoint(IPAddress.Loopback, 80));
-        }
-
-        static unsafe PFObject Http(PF_ObjectType type, string firstLine, string body, params string[] headers)
-        {
-            var obj = PFObject.create(type, 3);
-            var header = new PFHeader();
-            for (int i = 0; i < headers.Length; i += 2)
-                header.Add(headers[i], headers[i + 1]);
-            PFAPI.pf_writeHeader(obj.getStream(1), header);
-            foreach (var part in new[] { Tuple.Create(0, firstLine + "\r\n"), Tuple.Create(2, body) })
-            {
-                var bytes = Encoding.UTF8.GetBytes(part.Item2);
-                fixed (byte* p = bytes)
-                    if (bytes.Length > 0)
-                        obj.getStream(part.Item1).write((IntPtr)p, (uint)bytes.Length);
-            }
-            return obj;
         }
 
         static PFObject Page(string body, string contentType = "text/html; charset=utf-8")
