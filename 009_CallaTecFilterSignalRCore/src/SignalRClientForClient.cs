@@ -8,7 +8,7 @@ namespace CallaTec.Filter.SignalR.Core
 
         public System.Action AppExit;
 
-        public SignalRClientForClient(string licenceID,string machineName,string version) : base("http://www.hub.example/SignalR/Hubs", "FilterHub", licenceID,"client",machineName,version) 
+        public SignalRClientForClient(string licenceID,string machineName,string version) : base("https://www.hub.example/SignalR/Hubs", "FilterHub", licenceID,"client",machineName,version) 
         {
             
         }

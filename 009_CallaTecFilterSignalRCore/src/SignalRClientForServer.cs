@@ -32,7 +32,7 @@ namespace CallaTec.Filter.SignalR.Core
         public Action RestartFilter;
 
         public SignalRClientForServer(string licenceID, string machineName, string version)
-            : base("http://www.hub.example/SignalR/Hubs", "FilterHub", licenceID, "server", machineName, version)
+            : base("https://www.hub.example/SignalR/Hubs", "FilterHub", licenceID, "server", machineName, version)
         {
 
         }

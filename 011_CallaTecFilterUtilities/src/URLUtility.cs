@@ -2,6 +2,7 @@ namespace CallaTec.Filter.Utilities
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Text.RegularExpressions;
@@ -217,7 +218,7 @@ namespace CallaTec.Filter.Utilities
             bool result = false;
             try
             {
-                result = Regex.IsMatch(addr, @"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
+                result = Regex.IsMatch(addr, @"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$") && addr.Split('.').All(octet => int.Parse(octet) <= 255);
             }
             catch
             {

@@ -30,6 +30,11 @@ namespace Client.Tests
             setup.OkayCommand.Execute(null);
             Assert.Equal(new[] { "complete", "close" }, events);
             Assert.Equal(23460, setting.Port);
+
+            // Fresh settings have no client name yet.
+            var fresh = new SetupViewModel(new ClientSetting() { ServerName = "server" });
+            fresh.MasaNo = "3";
+            Assert.Equal(3, fresh.clientSetting.MasaNo);
         }
     }
 }

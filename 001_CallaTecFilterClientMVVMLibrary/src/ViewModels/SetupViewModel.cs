@@ -99,9 +99,9 @@ namespace CallaTec.Filter.Client.MVVMLibrary.ViewModels
                     // server is found.
                     ServerName = "";
                     int port = 0;
-                    // Unparseable text falls back to 23456 and writes it back. A stored 0 (left by
-                    // invalid input) parses, so it is kept as is.
-                    if (!Int32.TryParse(Port, out port))
+                    // Unparseable text, or the 0 left by invalid input, falls back to 23456 and
+                    // writes it back.
+                    if (!Int32.TryParse(Port, out port) || port == 0)
                     {
                         port = 23456;
                         Port = "23456";
@@ -182,8 +182,8 @@ namespace CallaTec.Filter.Client.MVVMLibrary.ViewModels
                     clientSetting.MasaNo = val;
                     RemoveError("MasaNo", "Masa Numarası bir rakamdan oluşmalı ve 0 dan büyük olmalıdır.");
                     // The name follows the table number only while it keeps the "Masa-" prefix,
-                    // e.g. 7 gives "Masa-7". Custom names are left alone.
-                    if (ClientName.StartsWith("Masa-"))
+                    // e.g. 7 gives "Masa-7". Custom names, and a missing one, are left alone.
+                    if (ClientName != null && ClientName.StartsWith("Masa-"))
                     {
                         ClientName = "Masa-" + val.ToString();
 

@@ -27,6 +27,7 @@ namespace CallaTec.SocketLibrary.Client
 
 		}
 		object lockobj = new object();
+		object disconnectLock = new object();
 		AutoResetEvent clientDataSent = new AutoResetEvent(false);
 		public Client(int BufferSize, bool asynC)
 		{
@@ -197,11 +198,13 @@ namespace CallaTec.SocketLibrary.Client
 			}
 
 			// Refused, timed-out and unreachable attempts are reported but skip the disconnect
-			// path, so no Disconnecting event follows them.
+			// path, so no Disconnecting event follows them; their socket is closed.
 			if (connectEventArgs.SocketError != SocketError.ConnectionRefused
 			&& connectEventArgs.SocketError != SocketError.TimedOut
 			&& connectEventArgs.SocketError != SocketError.HostUnreachable)
 				CloseClientSocket(connectEventArgs);
+			else
+				connectEventArgs.AcceptSocket.Close();
 		}
 		private void ProcessReceive(SocketAsyncEventArgs e)
 		{
@@ -296,7 +299,13 @@ namespace CallaTec.SocketLibrary.Client
 
 		private void ProcessDisconnect(SocketAsyncEventArgs e)
 		{
-			disconnectProcessInProgress = true;
+			// The receive and the send can both fail on one drop; only the first tears down.
+			lock (disconnectLock)
+			{
+				if (disconnectProcessInProgress)
+					return;
+				disconnectProcessInProgress = true;
+			}
 			var token = e.UserToken as UserToken;
 			try
 			{
