@@ -33,9 +33,9 @@ namespace CallaTec.Filter.Server.Data.Repository {
                 return false;
             }
             catch (Exception) {
-                // Any parse failure counts as a match, so unparsable entries are treated as
-                // duplicates.
-                return true;
+                // A parse failure counts as different, so an unparsable entry is not dropped as a
+                // duplicate.
+                return false;
             }
         }
 

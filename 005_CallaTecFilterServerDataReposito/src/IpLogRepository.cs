@@ -62,8 +62,8 @@ namespace CallaTec.Filter.Server.Data.Repository
         private void SaveIpLogs(List<ipLog> ipLogs)
         {
             // One transaction spans every batch, so committed batches and the final save are
-            // completed together when the scope completes; the timeout allows up to 120 minutes
-            // for large lists.
+            // completed together when the scope completes, and none of them if a save fails; the
+            // timeout allows up to 120 minutes for large lists.
             var tso = new TransactionOptions { IsolationLevel = System.Transactions.IsolationLevel.ReadUncommitted, Timeout = TimeSpan.FromMinutes(120) };
             using (var scope = new TransactionScope(TransactionScopeOption.Required, tso))
             {
@@ -104,7 +104,9 @@ namespace CallaTec.Filter.Server.Data.Repository
                 }
                 catch (Exception)
                 {
-
+                    // The scope is left uncompleted, so no batch is committed, and the caller hears
+                    // of the failure.
+                    throw;
                 }
                 finally
                 {

@@ -718,9 +718,10 @@ namespace CallaTec.Filter.Server.Data.Repository
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only written to the console. The finally block still saves, and
-                    // the scope still completes, so a partly built page is committed.
+                    // The error is written to the console and rethrown, so the scope does not
+                    // complete: the page is rolled back and the caller hears of the failure.
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
                 finally
                 {                    
@@ -888,9 +889,10 @@ namespace CallaTec.Filter.Server.Data.Repository
         {
             using (CCTibContext context = new CCTibContext(EFConnection.ConnectionString()))
             {
-                // Contains matches substrings, so deleting "a.com" also removes editable rows such
-                // as "banana.com".
-                var includeMeSites = context.WebSites.Where(c => c.webaddress.Contains(site) && c.version == -1).ToList();
+                // The editable rows that the address covers: for "a.com", "a.com/x" and "b.a.com",
+                // but not "banana.com".
+                var covered = KapsadigimWebSiteleri(site, WebSiteEnum.ALLOWED_BLOCKED | WebSiteEnum.EDITABLE).Select(c => c.ID).ToList();
+                var includeMeSites = context.WebSites.Where(c => covered.Contains(c.id)).ToList();
                 foreach (WebSite web in includeMeSites)
                 {
                     context.Entry(web).State = EntityState.Deleted;
@@ -1358,9 +1360,8 @@ namespace CallaTec.Filter.Server.Data.Repository
             }
             catch (Exception)
             {
-                // A parse failure counts as equal, so entries that cannot be parsed are treated as
-                // duplicates, not kept apart.
-                return true;
+                // A parse failure counts as different, so an entry that cannot be parsed is kept.
+                return false;
             }
         }
 
