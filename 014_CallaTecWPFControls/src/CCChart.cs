@@ -65,6 +65,9 @@ namespace CallaTec.WPFControls
         public CCChart()
         {
             ColumnCount = 60;
+            // Each chart gets its own collection, watched by its handler, rather than the shared
+            // default.
+            SetCurrentValue(ValuesProperty, new ObservableCollection<double>());
         }
 
         static CCChart()
@@ -212,7 +215,7 @@ namespace CallaTec.WPFControls
             // While ShowLine is false, the scale is not updated and keeps its last value.
             if (ShowLine)
             {
-                var dCrtMax = (Values.Count > 0) ? Values.Max() : 0;
+                var dCrtMax = (Values != null && Values.Count > 0) ? Values.Max() : 0;
                 // The scale only shrinks when the peak falls below a third of it, and then by one
                 // third per redraw. For example, a scale of 900 with a peak of 200 becomes 300,
                 // and stays at 300 while the peak is between 100 and 300.
@@ -235,9 +238,9 @@ namespace CallaTec.WPFControls
             // MaxValue acts as a floor for the scale. The scale follows the data only when the
             // data rises above it.
             double maxValue = Math.Max(InternalMaxValue, MaxValue);
-            // The canvas has already been cleared here, so a zero scale draws nothing and also
-            // avoids dividing by zero.
-            if (maxValue == 0)
+            // The canvas has already been cleared here, so a zero scale or no values draws
+            // nothing, and a zero scale never divides by zero.
+            if (maxValue == 0 || Values == null)
                 return;
 
             // This is the number of pixels per unit of value on the vertical axis.

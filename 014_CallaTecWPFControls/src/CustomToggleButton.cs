@@ -18,17 +18,20 @@ namespace CallaTec.WPFControls
 
         public Brush HeaderBorderBrush
         {
-            get;set;
+            get { return (Brush)GetValue(HeaderBorderBrushProperty); }
+            set { SetValue(HeaderBorderBrushProperty, value); }
         }
 
         public Brush HeaderBackground
         {
-            get;set;
+            get { return (Brush)GetValue(HeaderBackgroundProperty); }
+            set { SetValue(HeaderBackgroundProperty, value); }
         }
 
         public Style HeaderStyle 
         {
-            get;set;
+            get { return (Style)GetValue(HeaderStyleProperty); }
+            set { SetValue(HeaderStyleProperty, value); }
         }
         /// <summary>
         /// The registered defaults match the constructor: transparent brushes and no header style.

@@ -87,7 +87,7 @@ namespace CallaTec.WPFControls
             {
                if(value <= 100 && value >= 0)
                 {
-                    if(value == 100) { control.StreamVisible = System.Windows.Visibility.Hidden; }
+                    if(value == 100 || value == 0) { control.StreamVisible = System.Windows.Visibility.Hidden; }
                     else { control.StreamVisible = System.Windows.Visibility.Visible; }
 
                     // Resume, seek, then pause, so each storyboard moves to the new second and

@@ -44,10 +44,14 @@ namespace CallaTec.WPFControls
         {
             LedMatrixDisplay ctrl = d as LedMatrixDisplay;
 
-            // Only TextValue and TextShift act here. Pixel size and colour changes show on the
-            // next CreateImage, from a resize or a text change.
+            // Only TextValue, PixelWidth and TextShift act here. Pixel height and colour changes
+            // show on the next CreateImage, from a resize or a text change.
             switch (e.Property.Name)
             {
+                case "PixelWidth":
+                    // The shift step follows the width, so the bitmap is redrawn with it.
+                    ctrl.CreateImage();
+                    break;
                 case "TextValue":
                     ctrl.FillMatrixColumn(Convert.ToString(e.NewValue));
                     ctrl.CreateImage();
@@ -93,6 +97,10 @@ namespace CallaTec.WPFControls
             // The timer is created stopped. OnApplyTemplate or setting TextShift to true starts
             // it.
             this.ShiftTimer = new Timer(this.ShiftTimerCallBack);
+            // Scrolling stops while the control is out of its window and starts again when it is
+            // back.
+            this.Unloaded += (s, e) => this.ShiftTimer.Change(-1, -1);
+            this.Loaded += (s, e) => { if (this.TextShift) this.ShiftTimer.Change(50, 50); };
         }
 
         private void ShiftTimerCallBack(object state)
