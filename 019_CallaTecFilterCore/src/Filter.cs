@@ -31,9 +31,10 @@ namespace CallaTec.Filter.Core
         private List<ProcessModel> excludedProcess = new List<ProcessModel>();
         private List<string> excludedCerts = new List<string>();
         /// <summary>
-        /// Connection id to ConnectionInfo; a missing key reads as null.
+        /// Connection id to ConnectionInfo; a missing key reads as null. Driver threads add and
+        /// remove at once, so writes go through the synchronized wrapper.
         /// </summary>
-        Hashtable mConnections = new Hashtable();
+        Hashtable mConnections = Hashtable.Synchronized(new Hashtable());
         Hashtable m_params = new Hashtable();
         object syncObj = new object();
         public Filter()
@@ -825,6 +826,8 @@ namespace CallaTec.Filter.Core
               
             if (!pObject.isReadOnly())
             {
+                // Detaching empties pObject, so the detached object is the one that holds the data.
+                PFObject detached = null;
                 try
                 {
  
@@ -837,13 +840,13 @@ namespace CallaTec.Filter.Core
                                     // Request and response objects are detached and handed to the
                                     // queue, which owns posting them; dataAvailable does not post
                                     // them itself.
-                                    var clone = pObject.detach();
+                                    var clone = detached = pObject.detach();
                                     filterHTTPResponse(id, clone);
                                     break;
                                 }
                             case PF_ObjectType.OBJ_HTTP_REQUEST:
                                 {
-                                    var clone = pObject.detach();
+                                    var clone = detached = pObject.detach();
                                     filterHTTPRequest(id, clone);
                                     break;
                                 }
@@ -889,8 +892,12 @@ namespace CallaTec.Filter.Core
                 }
                 catch
                 {
-                    // Any exception posts the original object so the connection does not stall.
-                    PFAPI.pf_postObject(id, ref pObject);
+                    // Any exception posts the object so the connection does not stall: the
+                    // detached one, once there is one.
+                    if (detached != null)
+                        PFAPI.pf_postObject(id, ref detached);
+                    else
+                        PFAPI.pf_postObject(id, ref pObject);
                 }
             }
             else {
@@ -1283,6 +1290,8 @@ namespace CallaTec.Filter.Core
         public void Dispose()
         {
             stop();
+            // Stopped once: the finalizer must not free the driver again.
+            GC.SuppressFinalize(this);
         }
 
         #endregion

@@ -55,13 +55,14 @@ namespace CallaTec.Filter.Core
         public ulong ID { get; set; }
         public Action<FilterQueuItem> RemoveMe;
 
-        private HashSet<DataPacket> _Packages ;
-        private HashSet<DataPacket> Packages
+        // A list keeps the packets in the order they came, which is the order they are sent in.
+        private List<DataPacket> _Packages ;
+        private List<DataPacket> Packages
         {
             get {
                 if (_Packages == null)
                 {
-                    _Packages = new HashSet<DataPacket>() ;
+                    _Packages = new List<DataPacket>() ;
                 }
                 return _Packages; 
             }
@@ -94,23 +95,25 @@ namespace CallaTec.Filter.Core
 
         void removeCallback(object state) {
             if (Packages != null) {
-                Packages.RemoveWhere((u) => u.Sended);
+                Packages.RemoveAll((u) => u.Sended);
             }
         }
 
         private bool ReadyForDisconnect;
         /// <summary>
         /// Each finished check sends every completed, unsent packet. Hitting one still being
-        /// checked sets wait and stops the loop, in set enumeration order.
+        /// checked sets wait and stops the loop, in the order the packets came.
         /// </summary>
         void packet_Finished(object sender, EventArgs e)
         {
             if (sender is DataPacket)
             {
-                var wait = false;
-                if (!ReadyForDisconnect)
+                // The disconnect is decided under the same lock as the DisconnectObj setter, so
+                // the two cannot miss each other.
+                lock (syncLock)
                 {
-                    lock (syncLock)
+                    var wait = false;
+                    if (!ReadyForDisconnect)
                     {
                         foreach (var item in Packages)
                         {
@@ -130,22 +133,24 @@ namespace CallaTec.Filter.Core
                         {
                             this.Packages.Remove(item);
                         }
+                        this.willRemove.Clear();
                     }
-                }
-                
-                // If nothing is pending and the disconnect has arrived, post it and drop this
-                // item. Otherwise mark the item ready so the DisconnectObj setter posts it.
-                if (!wait && DisconnectObj != null)
-                {
-                    var obj = DisconnectObj;
-                    PFAPI.pf_postObject(ID, ref obj);
-                    if (RemoveMe != null) {
-                        RemoveMe(this);
+
+                    // If nothing is pending and the disconnect has arrived, post it once and drop
+                    // this item. Otherwise mark the item ready so the DisconnectObj setter posts it.
+                    if (!wait && DisconnectObj != null)
+                    {
+                        var obj = DisconnectObj;
+                        _DisconnectObj = null;
+                        PFAPI.pf_postObject(ID, ref obj);
+                        if (RemoveMe != null) {
+                            RemoveMe(this);
+                        }
                     }
-                }
-                else if (!wait)
-                {
-                    ReadyForDisconnect = !wait;
+                    else if (!wait)
+                    {
+                        ReadyForDisconnect = !wait;
+                    }
                 }
             }
         }
@@ -157,14 +162,17 @@ namespace CallaTec.Filter.Core
         {
             get { return _DisconnectObj; }
             set {
-                _DisconnectObj = value;
-                // When every packet has already been sent, the disconnect is posted as soon as it
-                // is assigned.
-                if (ReadyForDisconnect)
+                lock (syncLock)
                 {
-                    PFAPI.pf_postObject(ID, ref _DisconnectObj);
-                    if (RemoveMe != null) {
-                        RemoveMe(this);
+                    _DisconnectObj = value;
+                    // When every packet has already been sent, the disconnect is posted as soon as
+                    // it is assigned.
+                    if (ReadyForDisconnect)
+                    {
+                        PFAPI.pf_postObject(ID, ref _DisconnectObj);
+                        if (RemoveMe != null) {
+                            RemoveMe(this);
+                        }
                     }
                 }
             }

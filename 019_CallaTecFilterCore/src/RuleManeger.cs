@@ -87,14 +87,17 @@ namespace CallaTec.Filter.Core
 
         /// <summary>
         /// Deletes every driver rule and re-adds the list, so the driver ends up matching _rules
-        /// exactly.
+        /// exactly. The lock keeps the list from changing while it is enumerated and pushed.
         /// </summary>
         internal static void ApplyRules()
         {
-            NFAPI.nf_deleteRules();
-            foreach (var rule in _rules)
+            lock (lockObject)
             {
-                NFAPI.nf_addRule(rule, 0);
+                NFAPI.nf_deleteRules();
+                foreach (var rule in _rules)
+                {
+                    NFAPI.nf_addRule(rule, 0);
+                }
             }
         }
 

@@ -139,7 +139,8 @@ namespace pfapinet
         }
 
         /// <summary>
-        /// A copy that the caller owns and may post later; the library drops the original.
+        /// A copy that the caller owns and may post later; the library drops the original, which is
+        /// left empty.
         /// </summary>
         public PFObject detach()
         {
@@ -148,6 +149,7 @@ namespace pfapinet
             {
                 copy.streams[i].Write(streams[i].ToArray());
                 copy.streams[i].seek(0, 0);
+                streams[i].reset();
             }
             return copy;
         }

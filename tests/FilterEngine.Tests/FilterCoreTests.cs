@@ -35,6 +35,9 @@ namespace FilterEngine.Tests
         {
             checkedUrls.Enqueue(url);
             var text = content;
+            // This page's answer comes late, after checks started later than its own.
+            if (type == BLACKLISTTYPE.Word && text.Contains("late"))
+                Thread.Sleep(300);
             var block = type == BLACKLISTTYPE.Url ? listedHosts.Any(u => url.StartsWith(u)) : listedWords.Any(u => text.Contains(u));
             callBack(block, false);
             return block;
@@ -153,6 +156,28 @@ namespace FilterEngine.Tests
             Assert.DoesNotContain(checkedUrls, u => u.StartsWith("blocked.example/photo.png"));
             Network.Deliver(31, Page("<html>x</html>"));
             AssertBlockPage(Posted(31, 3)[2]);
+        }
+
+        [Fact]
+        public void ObjectsLeaveInTheOrderTheyCame()
+        {
+            // A page waits for its words' late answer while its request's answer is in and sent:
+            // an image that comes after it leaves after it.
+            Start(true);
+            Connect(61);
+            Get(61, "open.example");
+            Assert.Single(Posted(61, 1));
+            Network.Deliver(61, Page("<html>late</html>"));
+            Thread.Sleep(100);
+            Network.Deliver(61, Page("PNG", "image/png"));
+            var posted = Posted(61, 3);
+            Assert.Equal(3, posted.Length);
+            AssertPage(posted[1], "<html>late</html>");
+            Assert.Equal("PNG", Text(posted[2], 2));
+
+            // A request the filter cannot place (no connection of its own) still goes out whole.
+            Get(62, "open.example");
+            Assert.StartsWith("GET /index.html", Text(Posted(62, 1).Single(), 0));
         }
 
         [Fact]
