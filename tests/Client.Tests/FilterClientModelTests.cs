@@ -198,6 +198,16 @@ namespace Client.Tests
             Assert.False(Answer(unanswered, 15000));
         }
 
+        [Fact]
+        public void KeptAnswersMakeRoomByDroppingTheOldest()
+        {
+            var kept = new SiteBuffer<string>(2);
+            kept.AddTo("a");
+            kept.AddTo("b");
+            kept.AddTo("c");
+            Assert.Equal(new[] { "b", "c" }, kept);
+        }
+
         /// <summary>
         /// The console turns the word filter on (no ServerControlledItems); then a browser gets a
         /// page with a listed word through the client's engine, the console answering the site's

@@ -498,7 +498,8 @@ namespace CallaTec.Filter.Client.Core
                     { userId = 0; }
                     client.SendError(error, userId);
                 }
-                catch { }
+                // A faulted channel is aborted, so the Dispose that closes it does not throw.
+                catch { client.Abort(); }
             }
         }
         /// <summary>

@@ -62,10 +62,9 @@ namespace CallaTec.Filter.Server.Core
                     // continue.
                     return true;
                 }
+                // Gives back only what the probe took; the instance keeps the mutex it owns.
+                _single.ReleaseMutex();
             }
-            // Reached when the probe succeeded or when norestart is false; ReleaseMutex throws if
-            // this thread does not own the mutex at that point.
-            _single.ReleaseMutex();
             return false;
         }
 
@@ -133,7 +132,13 @@ namespace CallaTec.Filter.Server.Core
                 {
                     if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
                     {
-                        sqlexpress.Start();
+                        // A paused service is continued, a stopped one started; the database is
+                        // used right after this, so it must be running first.
+                        if (sqlexpress.Status == ServiceControllerStatus.Paused)
+                            sqlexpress.Continue();
+                        else
+                            sqlexpress.Start();
+                        sqlexpress.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                     }
                     else
                     {
@@ -143,9 +148,9 @@ namespace CallaTec.Filter.Server.Core
                 }
                 else if (sqlexpress.Status == ServiceControllerStatus.PausePending || sqlexpress.Status == ServiceControllerStatus.StopPending)
                 {
-                    // Re-reads status while the service is still stopping or pausing. This retries
-                    // immediately with no delay, so each call creates a new controller and polls
-                    // again.
+                    // Re-reads status once a second while the service is still stopping or
+                    // pausing; each call creates a new controller and polls again.
+                    Thread.Sleep(1000);
                     SqlServerStart();
                 }
             }

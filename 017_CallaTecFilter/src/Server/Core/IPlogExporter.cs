@@ -34,12 +34,11 @@ namespace CallaTec.Filter.Server.Core
                 // Due once today's time passes the configured export time; a null time means
                 // midnight, so export is due at the first tick of the day.
                 if (DateTime.Now.Date + (generalSetting.IPLogExportTime ?? new TimeSpan()) <= DateTime.Now)
-                    if (generalSetting.IPLogLastExportDate != DateTime.Now.Date)
+                    if (generalSetting.IPLogLastExportDate != DateTime.Now.Date && ExportIPLog())
                     {
-                        ExportIPLog();
                         FilterServerCore.ServerModel.AddGeneralNotification("IP Log dışarı aktarıldı.", Extensions.Bitmap2BitmapImage(Resource.infook));
-                        // Recorded only after ExportIPLog returns; that overload reports its own
-                        // failures, so a failed export still counts as done.
+                        // Recorded only after a successful export; a failed one reports itself and
+                        // is tried again at the next tick.
                         generalSetting.IPLogLastExportDate = DateTime.Now.Date;
                         repository.SaveGeneralSetting(generalSetting);
                     }
@@ -47,18 +46,21 @@ namespace CallaTec.Filter.Server.Core
 
         }
 
-        public void ExportIPLog()
+        public bool ExportIPLog()
         {
             string filepath = generalSetting.IPLogExportPath;
-            ExportIPLog(filepath);
+            return ExportIPLog(filepath);
         }
 
-        public void ExportIPLog(string path)
+        public bool ExportIPLog(string path)
         {
-            ExportIPLog(path, DateTime.Now.Date);
+            return ExportIPLog(path, DateTime.Now.Date);
         }
 
-        public void ExportIPLog(string path, DateTime date)
+        /// <summary>
+        /// False when the logs could not be read or written; the failure is shown as a notice.
+        /// </summary>
+        public bool ExportIPLog(string path, DateTime date)
         {
             try
             {
@@ -70,10 +72,12 @@ namespace CallaTec.Filter.Server.Core
                 // File name has no zero padding, e.g. 5 March 2024 gives "2024-3-5.txt".
                 path = Path.Combine(path, date.Year.ToString() + "-" + date.Month.ToString() + "-" + date.Day.ToString() + ".txt");
                 ExportIPLog(iplogs, path, date);
+                return true;
             }
             catch (Exception)
             {
                 ServerModel.Instance.AddGeneralNotification("Ip Log yolu bulunamıyor. Lütfen ayarlardan yolu kontrol edin.. Yol: " + path, Extensions.Bitmap2BitmapImage(Resource.error24));
+                return false;
             }
         }
 

@@ -14,6 +14,7 @@ namespace CallaTec.Filter.Server.Core
         private System.Threading.Timer ipLogTimer;
         private string[] baseIPs;
         bool inProgress = false;
+        object inProgressLock = new object();
         public IpLogProcesses()
         {
            List<String> ips = new NetworkUtility().GetLocalIps();
@@ -77,62 +78,72 @@ namespace CallaTec.Filter.Server.Core
         private void IpLogTimerCallback(object state)
         {
             // A run that starts while another is marked in progress returns at once. This applies
-            // to both timer ticks and UpdateNow.
-            if (inProgress)
-                return;
-            inProgress = true;
-            IpLogRepository repo = new IpLogRepository();
-            // Today's records are reloaded on every run, so the in-memory list is replaced and
-            // each day has its own log.
-            this.Surrogates = repo.GetIpLogs(DateTime.Now.Date);
-     
-            var ipAndMacAddresses = new NetworkUtility().GetAllIpAndMacOnLan(this.baseIPs);
-            foreach (var item in ipAndMacAddresses)
+            // to both timer ticks and UpdateNow; the lock makes the check and the mark one step.
+            lock (inProgressLock)
             {
-                // Scan results with a blank address or hardware address are never logged.
-                if (string.IsNullOrWhiteSpace(item.Value)
-                    || string.IsNullOrWhiteSpace(item.Key))
-                    continue;
-                // A new record is created only when there is no open record (one without EndTime)
-                // for this exact address and hardware address pair. A closed record does not block
-                // it, so a device that reappears gets a fresh record.
-                if (this.Surrogates.Where(c => c.MacAddress == item.Value &&
-                      c.IpAddress == item.Key && !c.EndTime.HasValue).ToList().Count == 0)
-                {
-                    IpLogSurrogate newIpLog = new IpLogSurrogate();
-                    newIpLog = new IpLogSurrogate();
-                    newIpLog.Date = DateTime.Now.Date;
-                    newIpLog.IpAddress = item.Key;
-                    newIpLog.MacAddress = item.Value;
-                    newIpLog.StartTime = DateTime.Now;
-                    newIpLog.NewAdded = true;
-                    this.Surrogates.Add(newIpLog);
-                }
+                if (inProgress)
+                    return;
+                inProgress = true;
             }
+            try
+            {
+                IpLogRepository repo = new IpLogRepository();
+                // Today's records are reloaded on every run, so the in-memory list is replaced and
+                // each day has its own log.
+                this.Surrogates = repo.GetIpLogs(DateTime.Now.Date);
+     
+                var ipAndMacAddresses = new NetworkUtility().GetAllIpAndMacOnLan(this.baseIPs);
+                foreach (var item in ipAndMacAddresses)
+                {
+                    // Scan results with a blank address or hardware address are never logged.
+                    if (string.IsNullOrWhiteSpace(item.Value)
+                        || string.IsNullOrWhiteSpace(item.Key))
+                        continue;
+                    // A new record is created only when there is no open record (one without EndTime)
+                    // for this exact address and hardware address pair. A closed record does not block
+                    // it, so a device that reappears gets a fresh record.
+                    if (this.Surrogates.Where(c => c.MacAddress == item.Value &&
+                          c.IpAddress == item.Key && !c.EndTime.HasValue).ToList().Count == 0)
+                    {
+                        IpLogSurrogate newIpLog = new IpLogSurrogate();
+                        newIpLog = new IpLogSurrogate();
+                        newIpLog.Date = DateTime.Now.Date;
+                        newIpLog.IpAddress = item.Key;
+                        newIpLog.MacAddress = item.Value;
+                        newIpLog.StartTime = DateTime.Now;
+                        newIpLog.NewAdded = true;
+                        this.Surrogates.Add(newIpLog);
+                    }
+                }
           
         
 
 
-            foreach (var item in this.Surrogates)
-            {
-                // Presence is matched by hardware address only. A default (empty) pair from
-                // SingleOrDefault means the device was not seen in this scan.
-                var exist = ipAndMacAddresses.Where(c => c.Value == item.MacAddress).Take(1).SingleOrDefault();
-                if (exist.Equals(new KeyValuePair<string, string>()))
+                foreach (var item in this.Surrogates)
                 {
-                    // Records that are already closed keep their first EndTime.
-                    if (!item.EndTime.HasValue)
+                    // Presence is matched by hardware address only. A default (empty) pair from
+                    // SingleOrDefault means the device was not seen in this scan.
+                    var exist = ipAndMacAddresses.Where(c => c.Value == item.MacAddress).Take(1).SingleOrDefault();
+                    if (exist.Equals(new KeyValuePair<string, string>()))
                     {
-                        item.EndTime = DateTime.Now;
+                        // Records that are already closed keep their first EndTime.
+                        if (!item.EndTime.HasValue)
+                        {
+                            item.EndTime = DateTime.Now;
+                        }
                     }
+
+
                 }
-
-
+                // Host names are resolved before saving so that they are stored with the records.
+                this.SetHostNames();
+                repo.SaveIpLogs(this.Surrogates);
             }
-            // Host names are resolved before saving so that they are stored with the records.
-            this.SetHostNames();
-            repo.SaveIpLogs(this.Surrogates);
-            inProgress = false;
+            finally
+            {
+                // A run that throws is over too, so later runs are not turned away.
+                inProgress = false;
+            }
         }
 
         private void IpLogTimerCallbackEx(object state)

@@ -112,11 +112,12 @@ namespace CallaTec.Filter.Server.Core
                 // happens about 10 minutes after construction.
                 if (string.IsNullOrEmpty(disbacakIP) || (DateTime.Now - lastIpCheck).TotalMinutes > 10)
                 {
+                    FilterWebServiceClient wsh = null;
                     try
                     {
                         var b = new BasicHttpBinding(BasicHttpSecurityMode.None);
                         var p = new EndpointAddress(SERVICE_ADDRESS);
-                        FilterWebServiceClient wsh = new FilterWebServiceClient(b, p);
+                        wsh = new FilterWebServiceClient(b, p);
                         wsh.Open();
                         disbacakIP = wsh.GetMyIP();
                         if (wsh.State == System.ServiceModel.CommunicationState.Opened)
@@ -126,9 +127,10 @@ namespace CallaTec.Filter.Server.Core
                     }
                     catch (Exception)
                     {
-                        // If the lookup fails, the previous address is kept and only null falls
-                        // back to loopback. The timestamp below is updated in both cases, so a
-                        // failure is not retried for another 10 minutes.
+                        // If the lookup fails, the channel is aborted, the previous address is kept
+                        // and only null falls back to loopback. The timestamp below is updated in
+                        // both cases, so a failure is not retried for another 10 minutes.
+                        wsh?.Abort();
                         disbacakIP = disbacakIP != null ? disbacakIP : "127.0.0.1";
                     }
                     lastIpCheck = DateTime.Now;
@@ -429,13 +431,14 @@ namespace CallaTec.Filter.Server.Core
                             {
 
 
+                                // A page under an allowed domain ending passes, as on the stations.
                                 if (checks != UrlCheckResposeEnum.Allowed && URLUtility.IsIn(url, true, out resultTld))
                                 {
                                     callBack(false, false);
                                     if (TLDNotification != null)
                                         TLDNotification(resultTld, finded, 0);
                                     FilterMasaModel.SiteBlockedCount++;
-                                    return block;
+                                    return false;
                                 }
                             }
                             else
@@ -526,10 +529,14 @@ namespace CallaTec.Filter.Server.Core
             {
                 BadWordExpression = wholeWordExpression;
             }
+            else
+            {
+                BadWordExpression = "";
+            }
 
-            // An empty list leaves both BadWordExpression and the compiled regex as they were, so
-            // the previous word set stays active. The pattern is compiled because it runs against
-            // every scanned page.
+            // An empty list empties BadWordExpression, which turns the word scan off; the old
+            // compiled regex is left unused. The pattern is compiled because it runs against every
+            // scanned page.
             if(!string.IsNullOrWhiteSpace( BadWordExpression))
             {
                 regExForBadwordsCompiled = new Regex(@BadWordExpression, RegexOptions.Compiled);

@@ -1671,14 +1671,14 @@ namespace CallaTec.Filter.Server.Core
                 }
                 var now = DateTime.Now;
                 var FileName = Path.Combine(loglocation, now.Year.ToString() + "-" + now.Month.ToString() + "-" + now.Day.ToString() + ".csv");
-                var currentTemp = ipLogTemp;
-                ipLogTemp = new ConcurrentQueue<string>();
-
-                if (currentTemp != null && currentTemp.Count > 0)
+                if (ipLogTemp.Count > 0)
                 {
                     using (StreamWriter logFile = File.AppendText(FileName))
                     {
-                        foreach (var item in currentTemp)
+                        // Lines leave the one queue in the order they came; one added meanwhile is
+                        // written now or at the next flush.
+                        string item;
+                        while (ipLogTemp.TryDequeue(out item))
                         {
                             logFile.WriteLine(item);
                         }
@@ -1911,6 +1911,9 @@ namespace CallaTec.Filter.Server.Core
                     var masa = MasaViewModels.Where(u => u.MasaNo == masano).SingleOrDefault();
                     var machineName = masa != null ? masa.ClientName : ("Masa No:" + masano);
                     var site = new WebSiteRepository().GetWebSite(url);
+                    // A site gone from the list meanwhile has nothing to show.
+                    if (site == null)
+                        return;
                     WebsiteBlockedNotificationViewModel blockedWebSite = new WebsiteBlockedNotificationViewModel(site);
                     blockedWebSite.UrlRemove += detailModel_UrlRemove;
                     blockedWebSite.UrlRemoveToAllowedList += detailModel_UrlRemoveToAllowedList;
