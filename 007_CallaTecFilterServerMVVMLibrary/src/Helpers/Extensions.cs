@@ -42,9 +42,11 @@ namespace CallaTec.Filter.Server
         /// <returns>BitmapSource</returns>
         public static BitmapSource ToImageSource(this Icon icon)
         {
-            // The intermediate Bitmap from ToBitmap is not disposed here; only the GDI handle is
-            // released explicitly.
-            IntPtr h = icon.ToBitmap().GetHbitmap();
+            // The intermediate Bitmap from ToBitmap is disposed, and the GDI handle is released
+            // explicitly.
+            IntPtr h;
+            using (var bitmap = icon.ToBitmap())
+                h = bitmap.GetHbitmap();
             BitmapSource retval = Imaging.CreateBitmapSourceFromHBitmap(h, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             // A failed DeleteObject is surfaced as a Win32Exception carrying the last Win32 error.
             if (!DeleteObject(h)) { throw new Win32Exception(); }

@@ -322,17 +322,19 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
         }
         void OnStartStop(object param)
         {
-            // The dialog runs on a new thread, so the command returns at once and the toggle
-            // happens only after the answer.
+            // The dialog runs on a new thread, so the command returns at once and the change
+            // happens only after the answer. The wanted state is taken at the click, so two
+            // prompts answered Yes both block rather than cancel out.
+            bool block = !this.stop;
             Thread t = new Thread(() =>
             {
                 // Confirmation is asked only when blocking. When stop is already true, the block
                 // is lifted without a prompt.
-                if (stop == true || MessageBox.Show("İstemcinin internet bağlantısı engellenecek. Devam etmek istediğinizden emin misiniz?", "CallaTec Filter", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                if (!block || MessageBox.Show("İstemcinin internet bağlantısı engellenecek. Devam etmek istediğinizden emin misiniz?", "CallaTec Filter", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    // Toggles the flag and stores it in the model in one step, so the local stop
-                    // flag and the model's NetworkStopped match after every confirmed change.
-                    _Model.NetworkStopped = this.stop = !this.stop;
+                    // Sets the flag and stores it in the model in one step, so the local stop flag
+                    // and the model's NetworkStopped match after every confirmed change.
+                    _Model.NetworkStopped = this.stop = block;
                     OnPropertyChanged("NetworkBlockIconVisibility");
                 }
             });

@@ -20,7 +20,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
         private ObservableCollection<FilterMasaViewModel> _MasaModels;
         private FilterMasaViewModel _SelectedMasaModel;
         public GeneralSettingsViewModel GeneralSetting;
-        public MasaWorkspaceViewModel(List<FilterMasaModel> FilterMasaModels) : this(FilterMasaModels, null)
+        public MasaWorkspaceViewModel(List<FilterMasaModel> FilterMasaModels) : this(FilterMasaModels, new GeneralSettingsViewModel(new GeneralSettingRepository().GetGeneralSetting(), null))
         {
         }
 
@@ -30,7 +30,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
             ColumnCount = 60;
             _ReceivedValues = new ObservableCollection<double>();
             _SendedValues = new ObservableCollection<double>();
-            // generalSetting is dereferenced on the next line, so it must be non-null.
+            // generalSetting is dereferenced on the next line, so it must be non-null; the
+            // one-argument constructor reads the stored settings for it.
             GeneralSetting = generalSetting;
             GeneralSetting.generalSettingSurrogate.Saved += generalSettingSurrogate_Saved;
             List<FilterMasaModel> masaModelsSorted = new List<FilterMasaModel>();
@@ -42,7 +43,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
             {
 
                 FilterMasaModels = FilterMasaModels.OrderBy(u => u.ClientName).ToList();
-                List<FilterMasaModel> recordsWithNullName = FilterMasaModels.Where(u => string.IsNullOrEmpty(u.ClientName)).ToList();
+                List<FilterMasaModel> recordsWithNullName = FilterMasaModels.Where(u => string.IsNullOrEmpty(u.ClientName) && u.MasaNo != 0).ToList();
                 List<FilterMasaModel> recordsWithName = FilterMasaModels.Where(u => string.IsNullOrEmpty(u.ClientName) == false && u.MasaNo != 0).OrderBy(u => u.ClientName).ToList();
                 var noSelectedOneTime = FilterMasaModels.Where(u => u.MasaNo == 0).SingleOrDefault();
 

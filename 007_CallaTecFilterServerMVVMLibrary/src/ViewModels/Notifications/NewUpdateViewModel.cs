@@ -137,13 +137,16 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
         {
             var bytesIn = double.Parse(e.BytesReceived.ToString());
             var totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-            this.Percentage = (bytesIn / totalBytes) * 100;
+            // An unknown size (-1) shows no percentage.
+            this.Percentage = totalBytes > 0 ? (bytesIn / totalBytes) * 100 : 0;
         }
 
         void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            this.ShowProgressbar = Visibility.Visible;
-            this.ShowOpenFolder = Visibility.Visible;
+            this.ShowProgressbar = Visibility.Collapsed;
+            // Only a whole installer is offered; a failed or cancelled download shows nothing.
+            if (e.Error == null && !e.Cancelled)
+                this.ShowOpenFolder = Visibility.Visible;
         }
     }
 }

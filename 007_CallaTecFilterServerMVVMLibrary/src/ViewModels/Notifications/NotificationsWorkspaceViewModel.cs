@@ -172,7 +172,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
                 var url = (model.NotificationDetail is ContentBlockedNotificationViewModel) ? (model.NotificationDetail as ContentBlockedNotificationViewModel).SelectedUrl : (model.NotificationDetail is WebsiteBlockedNotificationViewModel) ? (model.NotificationDetail as WebsiteBlockedNotificationViewModel).URL : "";
                 var similarItems = this.Notifications.Where(u =>
                 {
-                    bool equal = false;
+                    // The notification itself always goes, whatever its detail.
+                    bool equal = u == model;
                     if (u.NotificationDetail is ContentBlockedNotificationViewModel ||
                         u.NotificationDetail is WebsiteBlockedNotificationViewModel)
                     {

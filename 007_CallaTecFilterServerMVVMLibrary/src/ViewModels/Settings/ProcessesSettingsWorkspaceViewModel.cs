@@ -233,7 +233,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         }
 
                         // The check also looks at added, so a name that appears twice in the file
-                        // is counted once as added and once as rejected.
+                        // is counted once as added and once as rejected. The lists are shared
+                        // with the window's thread, so they change under syncObj.
                         if (ValidateNewWord(name2import))
                         {
                             // Imported entries take the behavior of the second column, or 0 when
@@ -243,8 +244,11 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                                 Name = name2import
                             };
                             model.Selected += model_Selected;
-                            orj.Add(model);
-                            added.Add(model);
+                            lock (syncObj)
+                            {
+                                orj.Add(model);
+                                added.Add(model);
+                            }
                             validatedCounter++;
                         }
                         else
@@ -257,16 +261,19 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                     // one at a time to the bound collection from the worker thread. Contains skips
                     // entries that are already shown.
                     var newCollection = new ObservableCollection<ProcessSettingViewModel>();
-                    foreach (var a in Processes)
+                    lock (syncObj)
                     {
-                        newCollection.Add(a);
-                    }
-                    foreach (var a in added)
-                    {
-                        if (!newCollection.Contains(a))
+                        foreach (var a in Processes)
+                        {
                             newCollection.Add(a);
+                        }
+                        foreach (var a in added)
+                        {
+                            if (!newCollection.Contains(a))
+                                newCollection.Add(a);
+                        }
+                        Processes = newCollection;
                     }
-                    Processes = newCollection;
                     file.Close();
                     ImportExportLog = string.Format("Listeniz başarıyla alındı. {0} adet kelime listeye eklendi. {1} adet kelime listeye eklenemedi zaten var veya doğrulamayı geçemedi. Değişiklikleri kaydetmek için \"Tamam\"'ı tıklayın.", validatedCounter, invalidatedCounter) + Environment.NewLine;
                 });
@@ -346,19 +353,27 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
 
             Thread writeThread = new Thread(() =>
             {
-                using (FileStream cikti = new FileStream(path, FileMode.OpenOrCreate))
+                try
                 {
-                    using (StreamWriter wr = new StreamWriter(cikti, Encoding.UTF8))
+                    using (FileStream cikti = new FileStream(path, FileMode.OpenOrCreate))
                     {
-                        foreach (var item in Processes)
+                        using (StreamWriter wr = new StreamWriter(cikti, Encoding.UTF8))
                         {
-                            // Each line is the name, a tab, and the behavior number. That is the
-                            // same layout OnImport reads.
-                            wr.WriteLine(string.Format("{0}\t{1}", item.Name, item.Behavior));
+                            foreach (var item in Processes)
+                            {
+                                // Each line is the name, a tab, and the behavior number. That is
+                                // the same layout OnImport reads.
+                                wr.WriteLine(string.Format("{0}\t{1}", item.Name, item.Behavior));
+                            }
                         }
                     }
+                    ImportExportLog += "Dışa aktarma işlemi tamamlandı.";
                 }
-                ImportExportLog += "Dışa aktarma işlemi tamamlandı.";
+                catch (IOException ex)
+                {
+                    // A locked or unwritable file is reported here, on the export's own thread.
+                    ImportExportLog += ex.Message;
+                }
             });
             writeThread.Start();
         }
@@ -394,14 +409,16 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         private void OnDelete(object param)
         {
             ProcessSettingViewModel item = (ProcessSettingViewModel)CurrentSetting;
-            orj.Remove(item);
+            lock (syncObj)
+                orj.Remove(item);
             if (item != null)
             {
                 int currentIndex = Processes.IndexOf(item);
                 // Removed entries are kept until SaveChanges. Only those with a stored ID are
                 // deleted from the repository.
                 DeletedProcesses.Add(item);
-                added.Remove(item);
+                lock (syncObj)
+                    added.Remove(item);
                 Processes.Remove(item);
                 // After a delete, the item just above it is selected, or the first one if the top
                 // item was removed. When nothing is left, the selection becomes null, which
@@ -459,7 +476,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 bool existingCheck = cafeProcessRepository.ProcessExist(name);
                 if (!existingCheck)
                 {
-                    var cnt = added.Select(u => u.Name.ToLowerInvariant()).Where(u => u == name.ToLowerInvariant()).Count();
+                    int cnt;
+                    lock (syncObj)
+                        cnt = added.Select(u => u.Name.ToLowerInvariant()).Where(u => u == name.ToLowerInvariant()).Count();
                     if (cnt > 0) return false;
                     return true;
                 }
@@ -472,7 +491,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             // The search ignores case and matches any part of the name. An empty string matches
             // every entry, so clearing the filter shows the full list again.
-            List<ProcessSettingViewModel> list = orj.Where(u => u.Name.ToLower().Contains(value.ToLower())).ToList();
+            List<ProcessSettingViewModel> list;
+            lock (syncObj)
+                list = orj.Where(u => u.Name.ToLower().Contains(value.ToLower())).ToList();
             Processes.Clear();
             CurrentSetting = null;
             foreach (ProcessSettingViewModel process in list)
@@ -492,9 +513,16 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         #region Overrides
 
         /// <summary>
-        /// Changes count only for entries in the current filtered view, plus any pending deletes.
+        /// Changes count for every entry, shown by the filter or not, plus any pending deletes.
         /// </summary>
-        public override bool IsWorkspaceChanged => Processes.Where(u => u.IsChanged).ToList().Count > 0 || DeletedProcesses.Count > 0;
+        public override bool IsWorkspaceChanged
+        {
+            get
+            {
+                lock (syncObj)
+                    return orj.Where(u => u.IsChanged).ToList().Count > 0 || DeletedProcesses.Count > 0;
+            }
+        }
 
         public override object CurrentSetting
         {
@@ -533,6 +561,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         BlockedProcessSelectedView.Delete();
                     }
                 }
+                // Deleted once: a later save does not delete them again.
+                DeletedProcesses.Clear();
                 foreach (ProcessSettingViewModel BlockedProcessSelectedView in orj)
                 {
                     if (BlockedProcessSelectedView.IsChanged)
@@ -552,12 +582,16 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             get
             {
                 bool valid = true;
-                foreach (ProcessSettingViewModel process in Processes)
+                // Every entry counts, also one the filter hides, since saving walks orj.
+                lock (syncObj)
                 {
-                    if (!process.IsValid)
+                    foreach (ProcessSettingViewModel process in orj)
                     {
-                        valid = false;
-                        break;
+                        if (!process.IsValid)
+                        {
+                            valid = false;
+                            break;
+                        }
                     }
                 }
                 return valid;

@@ -218,8 +218,13 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                             WordSettingViewModel mdl = new WordSettingViewModel(surrogate);
                             mdl.Word = word;
                             mdl.Selected += model_Selected;
-                            orj.Add(mdl);
-                            added.Add(mdl);
+                            // The lists are shared with the window's thread, so they change under
+                            // syncObj.
+                            lock (syncObj)
+                            {
+                                orj.Add(mdl);
+                                added.Add(mdl);
+                            }
                             validatedCounter++;
                         }
                         else
@@ -232,16 +237,19 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                     // Words is rebuilt from the visible words plus everything in added. Words
                     // added earlier by hand are both in Words and in added, so Contains skips them.
                     ObservableCollection<WordSettingViewModel> newWords = new ObservableCollection<WordSettingViewModel>();
-                    foreach (WordSettingViewModel m in this.Words)
+                    lock (syncObj)
                     {
-                        newWords.Add(m);
-                    }
-                    foreach (WordSettingViewModel m in this.added)
-                    {
-                        if (!newWords.Contains(m))
+                        foreach (WordSettingViewModel m in this.Words)
+                        {
                             newWords.Add(m);
+                        }
+                        foreach (WordSettingViewModel m in this.added)
+                        {
+                            if (!newWords.Contains(m))
+                                newWords.Add(m);
+                        }
+                        this.Words = newWords;
                     }
-                    this.Words = newWords;
                     file.Close();
                     this.ImportExportLog = String.Format("Listeniz başarıyla alındı. {0} adet kelime listeye eklendi. {1} adet kelime listeye eklenemedi zaten var veya doğrulamayı geçemedi. Değişiklikleri kaydetmek için \"Tamam\"'ı tıklayın.", validatedCounter, invalidatedCounter) + Environment.NewLine;
                 }));
@@ -353,14 +361,16 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             // The word is removed from orj before the null check; List.Remove of null is harmless.
             WordSettingViewModel mdl = (WordSettingViewModel)CurrentSetting;
-            orj.Remove(mdl);
+            lock (syncObj)
+                orj.Remove(mdl);
             if (mdl != null)
             {
                 int index = Words.IndexOf(mdl);
                 // The deleted word is queued for SaveChanges; it is only deleted from the database
                 // there, and only if it has an ID.
                 DeletedWords.Add(mdl);
-                this.added.Remove(mdl);
+                lock (syncObj)
+                    this.added.Remove(mdl);
                 Words.Remove(mdl);
                 if (Words.Count > 0)
                 {
@@ -403,7 +413,10 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             if (string.IsNullOrWhiteSpace(word) || word.Length > 100 || word.Length < 3)
                 return false;
             BlockedWordsRepository bwRepos = new BlockedWordsRepository();
-            if (!bwRepos.BlockedWordExist(word) && (this.added.Where(u => u.Word == word).Count() < 1))
+            int cnt;
+            lock (syncObj)
+                cnt = this.added.Where(u => u.Word == word).Count();
+            if (!bwRepos.BlockedWordExist(word) && (cnt < 1))
                 return true;
             else
                 return false;
@@ -413,7 +426,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             // Filtering ignores case and starts from orj, so words hidden by an earlier filter
             // come back. An empty filter shows all words.
-            var ss = orj.Where(u => u.Word.ToLower().Contains(value.ToLower())).ToList();
+            List<WordSettingViewModel> ss;
+            lock (syncObj)
+                ss = orj.Where(u => u.Word.ToLower().Contains(value.ToLower())).ToList();
             this.Words.Clear();
             CurrentSetting = null;
             foreach (WordSettingViewModel mdl in ss)
@@ -464,6 +479,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         wsvm.Delete();
                     }
                 }
+                // Deleted once: a later save does not delete them again.
+                DeletedWords.Clear();
                 // orj is used rather than Words so that changed words hidden by the filter are
                 // saved too.
                 foreach (WordSettingViewModel vm in this.orj)

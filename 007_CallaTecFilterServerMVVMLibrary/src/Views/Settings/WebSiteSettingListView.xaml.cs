@@ -31,7 +31,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.Views.Settings
             if (e.NewValue != null)
             {
                 lstBox.LayoutUpdated += LstBox_LayoutUpdated;
-                lstBox.LayoutUpdated += LstBox_LayoutUpdated;
             }
         }
 
