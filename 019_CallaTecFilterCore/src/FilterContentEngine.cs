@@ -137,7 +137,8 @@ namespace CallaTec.Filter.Core
                     }
 
                     // If nothing is pending and the disconnect has arrived, post it once and drop
-                    // this item. Otherwise mark the item ready so the DisconnectObj setter posts it.
+                    // this item. Otherwise mark the item ready so the DisconnectObj setter posts
+                    // it.
                     if (!wait && DisconnectObj != null)
                     {
                         var obj = DisconnectObj;

@@ -116,9 +116,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.IPLogs
         {
             if (IpLogUpdate != null)
             {
-                // IpLogUpdate handlers run on this background thread, not on the UI thread. From the
-                // click until they are done, cantUpdateIpLog disables the command, so a second
-                // update cannot start.
+                // IpLogUpdate handlers run on this background thread, not on the UI thread. From
+                // the click until they are done, cantUpdateIpLog disables the command, so a
+                // second update cannot start.
                 cantUpdateIpLog = true;
                 Thread thread = new Thread(() =>
                 {
