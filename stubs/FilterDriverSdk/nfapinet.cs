@@ -1,6 +1,6 @@
 // STAND-IN for the network part (nfapinet) of the traffic-filter driver SDK that the filter engine
-// (019) is built on. The real one is a Windows kernel driver with native DLLs and cannot be had,
-// so this file holds only the members 019 calls, written from those calls. It intercepts nothing:
+// (CallaTec.Filter.Core) is built on. The real one is a Windows kernel driver with native DLLs and cannot be had,
+// so this file holds only the members the engine calls, written from those calls. It intercepts nothing:
 // it keeps the handler nf_init registers, the rules in the order added and the flow-control
 // settings in memory, and FilterDriverSdk.Network plays the driver by calling that handler.
 using System;

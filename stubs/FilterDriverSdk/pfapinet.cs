@@ -1,6 +1,6 @@
 // STAND-IN for the protocol-filter part (pfapinet) of the traffic-filter driver SDK that the filter
-// engine (019) is built on. The real one parses the driver's TCP streams into HTTP objects in a
-// native Windows DLL and cannot be had, so this file holds only the members 019 calls, written
+// engine (CallaTec.Filter.Core) is built on. The real one parses the driver's TCP streams into HTTP objects in a
+// native Windows DLL and cannot be had, so this file holds only the members the engine calls, written
 // from those calls. Objects live in memory: their streams read, write, seek and size; headers are
 // parsed from and written as "Name: value" lines; a posted object goes to FilterDriverSdk.Network,
 // which stands for the network. pf_getNFEventHandler gives a real unmanaged table of function

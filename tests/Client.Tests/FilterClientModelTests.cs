@@ -21,8 +21,8 @@ using static FilterEngine.Tests.HttpObjects;
 namespace Client.Tests
 {
     /// <summary>
-    /// A SocketListener on loopback plays the server's part, with 010's messages as ServerModel
-    /// sends them, against the one FilterClientModel of the process.
+    /// A SocketListener on loopback plays the server's part, with the socket messages as
+    /// ServerModel sends them, against the one FilterClientModel of the process.
     /// </summary>
     public class ServerFixture : IDisposable
     {
@@ -31,7 +31,7 @@ namespace Client.Tests
         public readonly BlockingCollection<Tuple<Guid, MessageType, byte[]>> Received = new BlockingCollection<Tuple<Guid, MessageType, byte[]>>();
         public readonly BlockingCollection<string> Callbacks = new BlockingCollection<string>();
         public readonly FilterClientModel Model = FilterClientModel.Instance;
-        // Built, set up and started as 018's App does; the callbacks set below replace some of its own.
+        // Built, set up and started as FilterClient's App does; the callbacks set below replace some of its own.
         public readonly FilterClientCore Core = new FilterClientCore();
         public Guid Client;
         // The model saves its settings into this machine's data folder; they are put back on Dispose.

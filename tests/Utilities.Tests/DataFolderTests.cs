@@ -78,7 +78,7 @@ namespace CallaTec.Filter.Utilities.Tests
         [Fact]
         public void LoggedErrorGoesToFileAndCallback()
         {
-            // As 018's App sets its logger up.
+            // As FilterClient's App sets its logger up.
             var logger = new global::Utilities.ExceptionLogger(false);
             logger.NotificationType = global::Utilities.NotificationType.ExtLogger;
             var fileLogger = new global::Utilities.TextFileLogger();
