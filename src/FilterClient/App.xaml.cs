@@ -20,25 +20,25 @@ namespace CallaTec.Filter.Client
         {
             new Thread(GuardThread.FindOrLaunchGuard) { IsBackground = true }.Start();
             exceptionLogger.NotificationType = global::Utilities.NotificationType.ExtLogger;
-            var ll = new TextFileLogger();
-            exceptionLogger.AddLogger(ll);
-            var lltt = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Native");
+            var fileLogger = new TextFileLogger();
+            exceptionLogger.AddLogger(fileLogger);
+            var nativeDir = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Native");
             if (IntPtr.Size == 8)
             {
-                lltt = Path.Combine(lltt, "X64");
+                nativeDir = Path.Combine(nativeDir, "X64");
             }
             else
             {
-                lltt = Path.Combine(lltt, "X86");
+                nativeDir = Path.Combine(nativeDir, "X86");
             }
             if (Computer.IsCore() == false)
             {
                 // * Bu metot sayesinde, windows path i kontrol edilmeden, Native klasöründeki dll ler okunur. 
                 // * Bu sayede aynı dosya tüm platformlarda hatasız çalışır.
-                Computer.SetDllDirectory(lltt);
+                Computer.SetDllDirectory(nativeDir);
             }
             _FilterCore = new FilterClientCore();
-            ll.ExtErrorLog = _FilterCore.ErrorSender;
+            fileLogger.ExtErrorLog = _FilterCore.ErrorSender;
             _FilterCore.OnOverrideOrExceeded += _FilterCore_OnOverrideOrExceeded;
             new MessageWindow().Show();
             // Tries the tray icon again every five seconds while MainWindow has none.
