@@ -26,13 +26,13 @@ namespace CallaTec.Filter.Client
             base.OnSourceInitialized(e);
             var source = PresentationSource.FromVisual(this) as HwndSource;
             source.AddHook(WndProc);
-            var parent = SetParent(source.Handle, new IntPtr(-3)/*HWND_MESSAGE*/);
+            SetParent(source.Handle, new IntPtr(-3)/*HWND_MESSAGE*/);
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg,
             IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == FilterClientCore.WM_MY_MSG && wParam.ToInt32() == (int)'\xCDCD' && lParam.ToInt32() == (int)'\xEFEF')
+            if (msg == FilterClientCore.WM_MY_MSG && wParam.ToInt32() == 0xCDCD && lParam.ToInt32() == 0xEFEF)
             {
                 handled = true;
                 Application.Current.Shutdown(0);
