@@ -23,7 +23,7 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public BandWithValue(SerializationInfo info, StreamingContext context)
         {
-            SentLen = (int)info.GetInt32("SentLen");
+            SentLen = info.GetInt32("SentLen");
             ReceivedLen = info.GetInt32("ReceivedLen");  
            
         }

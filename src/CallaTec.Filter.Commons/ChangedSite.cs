@@ -24,9 +24,9 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public ChangedSite(SerializationInfo info, StreamingContext context)
         {
-            Site = (string)info.GetString("Site");
-            Deleted = (bool)info.GetBoolean("Deleted");
-            Blocked = (bool)info.GetBoolean("Blocked");
+            Site = info.GetString("Site");
+            Deleted = info.GetBoolean("Deleted");
+            Blocked = info.GetBoolean("Blocked");
         }
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {

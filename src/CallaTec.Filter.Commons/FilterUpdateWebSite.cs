@@ -24,10 +24,10 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public FilterUpdateWebSite(SerializationInfo info, StreamingContext context)
         {
-            ID = (long)info.GetInt64("ID");
-            Tur = (string)info.GetString("Tur");
-            WebAdres = (string)info.GetString("WebAdres");
-            SurumNo = (long)info.GetInt64("SurumNo");
+            ID = info.GetInt64("ID");
+            Tur = info.GetString("Tur");
+            WebAdres = info.GetString("WebAdres");
+            SurumNo = info.GetInt64("SurumNo");
 
         }
         public void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -43,18 +43,18 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public IPLog(SerializationInfo info, StreamingContext context)
         {
-            LocalIP = (string)info.GetString("LocalIP");
-            SourceIP = (string)info.GetString("SourceIP");
-            DestionationIP = (string)info.GetString("DestionationIP");
-            Mac = (string)info.GetString("Mac");
-            ProcessName = (string)info.GetString("ProcessName");
-            SourcePort = (int)info.GetInt32("SourcePort");
-            DestinationPort = (int)info.GetInt32("DestinationPort");
-            ProcessID = (long)info.GetInt64("ProcessID");
-            Direction = (byte)info.GetByte("Direction");
+            LocalIP = info.GetString("LocalIP");
+            SourceIP = info.GetString("SourceIP");
+            DestionationIP = info.GetString("DestionationIP");
+            Mac = info.GetString("Mac");
+            ProcessName = info.GetString("ProcessName");
+            SourcePort = info.GetInt32("SourcePort");
+            DestinationPort = info.GetInt32("DestinationPort");
+            ProcessID = info.GetInt64("ProcessID");
+            Direction = info.GetByte("Direction");
             try
             {
-                Url = (string)info.GetString("Url");
+                Url = info.GetString("Url");
             }
             catch
             {

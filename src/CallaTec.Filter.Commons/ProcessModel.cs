@@ -24,9 +24,9 @@ namespace CallaTec.Filter.Commons
 
         public ProcessModel(SerializationInfo info, StreamingContext context)
         {
-            ID = (int)info.GetInt32("ID");
-            ProcessName = (string)info.GetString("ProcessName");
-            Blocked = (bool)info.GetBoolean("Blocked");
+            ID = info.GetInt32("ID");
+            ProcessName = info.GetString("ProcessName");
+            Blocked = info.GetBoolean("Blocked");
             try
             {
                 // A missing Behavior entry leaves the default Monitor (0).

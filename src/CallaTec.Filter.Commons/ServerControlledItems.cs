@@ -25,11 +25,11 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public AdRegExp(SerializationInfo info, StreamingContext context)
         {
-            RegExp = (string)info.GetString("RegExp");
-            Replace = (string)info.GetString("Replace");
+            RegExp = info.GetString("RegExp");
+            Replace = info.GetString("Replace");
             try
             {
-                ReplaceGroup = (string)info.GetString("ReplaceGroup");
+                ReplaceGroup = info.GetString("ReplaceGroup");
             }
             catch
             {

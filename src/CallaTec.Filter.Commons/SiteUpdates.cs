@@ -24,9 +24,9 @@ namespace CallaTec.Filter.Commons
             // GetValue with typeof(bool) reads the same entry that GetBoolean would.
             Expired = (bool)info.GetValue("Expired", typeof(bool));
 
-            StartVersion = (long)info.GetInt64("StartVersion");
-            BulkUpdate = (bool)info.GetBoolean("BulkUpdate");
-            EndVersion = (long)info.GetInt64("EndVersion");
+            StartVersion = info.GetInt64("StartVersion");
+            BulkUpdate = info.GetBoolean("BulkUpdate");
+            EndVersion = info.GetInt64("EndVersion");
             BulkBytes = (byte[])info.GetValue("BulkBytes", typeof(byte[]));
         }
         public void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -21,8 +21,8 @@ namespace CallaTec.Filter.Commons
         /// </summary>
         public UyariSayfasiCommon(SerializationInfo info, StreamingContext context)
         {
-            Zaman = (DateTime)info.GetDateTime("Zaman");
-            Sayfa = (string)info.GetString("Sayfa");
+            Zaman = info.GetDateTime("Zaman");
+            Sayfa = info.GetString("Sayfa");
         }
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {

@@ -16,7 +16,7 @@ namespace CallaTec.Filter.Commons
         }
         public WebSiteQuery(SerializationInfo info, StreamingContext context)
         {
-            Url = (string)info.GetString("Url");
+            Url = info.GetString("Url");
             // Response is stored as the enum object, not as an int, so it is read back with
             // GetValue.
             Response = (UrlCheckResposeEnum)info.GetValue("Response", typeof(UrlCheckResposeEnum));
