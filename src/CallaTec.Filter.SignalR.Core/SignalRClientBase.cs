@@ -21,7 +21,7 @@ namespace CallaTec.Filter.SignalR.Core
         
         public SignalRClientBase(string url, string hubName, string licenceID,string clientType,string machineName,string version)
         {
-            connectTimer = new Timer(new TimerCallback(connectCallback), null, -1, -1);
+            connectTimer = new Timer(new TimerCallback(connectCallback), null, Timeout.Infinite, Timeout.Infinite);
             _hubName = hubName;
             Url = url;
             qs.Add("name", licenceID);
@@ -38,7 +38,7 @@ namespace CallaTec.Filter.SignalR.Core
 
         public void Connect()
         {
-            connectTimer.Change(-1, -1);
+            connectTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             if (Connection != null)
             {
