@@ -58,7 +58,7 @@ namespace CallaTec.Filter.Server.Data.Repository
             }
         }
 
-        public void DeleteBlockedWord(ProcessSurrogate data)
+        public void DeleteProcess(ProcessSurrogate data)
         {
             using (CCTibContext db = new CCTibContext(EFConnection.ConnectionString()))
             {

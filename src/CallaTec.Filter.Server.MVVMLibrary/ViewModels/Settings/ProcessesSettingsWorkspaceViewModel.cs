@@ -650,7 +650,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         public override void Delete()
         {
             ProcessRepository cafeProcessRepository = new ProcessRepository();
-            cafeProcessRepository.DeleteBlockedWord(process);
+            cafeProcessRepository.DeleteProcess(process);
         }
 
         #region Properties
