@@ -511,9 +511,9 @@ namespace CallaTec.Filter.Server.Data.Repository
                     // synchronisation. The percentages reported here are approximate and may
                     // repeat.
                     i++;
-                    if ((int)((double)i * birim) != currentPercent)
+                    if ((int)(i * birim) != currentPercent)
                     {
-                        currentPercent = (int)((double)i * birim);
+                        currentPercent = (int)(i * birim);
                         progressCallback(currentPercent);
                     }
                 });
@@ -581,9 +581,9 @@ namespace CallaTec.Filter.Server.Data.Repository
                     
 
                     i++;
-                    if ((int)((double)i * birim) != currentPercent)
+                    if ((int)(i * birim) != currentPercent)
                     {
-                        currentPercent = (int)((double)i * birim);
+                        currentPercent = (int)(i * birim);
                         progressCallback(currentPercent);
                     }
                 });
@@ -709,9 +709,9 @@ namespace CallaTec.Filter.Server.Data.Repository
                         // variable must be reassigned.
                         context = AddToContext(context, entity, count, 100, true);
                         i++;
-                        if ((int)((double)i * birim) != currentPercent)
+                        if ((int)(i * birim) != currentPercent)
                         {
-                            currentPercent = (int)((double)i * birim);
+                            currentPercent = (int)(i * birim);
                             progressCallback(10 + currentPercent);
                         }
                     }
@@ -776,9 +776,9 @@ namespace CallaTec.Filter.Server.Data.Repository
 
                     context = DeleteFromContext(context, entity, count, 100, true);
                     i++;
-                    if ((int)((double)i * birim) != currentPercent)
+                    if ((int)(i * birim) != currentPercent)
                     {
-                        currentPercent = (int)((double)i * birim);
+                        currentPercent = (int)(i * birim);
                         // Progress is reported in the 50–60 band.
                         progressCallback(50 + currentPercent);
                     }
@@ -872,7 +872,7 @@ namespace CallaTec.Filter.Server.Data.Repository
 
         public int GetRowID(string WebAddress, bool Allowed)
         {
-            long? rowno = new long?(0L);
+            long? rowno = 0;
             using (CCTibContext context = new CCTibContext(EFConnection.ConnectionString()))
             {
                 // The row number comes from a database function. A null result becomes 0.
