@@ -358,7 +358,6 @@ namespace CallaTec.SocketLibrary.Client
 
 		private void CloseClientSocket(SocketAsyncEventArgs e)
 		{
-			UserToken token = e.UserToken as UserToken;
 			try
 			{
 				if (ClientSocket.Socket.Connected)
@@ -392,9 +391,8 @@ namespace CallaTec.SocketLibrary.Client
 				}
 			}
 			var clientSocket = ClientSocket;
-			var userToken = (clientSocket.ReceiveSAEA.UserToken as UserToken);
 			// True suppresses Disconnecting for this disconnect; Disconnect() always passes false.
-			userToken.NoExecuteDisconnectEvent = NoExecuteDisconnectedEvent;
+			(clientSocket.ReceiveSAEA.UserToken as UserToken).NoExecuteDisconnectEvent = NoExecuteDisconnectedEvent;
 			try
 			{
 				if (clientSocket != null)
