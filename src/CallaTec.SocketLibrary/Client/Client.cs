@@ -29,12 +29,12 @@ namespace CallaTec.SocketLibrary.Client
 		object lockobj = new object();
 		object disconnectLock = new object();
 		AutoResetEvent clientDataSent = new AutoResetEvent(false);
-		public Client(int BufferSize, bool asynC)
+		public Client(int BufferSize, bool async)
 		{
 			this.BufferSize = BufferSize;
-			// With asynC, events are posted to the context of the constructing thread; otherwise
+			// With async, events are posted to the context of the constructing thread; otherwise
 			// they run on the I/O completion thread.
-			syncContext = asynC ? AsyncOperationManager.SynchronizationContext : null;
+			syncContext = async ? AsyncOperationManager.SynchronizationContext : null;
 		}
 
 		public event DataReceived DataReceived;
