@@ -14,7 +14,7 @@ namespace CallaTec.Filter.SocketMessages
         WORD
     }
     /// <summary>
-    /// A blacklist lookup; the same object appears to carry the server's answer back in Response,
+    /// A blacklist lookup; the same object carries the server's answer back in Response,
     /// matched by Guid.
     /// </summary>
     [Serializable]
