@@ -52,24 +52,24 @@ namespace CallaTec.Commons
         /// </summary>
         public static int LimitPercent(this TimeSpan? timeLimit, TimeSpan elapsedSpan)
         {
-            int timeMinues = 0;
+            int percent = 0;
             if (timeLimit.HasValue)
-                timeMinues = LimitPercent(timeLimit.Value, elapsedSpan);
-            return timeMinues;
+                percent = LimitPercent(timeLimit.Value, elapsedSpan);
+            return percent;
         }
         public static int LimitPercent(this TimeSpan timeLimit, TimeSpan? elapsedSpan)
         {
-            int timeMinues = 0;
+            int percent = 0;
             if(elapsedSpan.HasValue)
-                timeMinues = LimitPercent(timeLimit, elapsedSpan.Value);
-            return timeMinues;
+                percent = LimitPercent(timeLimit, elapsedSpan.Value);
+            return percent;
         }
         public static int LimitPercent(this TimeSpan? timeLimit, TimeSpan? elapsedSpan)
         {
-            int timeMinues = 0;
+            int percent = 0;
             if (timeLimit.HasValue && elapsedSpan.HasValue)
-                timeMinues = LimitPercent(timeLimit.Value, elapsedSpan.Value);
-            return timeMinues;
+                percent = LimitPercent(timeLimit.Value, elapsedSpan.Value);
+            return percent;
         }
 
         public static string StartTimeFormat(this DateTime dtEvent)
