@@ -1,4 +1,4 @@
-namespace CallaTec.Filter
+namespace CallaTec.Filter.Utilities
 {
     using System;
     using System.Runtime.InteropServices;

@@ -1,4 +1,5 @@
 using CallaTec.Filter.Server.MVVMLibrary.MVVM;
+using CallaTec.Filter.Utilities;
 using CallaTec.MVVM;
 using System;
 using System.ComponentModel;
