@@ -354,7 +354,7 @@ namespace CallaTec.Filter.Server.Core
                     // CheckSite reports whether the address is on the block list or the allow
                     // list. A hit on either list ends the check here and updates the matching
                     // counter.
-                    checkResult = (UrlCheckResposeEnum)FilterQuery.CheckSite(url, out finded, QueryFunction);
+                    checkResult = FilterQuery.CheckSite(url, out finded, QueryFunction);
                     block = checkResult == UrlCheckResposeEnum.Blocked;
                     if (checkResult == UrlCheckResposeEnum.Blocked || checkResult == UrlCheckResposeEnum.Allowed)
                     {
@@ -396,7 +396,7 @@ namespace CallaTec.Filter.Server.Core
 
                     // Content is scanned only when the address is not on the allow list. An
                     // allow-list hit skips the word scan completely.
-                    var checks = (UrlCheckResposeEnum)FilterQuery.CheckSite(url, out finded, QueryFunction);
+                    var checks = FilterQuery.CheckSite(url, out finded, QueryFunction);
                     if (checks != UrlCheckResposeEnum.Allowed)
                     {
                         if (!string.IsNullOrWhiteSpace(BadWordExpression) && regExForBadwordsCompiled != null)

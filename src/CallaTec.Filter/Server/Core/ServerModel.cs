@@ -1504,7 +1504,7 @@ namespace CallaTec.Filter.Server.Core
                             if (message.QueryType == BlackListQueryTypeEnum.URL)
                             {
                                 string changedUrl = "";
-                                UrlCheckResposeEnum retResult = (UrlCheckResposeEnum)FilterQuery.CheckSite(message.Url, out changedUrl, (Address, Allowed) =>
+                                UrlCheckResposeEnum retResult = FilterQuery.CheckSite(message.Url, out changedUrl, (Address, Allowed) =>
                                  {
                                      return GetSitesFromRepositoryForClient(Address, Allowed, findedModel);
                                  });
