@@ -775,7 +775,6 @@ namespace CallaTec.Filter.Server.Core
 
         private void WorkingTimerCallback(object state)
         {
-            var time = DateTime.Now.Hour;
             new WorkStatusRepository().SaveWorkStatus(DateTime.Now.Date, DateTime.Now.Hour, !GeneralSettings.Active);
         }
 
