@@ -416,14 +416,14 @@ namespace CallaTec.Filter.Client.Core
                     {
                         try
                         {
-                            RemovableEnum sendA = UsbNatives.WndProc(hwnd, msg, wParam, volume);
+                            RemovableEnum removal = UsbNatives.WndProc(hwnd, msg, wParam, volume);
                             // NoEffect covers messages other than a volume arrival, and nothing is
                             // sent for them.
-                            if (sendA == RemovableEnum.RemoveOk)
+                            if (removal == RemovableEnum.RemoveOk)
                             {
                                 ClientModel.SendMessage(true, SocketMessages.MessageType.RemovableArrived);
                             }
-                            else if(sendA == RemovableEnum.RemoveFail)
+                            else if(removal == RemovableEnum.RemoveFail)
                             {
                                 ClientModel.SendMessage(false, SocketMessages.MessageType.RemovableArrived);
                             }

@@ -41,9 +41,9 @@ namespace CallaTec.Filter.Server.Core
                 ApplyExcludedCerts(sc.ExcludedCerts);
             }
         }
-        void ApplyExcludedCerts(List<string> excludedProgress)
+        void ApplyExcludedCerts(List<string> excludedCerts)
         {
-            filterCore.ApplyExcludedCert(excludedProgress);
+            filterCore.ApplyExcludedCert(excludedCerts);
         }
         public void ApplyExcludedProgress(List<ProcessModel> excludedProgress, ProcessBehaviors behavior)
         {
