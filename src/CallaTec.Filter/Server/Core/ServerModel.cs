@@ -6,7 +6,7 @@ using CallaTec.Filter.Server.Data.Surrogates;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings;
-using CallaTec.Filter.Server.MVVMLibrary.Views.Notications;
+using CallaTec.Filter.Server.MVVMLibrary.Views.Notifications;
 using CallaTec.Filter.SignalR.Core;
 using CallaTec.Filter.SocketMessages;
 using CallaTec.Filter.Utilities;

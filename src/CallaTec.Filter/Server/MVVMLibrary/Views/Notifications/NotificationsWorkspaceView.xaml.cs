@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace CallaTec.Filter.Server.MVVMLibrary.Views.Notications
+namespace CallaTec.Filter.Server.MVVMLibrary.Views.Notifications
 {
     /// <summary>
     /// The notification popup's content; its DataContext is the NotificationsWorkspaceViewModel.
