@@ -6,7 +6,7 @@ using CallaTec.Filter.Server.Data.Surrogates;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications;
 using CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings;
-using CallaTec.Filter.Server.MVVMLibrary.Views.Notications;
+using CallaTec.Filter.Server.MVVMLibrary.Views.Notifications;
 using CallaTec.Filter.SignalR.Core;
 using CallaTec.Filter.SocketMessages;
 using CallaTec.Filter.Utilities;
@@ -775,7 +775,6 @@ namespace CallaTec.Filter.Server.Core
 
         private void WorkingTimerCallback(object state)
         {
-            var time = DateTime.Now.Hour;
             new WorkStatusRepository().SaveWorkStatus(DateTime.Now.Date, DateTime.Now.Hour, !GeneralSettings.Active);
         }
 
@@ -1504,7 +1503,7 @@ namespace CallaTec.Filter.Server.Core
                             if (message.QueryType == BlackListQueryTypeEnum.URL)
                             {
                                 string changedUrl = "";
-                                UrlCheckResposeEnum retResult = (UrlCheckResposeEnum)FilterQuery.CheckSite(message.Url, out changedUrl, (Address, Allowed) =>
+                                UrlCheckResposeEnum retResult = FilterQuery.CheckSite(message.Url, out changedUrl, (Address, Allowed) =>
                                  {
                                      return GetSitesFromRepositoryForClient(Address, Allowed, findedModel);
                                  });
