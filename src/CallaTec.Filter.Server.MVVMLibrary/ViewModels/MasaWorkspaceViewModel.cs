@@ -78,8 +78,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
             {
                 if (item.ClientSetting == null)
                 {
-                    ClientSettingModel clientSetting = new ClientSettingModel();
-                    item.ClientSetting = clientSetting;
+                    item.ClientSetting = new ClientSettingModel();
                    
                 }
                 item.ClientSetting.ContentFilterActive = commonClientSetting.ContentFilterActive;

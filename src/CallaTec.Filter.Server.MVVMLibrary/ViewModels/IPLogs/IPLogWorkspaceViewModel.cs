@@ -63,8 +63,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.IPLogs
             IpLogs.Clear();
             foreach (var log in logs)
             {
-                IPLogViewModel tmp = new IPLogViewModel(log);
-                IpLogs.Add(tmp);
+                IpLogs.Add(new IPLogViewModel(log));
             }
         }
 

@@ -217,7 +217,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
                 {
                     var uri = new Uri(url);
                     var fixedUrl = Utilities.URLUtility.FixUrl(uri.Host + uri.AbsolutePath);
-                    var repo = new Data.Repository.WebSiteRepository();
                     this.validated = fixedUrl != null && Data.Repository.WebSiteRepository.BeniKapsayanWebSiteleri(fixedUrl, Data.Repository.WebSiteEnum.ALL).Count < 1;
                     return this.validateDictionary[oldUrl] = this.validated.Value;
                 }

@@ -277,7 +277,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.RecommendedSites
             {
                 Uri uri = new Uri(url);
                 var host = URLUtility.FixUrl(uri.Host + uri.AbsolutePath);
-                WebSiteRepository dbContext2 = new WebSiteRepository();
                 // The result is stored in validated so the fallback branch above can reuse it.
                 validated = host != null && WebSiteRepository.BeniKapsayanWebSiteleri(host, WebSiteEnum.ALLOWED_BLOCKED | WebSiteEnum.EDITABLE).Count < 1;
                 return validated.Value;

@@ -254,8 +254,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.RecommendedSites
                 try
                 {
                     var uri = new System.Uri(url);
-                    var validated = Utilities.URLUtility.FixUrl(uri.Host + uri.AbsolutePath) != null;
-                    return validated;
+                    return Utilities.URLUtility.FixUrl(uri.Host + uri.AbsolutePath) != null;
                 }
                 catch (Exception ex)
                 {

@@ -26,7 +26,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             foreach (var item in GeneralSettingSurrogate.GetType().GetProperties())
             {
                 var property = backupSettings.GetType().GetProperty(item.Name);
-                item.GetValue(GeneralSettingSurrogate, null);
                 property.SetValue(backupSettings, item.GetValue(GeneralSettingSurrogate, null), null);
             }
         }
@@ -55,7 +54,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             foreach (var item in generalSettingSurrogate.GetType().GetProperties())
             {
                 var property = backupSettings.GetType().GetProperty(item.Name);
-                item.GetValue(generalSettingSurrogate, null);
                 property.SetValue(backupSettings, item.GetValue(generalSettingSurrogate, null), null);
             }
         }
@@ -127,7 +125,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 if (this.NetworkUploadLimit == 0)
                     tmp = "(Devre Dışı)";
                 else
-                    tmp = string.Format("({0:0} kb/s)", (decimal)128 * this.NetworkUploadLimit);
+                    tmp = string.Format("({0:0} kb/s)", 128 * this.NetworkUploadLimit);
                 return tmp;
             }
         }
@@ -410,7 +408,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             foreach (var item in backupSettings.GetType().GetProperties())
             {
                 var property = generalSettingSurrogate.GetType().GetProperty(item.Name);
-                item.GetValue(backupSettings, null);
                 property.SetValue(generalSettingSurrogate, item.GetValue(backupSettings, null), null);
             }
             _dns = generalSettingSurrogate.DNS;

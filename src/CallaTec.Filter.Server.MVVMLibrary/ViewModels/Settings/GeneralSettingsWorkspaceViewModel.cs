@@ -7,8 +7,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
     {
         public GeneralSettingsWorkspaceViewModel(GeneralSettingsViewModel generalSettingViewModel)
         {
-            GeneralSettingRepository generalSettingRepository = new GeneralSettingRepository();
-
             this.CurrentSetting = generalSettingViewModel;
             // A window starts from the stored settings: the last OK saved them, a Cancel restored them.
             generalSettingViewModel.AcceptChanges();
