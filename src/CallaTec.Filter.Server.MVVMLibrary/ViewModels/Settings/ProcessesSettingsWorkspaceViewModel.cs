@@ -1,3 +1,4 @@
+using CallaTec.Filter.Commons;
 using CallaTec.Filter.Server.Data.Repository;
 using CallaTec.Filter.Server.Data.Surrogates;
 using CallaTec.Filter.Server.MVVMLibrary.MVVM;
@@ -154,9 +155,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             lock (syncObj)
             {
-                // A new entry starts with behavior 0, which Behaviors shows as "İzle". It has no
-                // ID until it is saved.
-                ProcessSettingViewModel model = new ProcessSettingViewModel(new ProcessSurrogate { Behavior = 0, Name = NewProcess })
+                // A new entry starts as Monitor, which Behaviors shows as "İzle". It has no ID
+                // until it is saved.
+                ProcessSettingViewModel model = new ProcessSettingViewModel(new ProcessSurrogate { Behavior = (int)ProcessBehaviors.Monitor, Name = NewProcess })
                 {
                     Name = NewProcess
                 };
@@ -624,9 +625,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 {
                     _Behaviors = new Dictionary<int, object>
                     {
-                        { 0, new { Text = "İzle", Color = Brushes.Orange } },
-                        { 1, new { Text = "İzin ver", Color = Brushes.Green } },
-                        { 2, new { Text = "Engelle", Color = Brushes.Red } }
+                        { (int)ProcessBehaviors.Monitor, new { Text = "İzle", Color = Brushes.Orange } },
+                        { (int)ProcessBehaviors.Allowed, new { Text = "İzin ver", Color = Brushes.Green } },
+                        { (int)ProcessBehaviors.Blocked, new { Text = "Engelle", Color = Brushes.Red } }
                     };
                 }
                 return _Behaviors;
@@ -710,7 +711,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         }
 
         /// <summary>
-        /// Any behavior other than 0, 1 or 2 is drawn in black.
+        /// Any behavior other than Monitor, Allowed or Blocked is drawn in black.
         /// </summary>
         public Brush Color
         {
@@ -718,11 +719,11 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             {
                 switch (Behavior)
                 {
-                    case 0:
+                    case (int)ProcessBehaviors.Monitor:
                         return Brushes.Orange;
-                    case 1:
+                    case (int)ProcessBehaviors.Allowed:
                         return Brushes.Green;
-                    case 2:
+                    case (int)ProcessBehaviors.Blocked:
                         return Brushes.Red;
                     default:
                         return Brushes.Black;
