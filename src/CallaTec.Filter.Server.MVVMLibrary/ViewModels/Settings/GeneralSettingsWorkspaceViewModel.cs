@@ -18,13 +18,13 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             get
             {
-                var generalViewModel = false;
+                var changed = false;
 
                 GeneralSettingsViewModel viewModel = this.CurrentSetting as GeneralSettingsViewModel;
                 if (viewModel != null)
-                    generalViewModel = viewModel.IsChanged;
+                    changed = viewModel.IsChanged;
 
-                return generalViewModel;
+                return changed;
             }
         }
 

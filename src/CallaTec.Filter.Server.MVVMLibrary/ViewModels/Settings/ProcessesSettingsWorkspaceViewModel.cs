@@ -41,7 +41,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         /// </summary>
         List<ProcessSettingViewModel> orj = new List<ProcessSettingViewModel>();
         /// <summary>
-        /// Entries created in this session, not yet in the repository. ValidateNewWord checks
+        /// Entries created in this session, not yet in the repository. ValidateNewProcess checks
         /// against them so the same name cannot be added twice before a save.
         /// </summary>
         List<ProcessSettingViewModel> added = new List<ProcessSettingViewModel>();
@@ -143,12 +143,12 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         #region Private Methods
 
         /// <summary>
-        /// The Add button is enabled only while the typed name passes ValidateNewWord, so OnAdd can
-        /// assume a valid, unique name.
+        /// The Add button is enabled only while the typed name passes ValidateNewProcess, so OnAdd
+        /// can assume a valid, unique name.
         /// </summary>
         private bool CanAdd(object obj)
         {
-            return ValidateNewWord(NewProcess);
+            return ValidateNewProcess(NewProcess);
         }
 
         private void OnAdd(object param)
@@ -225,18 +225,18 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         // One entry per line: the name, then optionally a tab and the behavior
                         // number that OnExport writes. Only the part before the first tab becomes
                         // the name.
-                        var creds = line.Split("\t".ToCharArray());
-                        name2import = creds[0];
+                        var columns = line.Split("\t".ToCharArray());
+                        name2import = columns[0];
                         int behavior = 0;
-                        if (creds.Count() == 2)
+                        if (columns.Count() == 2)
                         {
-                            int.TryParse(creds[1], out behavior);
+                            int.TryParse(columns[1], out behavior);
                         }
 
                         // The check also looks at added, so a name that appears twice in the file
                         // is counted once as added and once as rejected. The lists are shared
                         // with the window's thread, so they change under syncObj.
-                        if (ValidateNewWord(name2import))
+                        if (ValidateNewProcess(name2import))
                         {
                             // Imported entries take the behavior of the second column, or 0 when
                             // it is missing or not a number.
@@ -465,7 +465,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         /// repository, and is not already among this session's new entries. The check against added
         /// ignores case.
         /// </summary>
-        private bool ValidateNewWord(string name)
+        private bool ValidateNewProcess(string name)
         {
             if (!string.IsNullOrWhiteSpace(name))
             {
@@ -552,24 +552,24 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 if (GeneralSetting.IsChanged)
                     GeneralSetting.Save();
                 bool somethingChanged = false;
-                foreach (ProcessSettingViewModel BlockedProcessSelectedView in DeletedProcesses)
+                foreach (ProcessSettingViewModel process in DeletedProcesses)
                 {
                     // An entry with ID 0 was never stored, so there is nothing to delete in the
                     // repository.
-                    if (BlockedProcessSelectedView.ID != 0)
+                    if (process.ID != 0)
                     {
                         somethingChanged = true;
-                        BlockedProcessSelectedView.Delete();
+                        process.Delete();
                     }
                 }
                 // Deleted once: a later save does not delete them again.
                 DeletedProcesses.Clear();
-                foreach (ProcessSettingViewModel BlockedProcessSelectedView in orj)
+                foreach (ProcessSettingViewModel process in orj)
                 {
-                    if (BlockedProcessSelectedView.IsChanged)
+                    if (process.IsChanged)
                     {
                         somethingChanged = true;
-                        BlockedProcessSelectedView.Save();
+                        process.Save();
                     }
                 }
                 if (somethingChanged || GeneralSetting.IsChanged)

@@ -111,7 +111,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         }
         public void AddWorkspace(SettingsWorkspaceViewModelBase workspace, string title, bool selected)
         {
-            TreeViewItemViewModel blockedWordsItem = new TreeViewItemViewModel(title, false, selected, null, ItemSelectionChanged, workspace);
+            TreeViewItemViewModel item = new TreeViewItemViewModel(title, false, selected, null, ItemSelectionChanged, workspace);
         }
 
         /// <summary>

@@ -133,7 +133,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             // Every change of the text rebuilds the shown list. The text is used as a regular
             // expression pattern, not as plain text.
             set { _FilterText = value; 
-                FilterWords(value);
+                FilterSites(value);
                 OnPropertyChanged("FilterText");
             }
         }
@@ -514,7 +514,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                 try
                 {
                     bool retval = false;
-                    List<WebSiteSurrogate> wssriv = new List<WebSiteSurrogate>();
+                    List<WebSiteSurrogate> addedSites = new List<WebSiteSurrogate>();
                     foreach (WebSiteSettingViewModel wm in added)
                     {
                         WebSiteSurrogate ss = new WebSiteSurrogate();
@@ -522,10 +522,10 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
                         ss.Allowed = wm.Allowed;
                         ss.NotSubLink = wm.NotSubLink;
                         ss.Version = -1;
-                        wssriv.Add(ss);
+                        addedSites.Add(ss);
                     }
 
-                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.ALL, wssriv).Count == 0;
+                    retval = WebSiteRepository.BeniKapsayanWebSiteleri(url, WebSiteEnum.ALL, addedSites).Count == 0;
                     if (!retval)
                     {
                         return retval;
@@ -541,15 +541,15 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
             return false;
         }
 
-        private void FilterWords(string value)
+        private void FilterSites(string value)
         {
             // The pattern is matched against the whole master list, so clearing the filter text
             // shows every entry again. The first match becomes selected, and an empty result
             // leaves CurrentSetting null.
-            List<WebSiteSettingViewModel> mo = orj.Where(u => Regex.IsMatch(u.Address, value, RegexOptions.IgnoreCase)).ToList();
+            List<WebSiteSettingViewModel> matches = orj.Where(u => Regex.IsMatch(u.Address, value, RegexOptions.IgnoreCase)).ToList();
             WebSites.Clear();
             CurrentSetting = null;
-            foreach(WebSiteSettingViewModel m in mo)
+            foreach(WebSiteSettingViewModel m in matches)
             {
                 WebSites.Add(m);
             }

@@ -47,8 +47,8 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             // Each loaded word goes into both Words and orj so that filtering can later rebuild
             // Words from orj.
-            BlockedWordsRepository dbContext = new BlockedWordsRepository();
-            foreach (BlockedWordSurrogate bw in dbContext.GetBlockedWords())
+            BlockedWordsRepository repository = new BlockedWordsRepository();
+            foreach (BlockedWordSurrogate bw in repository.GetBlockedWords())
             {
                 WordSettingViewModel model = new WordSettingViewModel(bw);
                 model.Selected += model_Selected;
@@ -426,12 +426,12 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             // Filtering ignores case and starts from orj, so words hidden by an earlier filter
             // come back. An empty filter shows all words.
-            List<WordSettingViewModel> ss;
+            List<WordSettingViewModel> matches;
             lock (syncObj)
-                ss = orj.Where(u => u.Word.ToLower().Contains(value.ToLower())).ToList();
+                matches = orj.Where(u => u.Word.ToLower().Contains(value.ToLower())).ToList();
             this.Words.Clear();
             CurrentSetting = null;
-            foreach (WordSettingViewModel mdl in ss)
+            foreach (WordSettingViewModel mdl in matches)
             {
                 this.Words.Add(mdl);
             }
