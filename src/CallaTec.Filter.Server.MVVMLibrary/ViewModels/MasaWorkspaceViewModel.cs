@@ -45,9 +45,9 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels
                 FilterMasaModels = FilterMasaModels.OrderBy(u => u.ClientName).ToList();
                 List<FilterMasaModel> recordsWithNullName = FilterMasaModels.Where(u => string.IsNullOrEmpty(u.ClientName) && u.MasaNo != 0).ToList();
                 List<FilterMasaModel> recordsWithName = FilterMasaModels.Where(u => string.IsNullOrEmpty(u.ClientName) == false && u.MasaNo != 0).OrderBy(u => u.ClientName).ToList();
-                var noSelectedOneTime = FilterMasaModels.Where(u => u.MasaNo == 0).SingleOrDefault();
+                var masaNoZero = FilterMasaModels.Where(u => u.MasaNo == 0).SingleOrDefault();
 
-                masaModelsSorted.Add(noSelectedOneTime);
+                masaModelsSorted.Add(masaNoZero);
                 masaModelsSorted.AddRange(recordsWithName);
                 masaModelsSorted.AddRange(recordsWithNullName);
             }

@@ -14,7 +14,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
     {
         RelayCommand _RemoveCommand;
 
-        RelayCommand _RemoveAllowedListCommand;
+        RelayCommand _MoveListCommand;
 
         WebSiteSurrogate websiteSurrogate;
 
@@ -71,17 +71,17 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
         {
             get
             {
-                if (_RemoveAllowedListCommand == null)
+                if (_MoveListCommand == null)
                 {
-                    _RemoveAllowedListCommand = new RelayCommand(
-                        OnRemoveAllowedListCommand,
+                    _MoveListCommand = new RelayCommand(
+                        OnMoveList,
                         CanDeleteOrMove);
                 }
-                return _RemoveAllowedListCommand;
+                return _MoveListCommand;
             }
             set
             {
-                _RemoveAllowedListCommand = value;
+                _MoveListCommand = value;
                 OnPropertyChanged("MoveListCommand");
             }
         }
@@ -136,7 +136,7 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Notifications
         /// <summary>
         /// Engellenmiş listesindeki URL leri izinliye ve izinlilerdeki URL leri engellenmişe taşıyan komponenti tetikleyen metotlardandır.
         /// </summary>
-        private void OnRemoveAllowedListCommand(object param)
+        private void OnMoveList(object param)
         {
             // The default answer is No. Any answer other than Yes changes nothing and raises no
             // event.
