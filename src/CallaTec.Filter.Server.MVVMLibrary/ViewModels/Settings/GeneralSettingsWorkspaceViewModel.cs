@@ -7,8 +7,6 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
     {
         public GeneralSettingsWorkspaceViewModel(GeneralSettingsViewModel generalSettingViewModel)
         {
-            GeneralSettingRepository generalSettingRepository = new GeneralSettingRepository();
-
             this.CurrentSetting = generalSettingViewModel;
             // A window starts from the stored settings: the last OK saved them, a Cancel restored them.
             generalSettingViewModel.AcceptChanges();
@@ -20,13 +18,13 @@ namespace CallaTec.Filter.Server.MVVMLibrary.ViewModels.Settings
         {
             get
             {
-                var generalViewModel = false;
+                var changed = false;
 
                 GeneralSettingsViewModel viewModel = this.CurrentSetting as GeneralSettingsViewModel;
                 if (viewModel != null)
-                    generalViewModel = viewModel.IsChanged;
+                    changed = viewModel.IsChanged;
 
-                return generalViewModel;
+                return changed;
             }
         }
 
