@@ -1066,7 +1066,7 @@ namespace CallaTec.Filter.Core
             // The handler is built and filled with excluded processes before nf_init, so the
             // driver starts with the list in place.
             handler = new NFEventHandler(myStruct, handler_DataReceived,handler_NetworkLimitStateChanged);
-            handler.ApplyLimit(0, 0, (decimal)0,0);
+            handler.ApplyLimit(0, 0, 0,0);
 
             handler.LogCallBack = LogCallBack;
         
@@ -1137,7 +1137,7 @@ namespace CallaTec.Filter.Core
                 //Do not filter local LAN.
                 rule = new NF_RULE();
                 // A filtering flag of zero lets matching traffic pass with no filtering.
-                rule.filteringFlag = (uint)0;
+                rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
                 rule.protocol = 6;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
@@ -1147,7 +1147,7 @@ namespace CallaTec.Filter.Core
 
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
+                rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
                 rule.protocol = 17;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
@@ -1180,9 +1180,8 @@ namespace CallaTec.Filter.Core
                 byte[] subnet = NFUtil.IPSubnetBytes(ipv6);
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
-                // AddressFamily.Unspecified is 0, so this is InterNetworkV6 (23).
-                rule.ip_family = (ushort)(AddressFamily.Unspecified | AddressFamily.InterNetworkV6);
+                rule.filteringFlag = 0;
+                rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
                 rule.protocol = 6;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
@@ -1191,8 +1190,8 @@ namespace CallaTec.Filter.Core
 
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
-                rule.ip_family = (ushort)(AddressFamily.Unspecified | AddressFamily.InterNetworkV6);
+                rule.filteringFlag = 0;
+                rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
                 rule.protocol = 17;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
