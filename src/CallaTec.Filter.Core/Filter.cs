@@ -87,7 +87,7 @@ namespace CallaTec.Filter.Core
                     // For a blocked process the flag is set to NF_BLOCK and a matching TCP
                     // process rule is registered.
                     pConnInfo.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_BLOCK;
-                    RuleManeger.AddProcessRule(0, 0,pConnInfo.processId, pConnInfo.filteringFlag, 6/*TCP*/, 1);
+                    RuleManeger.AddProcessRule(0, 0,pConnInfo.processId, pConnInfo.filteringFlag, (int)ProtocolType.Tcp, 1);
                 }
             }
 
@@ -1094,21 +1094,21 @@ namespace CallaTec.Filter.Core
             
             NF_RULE rule = new NF_RULE();
             rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
 
             rule.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_READONLY | (uint)nfapinet.NF_FILTERING_FLAG.NF_INDICATE_CONNECT_REQUESTS;
 
             RuleManeger.Add(rule, 1);
 
             rule = new NF_RULE();
-            rule.protocol = 6; //TCP
+            rule.protocol = (int)ProtocolType.Tcp;
 
             rule.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_FILTER | (uint)nfapinet.NF_FILTERING_FLAG.NF_INDICATE_CONNECT_REQUESTS;
 
             RuleManeger.Add(rule, 0);
 
             rule = new NF_RULE();
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
             // HostToNetworkOrder on a short gives the port in network byte order. For 80 (0x0050)
             // that is 0x5000, stored as 20480; for 443 (0x01BB) the short is negative and the
             // ushort cast makes it 0xBB01 = 47873. UDP to these ports is blocked so HTTP traffic
@@ -1120,7 +1120,7 @@ namespace CallaTec.Filter.Core
             RuleManeger.Add(rule, 1);
 
             rule = new NF_RULE();
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
             rule.remotePort = (ushort) IPAddress.HostToNetworkOrder((short)443);
 
             rule.filteringFlag = (uint) nfapinet.NF_FILTERING_FLAG.NF_BLOCK;
@@ -1139,7 +1139,7 @@ namespace CallaTec.Filter.Core
                 // A filtering flag of zero lets matching traffic pass with no filtering.
                 rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
-                rule.protocol = 6;
+                rule.protocol = (int)ProtocolType.Tcp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
@@ -1149,14 +1149,14 @@ namespace CallaTec.Filter.Core
                 rule = new NF_RULE();
                 rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
-                rule.protocol = 17;
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
                 RuleManeger.Add(rule, 1);
 
                 rule = new NF_RULE();
-                rule.protocol = 17; //UDP
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
                 // Port 53 becomes 0x3500 = 13568 in network order. DNS to the local ranges is
                 // still filtered and reports connect requests, unlike other local UDP.
@@ -1182,7 +1182,7 @@ namespace CallaTec.Filter.Core
                 rule = new NF_RULE();
                 rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
-                rule.protocol = 6;
+                rule.protocol = (int)ProtocolType.Tcp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
@@ -1192,7 +1192,7 @@ namespace CallaTec.Filter.Core
                 rule = new NF_RULE();
                 rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
-                rule.protocol = 17;
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
