@@ -269,8 +269,8 @@ namespace CallaTec.Filter.Core
             if (dnsBytes!=null)
             {
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                info.remoteAddress = new byte[28];
-                info.localAddress = new byte[28];
+                info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
                 info.redirected = false;
                 info.Added = true;
                 info.localAddress = pConnInfo.localAddress;
@@ -313,8 +313,8 @@ namespace CallaTec.Filter.Core
             {
                 var addressRemote = NFUtil.ipendPoint(pConnReq.remoteAddress);
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                info.localAddress = new byte[28];
-                info.remoteAddress = new byte[28];
+                info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
                 // IPv4 requests to port 53 on a tracked socket are sent to the configured server;
                 // the real destination is saved for rewriting replies.
                 if (addressRemote.AddressFamily== AddressFamily.InterNetwork && dnsConInfo.TryGetValue(id,out info)&&addressRemote.Port==53)
@@ -357,7 +357,7 @@ namespace CallaTec.Filter.Core
                 {
                     if (info.redirected)
                     {
-                        Marshal.Copy(info.remoteAddress, 0, nRemoteAddress, 28);
+                        Marshal.Copy(info.remoteAddress, 0, nRemoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                     }
                     else
                     {
@@ -369,7 +369,7 @@ namespace CallaTec.Filter.Core
                             {
                                 if (localport.Value.localAddress.SequenceEqual(info.localAddress))
                                 {
-                                    Marshal.Copy(localport.Value.remoteAddress, 0, nRemoteAddress, 28);
+                                    Marshal.Copy(localport.Value.remoteAddress, 0, nRemoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                                     break;
                                 }
                             }
@@ -398,17 +398,17 @@ namespace CallaTec.Filter.Core
                 if (addressremote.AddressFamily==AddressFamily.InterNetwork && addressremote.Port == 53)
                 {
                     ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                    info.localAddress = new byte[28];
-                    info.remoteAddress = new byte[28];
+                    info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                    info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
 
                     if (dnsConInfo.TryGetValue(id, out info))
                     {
                         if (info.redirected == false)
                         {
-                            Marshal.Copy(remoteAddress, info.remoteAddress, 0, 28);
+                            Marshal.Copy(remoteAddress, info.remoteAddress, 0, NFAPI.NF_MAX_ADDRESS_LENGTH);
                             info.redirected = true;
                         }
-                        Marshal.Copy(dnsBytes, 0, remoteAddress, 28);
+                        Marshal.Copy(dnsBytes, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                     }
 
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using nfapinet;
 
 namespace CallaTec.Filter.Core
 {
@@ -12,8 +13,6 @@ namespace CallaTec.Filter.Core
     /// </summary>
     static class NFUtil
     {
-        public const int AddressLength = 28;
-
         public static IPAddress convertAddress(byte[] sockAddr)
         {
             if (BitConverter.ToUInt16(sockAddr, 0) == (ushort)AddressFamily.InterNetworkV6)
@@ -39,8 +38,8 @@ namespace CallaTec.Filter.Core
 
         public static IPEndPoint ipendPoint(IntPtr sockAddr)
         {
-            var bytes = new byte[AddressLength];
-            Marshal.Copy(sockAddr, bytes, 0, AddressLength);
+            var bytes = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+            Marshal.Copy(sockAddr, bytes, 0, NFAPI.NF_MAX_ADDRESS_LENGTH);
             return ipendPoint(bytes);
         }
 
@@ -67,7 +66,7 @@ namespace CallaTec.Filter.Core
         public static byte[] createAddressBytes(string address, int port, AddressFamily family)
         {
             var ip = IPAddress.Parse(address);
-            var bytes = new byte[AddressLength];
+            var bytes = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
             BitConverter.GetBytes((ushort)family).CopyTo(bytes, 0);
             bytes[2] = (byte)(port >> 8);
             bytes[3] = (byte)port;
