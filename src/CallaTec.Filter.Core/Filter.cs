@@ -228,8 +228,6 @@ namespace CallaTec.Filter.Core
                         read = pStream.read((IntPtr)pChars, (uint)(pStream.size()));
                         chars[read] = 0;
 
-                        var encoding = new UTF8Encoding();
-
                         return Encoding.UTF8.GetString(chars);        
                             
                     }

@@ -53,7 +53,7 @@ namespace CallaTec.Filter.Core
                 _DNS = value;
                 if (!string.IsNullOrWhiteSpace(_DNS))
                 {
-                    dnsBytes = NFUtil.createAddressBytes($"{ _DNS}", 53, System.Net.Sockets.AddressFamily.InterNetwork);
+                    dnsBytes = NFUtil.createAddressBytes(_DNS, 53, System.Net.Sockets.AddressFamily.InterNetwork);
                 }
                 else
                 {
@@ -347,8 +347,6 @@ namespace CallaTec.Filter.Core
 
             if (dnsBytes != null)
             {
-                var ipremote = NFUtil.ipendPoint(remoteAddress);
-                IntPtr nRemoteAddress = remoteAddress;
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
                 info.localAddress = null;
                 // On a redirected socket, the reply's source is rewritten back to the original
@@ -357,7 +355,7 @@ namespace CallaTec.Filter.Core
                 {
                     if (info.redirected)
                     {
-                        Marshal.Copy(info.remoteAddress, 0, nRemoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
+                        Marshal.Copy(info.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                     }
                     else
                     {
@@ -369,13 +367,13 @@ namespace CallaTec.Filter.Core
                             {
                                 if (localport.Value.localAddress.SequenceEqual(info.localAddress))
                                 {
-                                    Marshal.Copy(localport.Value.remoteAddress, 0, nRemoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
+                                    Marshal.Copy(localport.Value.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                                     break;
                                 }
                             }
                         }
                     }
-                    pfNFEventHandler.udpReceive(id, nRemoteAddress, buf, len, options);
+                    pfNFEventHandler.udpReceive(id, remoteAddress, buf, len, options);
                     return;
                 }
 
