@@ -361,13 +361,13 @@ namespace CallaTec.Filter.Core
                     {
                         // An unredirected socket takes the saved destination of a redirected entry
                         // with the same local address.
-                        foreach (var localport in dnsConInfo)
+                        foreach (var entry in dnsConInfo)
                         {
-                            if (localport.Value.redirected)
+                            if (entry.Value.redirected)
                             {
-                                if (localport.Value.localAddress.SequenceEqual(info.localAddress))
+                                if (entry.Value.localAddress.SequenceEqual(info.localAddress))
                                 {
-                                    Marshal.Copy(localport.Value.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
+                                    Marshal.Copy(entry.Value.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                                     break;
                                 }
                             }
