@@ -87,7 +87,7 @@ namespace CallaTec.Filter.Core
                     // For a blocked process the flag is set to NF_BLOCK and a matching TCP
                     // process rule is registered.
                     pConnInfo.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_BLOCK;
-                    RuleManeger.AddProcessRule(0, 0,pConnInfo.processId, pConnInfo.filteringFlag, 6/*TCP*/, 1);
+                    RuleManeger.AddProcessRule(0, 0,pConnInfo.processId, pConnInfo.filteringFlag, (int)ProtocolType.Tcp, 1);
                 }
             }
 
@@ -227,8 +227,6 @@ namespace CallaTec.Filter.Core
                     {
                         read = pStream.read((IntPtr)pChars, (uint)(pStream.size()));
                         chars[read] = 0;
-
-                        var encoding = new UTF8Encoding();
 
                         return Encoding.UTF8.GetString(chars);        
                             
@@ -1066,7 +1064,7 @@ namespace CallaTec.Filter.Core
             // The handler is built and filled with excluded processes before nf_init, so the
             // driver starts with the list in place.
             handler = new NFEventHandler(myStruct, handler_DataReceived,handler_NetworkLimitStateChanged);
-            handler.ApplyLimit(0, 0, (decimal)0,0);
+            handler.ApplyLimit(0, 0, 0,0);
 
             handler.LogCallBack = LogCallBack;
         
@@ -1094,21 +1092,21 @@ namespace CallaTec.Filter.Core
             
             NF_RULE rule = new NF_RULE();
             rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
 
             rule.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_READONLY | (uint)nfapinet.NF_FILTERING_FLAG.NF_INDICATE_CONNECT_REQUESTS;
 
             RuleManeger.Add(rule, 1);
 
             rule = new NF_RULE();
-            rule.protocol = 6; //TCP
+            rule.protocol = (int)ProtocolType.Tcp;
 
             rule.filteringFlag = (uint)nfapinet.NF_FILTERING_FLAG.NF_FILTER | (uint)nfapinet.NF_FILTERING_FLAG.NF_INDICATE_CONNECT_REQUESTS;
 
             RuleManeger.Add(rule, 0);
 
             rule = new NF_RULE();
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
             // HostToNetworkOrder on a short gives the port in network byte order. For 80 (0x0050)
             // that is 0x5000, stored as 20480; for 443 (0x01BB) the short is negative and the
             // ushort cast makes it 0xBB01 = 47873. UDP to these ports is blocked so HTTP traffic
@@ -1120,7 +1118,7 @@ namespace CallaTec.Filter.Core
             RuleManeger.Add(rule, 1);
 
             rule = new NF_RULE();
-            rule.protocol = 17; //UDP
+            rule.protocol = (int)ProtocolType.Udp;
             rule.remotePort = (ushort) IPAddress.HostToNetworkOrder((short)443);
 
             rule.filteringFlag = (uint) nfapinet.NF_FILTERING_FLAG.NF_BLOCK;
@@ -1137,9 +1135,9 @@ namespace CallaTec.Filter.Core
                 //Do not filter local LAN.
                 rule = new NF_RULE();
                 // A filtering flag of zero lets matching traffic pass with no filtering.
-                rule.filteringFlag = (uint)0;
+                rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
-                rule.protocol = 6;
+                rule.protocol = (int)ProtocolType.Tcp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
@@ -1147,16 +1145,16 @@ namespace CallaTec.Filter.Core
 
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
+                rule.filteringFlag = 0;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
-                rule.protocol = 17;
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
                 RuleManeger.Add(rule, 1);
 
                 rule = new NF_RULE();
-                rule.protocol = 17; //UDP
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.ip_family = (ushort)AddressFamily.InterNetwork;
                 // Port 53 becomes 0x3500 = 13568 in network order. DNS to the local ranges is
                 // still filtered and reports connect requests, unlike other local UDP.
@@ -1180,10 +1178,9 @@ namespace CallaTec.Filter.Core
                 byte[] subnet = NFUtil.IPSubnetBytes(ipv6);
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
-                // AddressFamily.Unspecified is 0, so this is InterNetworkV6 (23).
-                rule.ip_family = (ushort)(AddressFamily.Unspecified | AddressFamily.InterNetworkV6);
-                rule.protocol = 6;
+                rule.filteringFlag = 0;
+                rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
+                rule.protocol = (int)ProtocolType.Tcp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;
@@ -1191,9 +1188,9 @@ namespace CallaTec.Filter.Core
 
                 //Do not filter local LAN.
                 rule = new NF_RULE();
-                rule.filteringFlag = (uint)0;
-                rule.ip_family = (ushort)(AddressFamily.Unspecified | AddressFamily.InterNetworkV6);
-                rule.protocol = 17;
+                rule.filteringFlag = 0;
+                rule.ip_family = (ushort)AddressFamily.InterNetworkV6;
+                rule.protocol = (int)ProtocolType.Udp;
                 rule.direction = (uint)nfapinet.NF_DIRECTION.NF_D_BOTH;
                 rule.remoteIpAddress = ip;
                 rule.remoteIpAddressMask = subnet;

@@ -53,7 +53,7 @@ namespace CallaTec.Filter.Core
                 _DNS = value;
                 if (!string.IsNullOrWhiteSpace(_DNS))
                 {
-                    dnsBytes = NFUtil.createAddressBytes($"{ _DNS}", 53, System.Net.Sockets.AddressFamily.InterNetwork);
+                    dnsBytes = NFUtil.createAddressBytes(_DNS, 53, System.Net.Sockets.AddressFamily.InterNetwork);
                 }
                 else
                 {
@@ -269,8 +269,8 @@ namespace CallaTec.Filter.Core
             if (dnsBytes!=null)
             {
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                info.remoteAddress = new byte[28];
-                info.localAddress = new byte[28];
+                info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
                 info.redirected = false;
                 info.Added = true;
                 info.localAddress = pConnInfo.localAddress;
@@ -313,8 +313,8 @@ namespace CallaTec.Filter.Core
             {
                 var addressRemote = NFUtil.ipendPoint(pConnReq.remoteAddress);
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                info.localAddress = new byte[28];
-                info.remoteAddress = new byte[28];
+                info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
                 // IPv4 requests to port 53 on a tracked socket are sent to the configured server;
                 // the real destination is saved for rewriting replies.
                 if (addressRemote.AddressFamily== AddressFamily.InterNetwork && dnsConInfo.TryGetValue(id,out info)&&addressRemote.Port==53)
@@ -347,8 +347,6 @@ namespace CallaTec.Filter.Core
 
             if (dnsBytes != null)
             {
-                var ipremote = NFUtil.ipendPoint(remoteAddress);
-                IntPtr nRemoteAddress = remoteAddress;
                 ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
                 info.localAddress = null;
                 // On a redirected socket, the reply's source is rewritten back to the original
@@ -357,25 +355,25 @@ namespace CallaTec.Filter.Core
                 {
                     if (info.redirected)
                     {
-                        Marshal.Copy(info.remoteAddress, 0, nRemoteAddress, 28);
+                        Marshal.Copy(info.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                     }
                     else
                     {
                         // An unredirected socket takes the saved destination of a redirected entry
                         // with the same local address.
-                        foreach (var localport in dnsConInfo)
+                        foreach (var entry in dnsConInfo)
                         {
-                            if (localport.Value.redirected)
+                            if (entry.Value.redirected)
                             {
-                                if (localport.Value.localAddress.SequenceEqual(info.localAddress))
+                                if (entry.Value.localAddress.SequenceEqual(info.localAddress))
                                 {
-                                    Marshal.Copy(localport.Value.remoteAddress, 0, nRemoteAddress, 28);
+                                    Marshal.Copy(entry.Value.remoteAddress, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                                     break;
                                 }
                             }
                         }
                     }
-                    pfNFEventHandler.udpReceive(id, nRemoteAddress, buf, len, options);
+                    pfNFEventHandler.udpReceive(id, remoteAddress, buf, len, options);
                     return;
                 }
 
@@ -398,17 +396,17 @@ namespace CallaTec.Filter.Core
                 if (addressremote.AddressFamily==AddressFamily.InterNetwork && addressremote.Port == 53)
                 {
                     ORIGINAL_CONN_INFO info = new ORIGINAL_CONN_INFO();
-                    info.localAddress = new byte[28];
-                    info.remoteAddress = new byte[28];
+                    info.localAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+                    info.remoteAddress = new byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
 
                     if (dnsConInfo.TryGetValue(id, out info))
                     {
                         if (info.redirected == false)
                         {
-                            Marshal.Copy(remoteAddress, info.remoteAddress, 0, 28);
+                            Marshal.Copy(remoteAddress, info.remoteAddress, 0, NFAPI.NF_MAX_ADDRESS_LENGTH);
                             info.redirected = true;
                         }
-                        Marshal.Copy(dnsBytes, 0, remoteAddress, 28);
+                        Marshal.Copy(dnsBytes, 0, remoteAddress, NFAPI.NF_MAX_ADDRESS_LENGTH);
                     }
 
                 }
